@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Concurrent;
+using System.Threading;
+
+namespace ReaderVMDK
+{
+    /// <summary>
+    /// Scans one byte range of a disk image and queues the absolute offsets of boot-sector marker
+    /// matches, so several instances can each take their own range.
+    /// </summary>
+    class ConcurrentlySearchMarkers
+    {
+        internal Int64 m_StartOffset;
+        internal Int64 m_EndOffset;
+        internal String m_FilePath;
+        /// <summary>
+        /// The queues are static, so every scanner feeds the same ones. Each holds at most 30
+        /// offsets, and Add blocks until a consumer takes one.
+        /// </summary>
+        public static BlockingCollection<Int64> m_NTFSOffset = new BlockingCollection<long>(30);
+        public static BlockingCollection<Int64> m_FAT16Offset = new BlockingCollection<long>(30);
+        public static BlockingCollection<Int64> m_FAT32Offset = new BlockingCollection<long>(30);
+        public static BlockingCollection<Int64> m_exFATOffset = new BlockingCollection<long>(30);
+
+        public void ReadPartitionMarker(CancellationTokenSource p_cancelToken)
+        {
+            byte[] ntfsFileSystemMarker = { (byte)0xEB, (byte)0x52, (byte)0x90, (byte)0x4E, (byte)0x54, (byte)0x46, (byte)0x53, (byte)0x20 };
+            byte[] fat16MarkerBytes = { 0x20, 0x20, 0x46, 0x42, 0x54, 0x31, 0x36, 0x20 };
+            byte[] fat32MarkerBytes = { 0x20, 0x20, 0x46, 0x42, 0x54, 0x33, 0x32, 0x20 };
+
+            byte[] signatureBytes = { (byte)0x55, (byte)0xAA };
+
+            int signatureSize = 512;
+            byte[] block = null;
+
+            // Reads go in chunks of this size. bytesToRead tracks where the current chunk ends,
+            // counted from offset zero.
+            int blockSize = 1024 * 1024;
+            Int64 currOffset = m_StartOffset;
+            Int64 bytesToRead = blockSize;
+
+            PrinoVex.IO.SysReader reader = new PrinoVex.IO.SysReader(m_FilePath);
+            try
+            {
+                reader.Open();
+                while (m_EndOffset >= bytesToRead)
+                {
+                    reader.Read(out block, currOffset, blockSize);
+                    // Stopping 512 bytes before the end keeps every 8-byte comparison at idx
+                    // inside the block.
+                    for (int idx = 0; idx + signatureSize < block.Length; idx++)
+                    {
+                        if (block[510] == signatureBytes[0] && block[511] == signatureBytes[1])
+                        {
+                            if (block[idx] == ntfsFileSystemMarker[0] && block[idx + 1] == ntfsFileSystemMarker[1] &&
+                            block[idx + 2] == ntfsFileSystemMarker[2] && block[idx + 3] == ntfsFileSystemMarker[3] &&
+                            block[idx + 4] == ntfsFileSystemMarker[4] && block[idx + 5] == ntfsFileSystemMarker[5] &&
+                            block[idx + 6] == ntfsFileSystemMarker[6] && block[idx + 7] == ntfsFileSystemMarker[7])
+                            {
+                                // idx is relative to the chunk, so adding currOffset gives the
+                                // offset within the image file.
+                                m_NTFSOffset.Add(idx + currOffset);
+                            }
+
+                            if (block[idx] == fat16MarkerBytes[0] && block[idx + 1] == fat16MarkerBytes[1] &&
+                            block[idx + 2] == fat16MarkerBytes[2] && block[idx + 3] == fat16MarkerBytes[3] &&
+                            block[idx + 4] == fat16MarkerBytes[4] && block[idx + 5] == fat16MarkerBytes[5] &&
+                            block[idx + 6] == fat16MarkerBytes[6] && block[idx + 7] == fat16MarkerBytes[7])
+                            {
+                                m_FAT16Offset.Add(idx + currOffset);
+                            }
+
+                            if (block[idx] == fat32MarkerBytes[0] && block[idx + 1] == fat32MarkerBytes[1] &&
+                            block[idx + 2] == fat32MarkerBytes[2] && block[idx + 3] == fat32MarkerBytes[3] &&
+                            block[idx + 4] == fat32MarkerBytes[4] && block[idx + 5] == fat32MarkerBytes[5] &&
+                            block[idx + 6] == fat32MarkerBytes[6] && block[idx + 7] == fat32MarkerBytes[7])
+                            {
+                                m_FAT32Offset.Add(idx + currOffset);
+                            }
+                        }
+                    }
+                    currOffset += blockSize;
+                    bytesToRead += blockSize;
+                    // Shrinks the final read so it ends at m_EndOffset. With 1 MiB chunks starting
+                    // at 0 and an end of 2.5 MiB, the third read takes 0.5 MiB at 2 MiB.
+                    if (bytesToRead > m_EndOffset)
+                    {
+                        if (currOffset > m_EndOffset) break;
+                        var temp = bytesToRead - m_EndOffset;
+                        bytesToRead = m_EndOffset;
+                        blockSize = (int)temp;
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+}

@@ -1,0 +1,894 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+
+using System.Diagnostics;
+using System.Text;
+
+using ReaderVMDK.CoreVMDK;
+using TORTEZA.FileSystemItems;
+using TORTEZA.FileSystemReader;
+using TORTEZA.Storage;
+
+using log4net;
+using DeviceCopy.Utilities;
+using PrinoVex;
+using PrinoVex.Storage;
+
+namespace ReaderVMDK
+{
+  public partial class VMDKReader : IStorageReader, IDisposable
+  {
+    #region Partition API
+    /// <summary>
+    /// Parses the primary MBR entries of the sector in dataBuffer into partitionTable, switching to
+    /// GPT parsing on a protective entry.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool ReadPartitionsFromMonolithicSparse(PrinoVex.IO.SysReader SysReaderInstance, int index, ref byte[] dataBuffer, out List<PartitionInfo> partitionTable, PartitionInfo partitionInfo, long nextPartitionDiskOffsetFromExtended, 
+      ref int CurrentExtendNo, HostedSparseExtentHeader p_header)
+    {
+      bool status = true;
+      long partitionDiscByteOffset = 0;
+      long partitionDiskSectorOffset = 0;
+      long totalSectorCount = 0;
+      int i = 0;
+      // MBR entries start at byte 446 and are 16 bytes each. Adding 450 points index at the type
+      // byte (offset 4) of the first entry, so entry k's type byte is at 450 + 16k. The scan ends
+      // at the first zero type byte, after four entries, or at byte 512.
+      index += 450;
+
+      partitionTable = null;
+      try
+      {
+        if (_partitionOffsets == null)
+          _partitionOffsets = new HashSet<long>();
+
+        if (IsBootSignatureFound(ref dataBuffer))
+        {
+          while (index < dataBuffer.Length && dataBuffer[index] != 0 && index < 512)
+          {
+            try
+            {
+
+              if (i == 4)
+              {
+                break;
+              }
+              // A stop request ends the scan; entries already read are kept.
+              if (_isStopGetFolderObjects)
+              {
+                break;
+              }
+
+              if (dataBuffer[index] != 0)
+              {
+                int end = index;
+                PartitionInfo temp = new PartitionInfo();
+                temp.Header = p_header;
+                temp.FileSystemType = (FileSystemType)dataBuffer[end];
+                temp.Heads = dataBuffer[end + 1];
+                temp.Sectors = dataBuffer[end + 2];
+                temp.Cylinders = dataBuffer[end + 3];
+                temp.PartitionLabel = "Partition(" + i.ToString() + ")";
+                // Skipping the type byte and the three bytes read above puts end on the 32-bit
+                // little-endian start LBA at entry offset 8. The sector count follows at offset
+                // 12.
+                end += 4;
+                //For Start LBA of Physical Disk
+
+                partitionDiskSectorOffset = BitConverter.ToUInt32(dataBuffer, end);
+
+                partitionDiskSectorOffset += (partitionInfo == null ? 0 : partitionInfo.OffsetInSectors);
+                MapSectors(SysReaderInstance, ref temp, (int)partitionDiskSectorOffset, i, p_header);
+
+                // Built from temp.OffsetInSectors after MapSectors has taken temp by ref, not from
+                // the raw table value, so any remapping there carries into the byte offset.
+                partitionDiscByteOffset = temp.OffsetInSectors * 512;
+                end += 4;
+
+                //For Total Number of Sectors
+                totalSectorCount = BitConverter.ToUInt32(dataBuffer, end);
+
+                // Sizes come from the 32-bit sector count with whole-number division at each step.
+                // For example, 204800 sectors give 104857600 bytes, 102400 KB, 100 MB and 0 GB.
+                temp.TotalSpace = totalSectorCount * 512;
+                temp.TotalSpace_KB = temp.TotalSpace / 1024;
+                temp.TotalSpace_MB = temp.TotalSpace_KB / 1024;
+                temp.TotalSpace_GB = temp.TotalSpace_MB / 1024;
+
+                // This is the sector just past the partition; for example, start 2048 with 204800
+                // sectors gives 206848.
+                nextPartitionDiskOffsetFromExtended = partitionDiskSectorOffset + totalSectorCount;
+                end += 4;
+
+                if (partitionTable == null)
+                  partitionTable = new List<PartitionInfo>();
+
+                if (IsValidPartitionOffset(partitionDiscByteOffset, SysReaderInstance, temp))
+                {
+                  temp.Offset = partitionDiscByteOffset;
+                  temp.OffsetInSectors = partitionDiskSectorOffset;
+                }
+                else
+                {
+                  if (status && temp.FileSystemType != FileSystemType.DynamicDisk)
+                  {
+                    temp.Offset = partitionDiscByteOffset;
+                    temp.OffsetInSectors = partitionDiskSectorOffset;
+                    temp.PartitionLabel = "RAW-Partition:";
+                  }
+                }
+
+                // An extended entry ends the scan before it is added, so neither it nor any later
+                // primary entry appears in the returned table.
+                if (temp.FileSystemType == FileSystemType.Extended_LBA)
+                {
+                  break;
+                }
+
+                // A 0xEE type byte marks a GPT disk. The MBR results gathered so far are
+                // discarded, and the method returns false when no supported GPT volume is found,
+                // including when dataBuffer holds fewer than 34 sectors.
+                if (dataBuffer[index] == 0xEE)
+                {
+                  // GPT protective entry
+                  LoggerInstance.Error("Partition Scheme : GPT");
+                  partitionTable = GetGPTEntries(SysReaderInstance, dataBuffer, p_header);
+
+                  return partitionTable != null && partitionTable.Count > 0;
+                }
+                else if (temp.FileSystemType == FileSystemType.DynamicDisk)
+                {
+                  LoggerInstance.Error("Partition Scheme : MBR Dynamic");
+                  LoggerInstance.Error("Not Supported MBR Dynamic in MonolithicSparse");
+                }
+
+                if (!IsValidPartitionOffset(partitionDiscByteOffset, SysReaderInstance, temp))
+                {
+                  temp.Offset = partitionDiscByteOffset;
+                  temp.OffsetInSectors = partitionDiskSectorOffset;
+                  temp.PartitionLabel = temp.PartitionLabel;
+                }
+
+
+                partitionTable.Add(temp);
+                status = true;
+                // Same value as above, since OffsetInSectors has been set to
+                // partitionDiskSectorOffset on every path.
+                nextPartitionDiskOffsetFromExtended = temp.OffsetInSectors + totalSectorCount;
+                if (m_ListNextPartitionOffset == null)
+                  m_ListNextPartitionOffset = new List<long>();
+                // Each end sector is recorded only once in m_ListNextPartitionOffset.
+                if (!m_ListNextPartitionOffset.Contains(nextPartitionDiskOffsetFromExtended))
+                  m_ListNextPartitionOffset.Add((nextPartitionDiskOffsetFromExtended));
+              }
+            }
+            catch (Exception e)
+            {
+              LoggerInstance.Error("Error Reading Partitions from MBR : " + e);
+            }
+            finally
+            {
+              // Runs on every pass, including after a caught exception, so a bad entry does not
+              // stop the scan of the next 16-byte entry.
+              index += 16;
+            }
+
+            i++;
+          }
+        }
+        else
+        {
+          LoggerInstance.Error("Corruption in file:OS Boot Sector Not Found");
+          // Without the boot signature the table is not parsed. ReadDeletedPartitions may still
+          // fill partitionTable; null afterwards means nothing was found.
+          ReadDeletedPartitions(SysReaderInstance, ref partitionTable, i, p_header);
+          if (partitionTable == null)
+          {
+            LoggerInstance.Error("Uninitialized Disk Found");
+          }
+        }
+      }
+      catch (Exception e)
+      {
+        LoggerInstance.Error(e.StackTrace);
+        LoggerInstance.Error(e);
+      }
+
+      // True on every path except the GPT branch. Read errors are logged rather than reported
+      // here, so callers should check partitionTable.
+      return status;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool ReadPartitionsFromExtendedMonolithicSparse(PrinoVex.IO.SysReader SysReaderInstance, int index, long extended13hEntry_OffsetInSector, ref byte[] dataBuffer,
+      out List<PartitionInfo> partitionTable, PartitionInfo partitionInfo, long nextPartitionDiskOffsetFromExtended)
+    {
+
+      bool status = true;
+      long partitionDiscByteOffset = 0;
+      index += 450;
+      partitionTable = null;
+      // partitionInfo must not be null, because it is dereferenced here even though later lines
+      // allow for null.
+      long totalSize = partitionInfo.TotalSpace;
+      if (_partitionOffsets == null)
+        _partitionOffsets = new HashSet<long>();
+
+      if (IsBootSignatureFound(ref dataBuffer))
+      {
+        while (index < dataBuffer.Length && dataBuffer[index] != 0 && index < 512)
+        {
+          if (_isStopGetFolderObjects)
+          {
+            break;
+          }
+          if (dataBuffer[index] != 0)
+          {
+            long temp_1_OffsetInSector = 0;
+            long temp_1_LBA_Address = 0;
+            long temp_1_Num_SectorCount = 0;
+            int end = index;
+
+            PartitionInfo temp_1 = new PartitionInfo();
+            temp_1.FileSystemType = (FileSystemType)dataBuffer[end];
+            end += 4;
+            temp_1_LBA_Address = BitConverter.ToUInt32(dataBuffer, end);
+            // Mapped with index 4 and no header, unlike primary entries.
+            MapSectors(SysReaderInstance, ref temp_1, (int)temp_1_LBA_Address, 4, null);
+            end += 4;
+
+            // Extended_CHS start addresses are taken relative to the
+            // Extended13HBlock_OffsetInSector field. All other types are relative to the parent
+            // partition's OffsetInSectors.
+            if (temp_1.FileSystemType == FileSystemType.Extended_CHS)
+              temp_1_LBA_Address = temp_1_LBA_Address + Extended13HBlock_OffsetInSector;
+            else
+              temp_1_LBA_Address = temp_1_LBA_Address + (partitionInfo == null ? 0 : partitionInfo.OffsetInSectors);
+
+            // Despite its name this holds a byte offset; for example, LBA 63 gives 32256.
+            temp_1_OffsetInSector = temp_1_LBA_Address * 512;
+            temp_1_Num_SectorCount = BitConverter.ToUInt32(dataBuffer, end);
+            temp_1.TotalSpace = temp_1_Num_SectorCount * 512;
+            temp_1.TotalSpace_KB = temp_1.TotalSpace / 1024;
+            temp_1.TotalSpace_MB = temp_1.TotalSpace_KB / 1024;
+            temp_1.TotalSpace_GB = temp_1.TotalSpace_MB / 1024;
+            end += 4;
+
+            if (partitionTable == null)
+              partitionTable = new List<PartitionInfo>();
+
+            if (IsValidPartitionOffset(temp_1_OffsetInSector, SysReaderInstance, temp_1))
+            {
+              temp_1.Offset = temp_1_OffsetInSector;
+              temp_1.OffsetInSectors = temp_1_LBA_Address;
+            }
+            else
+            {
+              temp_1.Offset = temp_1_OffsetInSector;
+              temp_1.OffsetInSectors = temp_1_LBA_Address;
+              temp_1.PartitionLabel = "RAW-Partition:";
+            }
+
+            // Only these types are kept, and FAT only when IsFAT16Supported. Other types are
+            // parsed but dropped.
+            if (dataBuffer[index] == (byte)FileSystemType.NTFS ||
+                dataBuffer[index] == (byte)FileSystemType.BigFat_EBD ||
+                dataBuffer[index] == (byte)FileSystemType.ExtendFAT ||
+                (dataBuffer[index] == (byte)FileSystemType.FAT && ConfigurationSettings.IsFAT16Supported) ||
+                dataBuffer[index] == (byte)FileSystemType.FAT16_2 ||
+                dataBuffer[index] == (byte)FileSystemType.Extended_LBA ||
+                dataBuffer[index] == (byte)FileSystemType.Extended_CHS)
+            {
+
+              // A byte offset already recorded ends the scan, which stops chains of extended
+              // tables from looping back to a table already read.
+              if (_partitionOffsets.Contains(temp_1.Offset))
+              {
+                break;
+              }
+              _partitionOffsets.Add(temp_1.Offset);
+              partitionTable.Add(temp_1);
+            }
+
+            status = true;
+            partitionDiscByteOffset = temp_1.OffsetInSectors + temp_1_Num_SectorCount;
+            if (m_ListNextPartitionOffset == null)
+              m_ListNextPartitionOffset = new List<long>();
+            if (!m_ListNextPartitionOffset.Contains(nextPartitionDiskOffsetFromExtended))
+              m_ListNextPartitionOffset.Add((partitionDiscByteOffset / 512));
+          }
+          index += 16;
+        }
+      }
+      // This runs even when the signature check failed; partitionTable is then null and the call
+      // returns true at once. Otherwise it follows any extended entries found here.
+      status = ReadExtendedPartitionsFromMonolithicSparse(SysReaderInstance, ref dataBuffer, ref partitionTable);
+
+      return status;
+    }
+
+    /// <summary>
+    /// Same parsing as ReadPartitionsFromExtendedMonolithicSparse without the MapSectors step,
+    /// recursing through ReadExtendedPartitions.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool ReadPartitionsFromExtended(PrinoVex.IO.SysReader SysReaderInstance, int index, long extended13hEntry_OffsetInSector, ref byte[] dataBuffer,
+      out List<PartitionInfo> partitionTable, PartitionInfo partitionInfo, long nextPartitionDiskOffsetFromExtended)
+    {
+
+      bool status = true;
+      long partitionDiscByteOffset = 0;
+      index += 450;
+      partitionTable = null;
+      long totalSize = partitionInfo.TotalSpace;
+      if (_partitionOffsets == null)
+        _partitionOffsets = new HashSet<long>();
+
+      if (IsBootSignatureFound(ref dataBuffer))
+      {
+        while (index < dataBuffer.Length && dataBuffer[index] != 0 && index < 512)
+        {
+          if (_isStopGetFolderObjects)
+          {
+            break;
+          }
+          if (dataBuffer[index] != 0)
+          {
+            long temp_1_OffsetInSector = 0;
+            long temp_1_LBA_Address = 0;
+            long temp_1_Num_SectorCount = 0;
+            int end = index;
+
+            PartitionInfo temp_1 = new PartitionInfo();
+            temp_1.FileSystemType = (FileSystemType)dataBuffer[end];
+            end += 4;
+            temp_1_LBA_Address = BitConverter.ToUInt32(dataBuffer, end);
+            end += 4;
+
+            if (temp_1.FileSystemType == FileSystemType.Extended_CHS)
+              temp_1_LBA_Address = temp_1_LBA_Address + Extended13HBlock_OffsetInSector;
+            else
+              temp_1_LBA_Address = temp_1_LBA_Address + (partitionInfo == null ? 0 : partitionInfo.OffsetInSectors);
+
+            temp_1_OffsetInSector = temp_1_LBA_Address * 512;
+            temp_1_Num_SectorCount = BitConverter.ToUInt32(dataBuffer, end);
+            temp_1.TotalSpace = temp_1_Num_SectorCount * 512;
+            temp_1.TotalSpace_KB = temp_1.TotalSpace / 1024;
+            temp_1.TotalSpace_MB = temp_1.TotalSpace_KB / 1024;
+            temp_1.TotalSpace_GB = temp_1.TotalSpace_MB / 1024;
+            end += 4;
+
+            if (partitionTable == null)
+              partitionTable = new List<PartitionInfo>();
+
+            if (IsValidPartitionOffset(temp_1_OffsetInSector, SysReaderInstance, temp_1))
+            {
+              temp_1.Offset = temp_1_OffsetInSector;
+              temp_1.OffsetInSectors = temp_1_LBA_Address;
+            }
+            else
+            {
+              temp_1.Offset = temp_1_OffsetInSector;
+              temp_1.OffsetInSectors = temp_1_LBA_Address;
+              temp_1.PartitionLabel = "RAW-Partition:";
+            }
+
+            if (dataBuffer[index] == (byte)FileSystemType.NTFS ||
+                dataBuffer[index] == (byte)FileSystemType.BigFat_EBD ||
+                dataBuffer[index] == (byte)FileSystemType.ExtendFAT ||
+                (dataBuffer[index] == (byte)FileSystemType.FAT && ConfigurationSettings.IsFAT16Supported) ||
+                dataBuffer[index] == (byte)FileSystemType.FAT16_2 ||
+                dataBuffer[index] == (byte)FileSystemType.Extended_LBA ||
+                dataBuffer[index] == (byte)FileSystemType.Extended_CHS)
+            {
+
+              if (_partitionOffsets.Contains(temp_1.Offset))
+              {
+                break;
+              }
+              _partitionOffsets.Add(temp_1.Offset);
+              partitionTable.Add(temp_1);
+            }
+
+            status = true;
+            partitionDiscByteOffset = temp_1.OffsetInSectors + temp_1_Num_SectorCount;
+            if (m_ListNextPartitionOffset == null)
+              m_ListNextPartitionOffset = new List<long>();
+            if (!m_ListNextPartitionOffset.Contains(nextPartitionDiskOffsetFromExtended))
+              m_ListNextPartitionOffset.Add((partitionDiscByteOffset / 512));
+          }
+          index += 16;
+        }
+      }
+      status = ReadExtendedPartitions(SysReaderInstance, ref dataBuffer, ref partitionTable);
+
+      return status;
+    }
+
+    /// <summary>
+    /// Reads the table sector of each unvisited extended entry in partitionTable and appends the
+    /// entries found there. Returns true at once when partitionTable is null or empty.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool ReadExtendedPartitionsFromMonolithicSparse(PrinoVex.IO.SysReader SysReaderInstance, ref byte[] buffer, ref List<PartitionInfo> partitionTable)
+    {
+
+
+      bool status = true;
+      if (_partitionExtendedOffsets == null)
+        _partitionExtendedOffsets = new HashSet<long>();
+
+      if (partitionTable == null || partitionTable.Count == 0)
+        return status;
+      List<PartitionInfo> listPartitions = null;
+      for (int i = 0; i < partitionTable.Count; i++)
+      {
+        if (IsPartitionTypeExtended(partitionTable[i].FileSystemType))
+        {
+          // _partitionExtendedOffsets outlives this call, so each extended table is read at most
+          // once per reader. This is what ends the mutual recursion with the parsing methods.
+          if (_partitionExtendedOffsets.Contains(partitionTable[i].Offset))
+          {
+          }
+          else
+          {
+            _partitionExtendedOffsets.Add(partitionTable[i].Offset);
+            // buffer is passed by ref, so the caller's buffer is left holding the last sector read
+            // here.
+            buffer = null;
+            status = SysReaderInstance.Read(out buffer, partitionTable[i].Offset, 512);
+            if (status && IsBootSignatureFound(ref buffer))
+            {
+              // Index 0 becomes 450 inside the callee. The parent entry supplies the base sector
+              // for relative start addresses.
+              status = ReadPartitionsFromExtendedMonolithicSparse(SysReaderInstance, 0, Extended13HBlock_OffsetInSector, ref buffer,
+                  out listPartitions, partitionTable[i], partitionTable[i].Offset + partitionTable[i].TotalSpace);
+            }
+          }
+        }
+      }
+      if (listPartitions != null && listPartitions.Count > 0)
+      {
+        // Entries are taken from the end of the list, so they join partitionTable in reverse
+        // order.
+        while (listPartitions.Count > 0)
+        {
+          if (_isStopGetFolderObjects)
+          {
+            break;
+          }
+          PartitionInfo temp_1 = listPartitions[listPartitions.Count - 1];
+          partitionTable.Add(temp_1);
+          listPartitions.RemoveAt(listPartitions.Count - 1);
+        }
+      }
+      return status;
+    }
+
+    /// <summary>
+    /// Counterpart of ReadExtendedPartitionsFromMonolithicSparse that parses through
+    /// ReadPartitionsFromExtended.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool ReadExtendedPartitions(PrinoVex.IO.SysReader SysReaderInstance, ref byte[] buffer, ref List<PartitionInfo> partitionTable)
+    {
+
+
+      bool status = true;
+      if (_partitionExtendedOffsets == null)
+        _partitionExtendedOffsets = new HashSet<long>();
+
+      if (partitionTable == null || partitionTable.Count == 0)
+        return status;
+      List<PartitionInfo> listPartitions = null;
+      for (int i = 0; i < partitionTable.Count; i++)
+      {
+        if (IsPartitionTypeExtended(partitionTable[i].FileSystemType))
+        {
+          if (_partitionExtendedOffsets.Contains(partitionTable[i].Offset))
+          {
+          }
+          else
+          {
+            _partitionExtendedOffsets.Add(partitionTable[i].Offset);
+            buffer = null;
+            status = SysReaderInstance.Read(out buffer, partitionTable[i].Offset, 512);
+            if (status && IsBootSignatureFound(ref buffer))
+            {
+              status = ReadPartitionsFromExtended(SysReaderInstance, 0, Extended13HBlock_OffsetInSector, ref buffer,
+                  out listPartitions, partitionTable[i], partitionTable[i].Offset + partitionTable[i].TotalSpace);
+            }
+          }
+        }
+      }
+      if (listPartitions != null && listPartitions.Count > 0)
+      {
+        while (listPartitions.Count > 0)
+        {
+          if (_isStopGetFolderObjects)
+          {
+            break;
+          }
+          PartitionInfo temp_1 = listPartitions[listPartitions.Count - 1];
+          partitionTable.Add(temp_1);
+          listPartitions.RemoveAt(listPartitions.Count - 1);
+        }
+      }
+      return status;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private List<PartitionInfo> GetGPTEntries(PrinoVex.IO.SysReader SysReaderInstance, byte[] dataBuffer, HostedSparseExtentHeader p_header)
+    {
+
+      List<PartitionInfo> gptEntries = new List<PartitionInfo>();
+
+      try
+      {
+        // Needs 34 sectors: the protective MBR, the GPT header, and 32 sectors holding 128 entries
+        // of 128 bytes.
+        if (dataBuffer != null && dataBuffer.Length >= 512 * 34)
+        {
+          if (IsGPTHeaderFound(dataBuffer))
+          {
+            // Entries start at LBA 2, byte 1024. Each pass consumes 32 + 8 + 8 + 8 bytes in the
+            // try and 72 in finally, 128 in all.
+            int end = 512 * 2;
+            int NumberOfPartitionEntries = 128;
+            int partitionCount = 0;
+            int v = 0;
+            while (end < dataBuffer.Length && partitionCount < NumberOfPartitionEntries)
+            {
+              try
+              {
+                if (_isStopGetFolderObjects)
+                {
+                  break;
+                }
+                // The first entry that fails validation ends the list, so later entries are not
+                // read.
+                if (!IsValidGPTPartition(dataBuffer, end))
+                  break;
+
+                PartitionInfo temp = new PartitionInfo();
+                temp.Header = p_header;
+                temp.PartitionGUID = getPartitionTypeGuid(dataBuffer, end).ToString();
+                end += 32;
+                temp.OffsetInSectors = BitConverter.ToInt64(dataBuffer, end);
+                MapSectors(SysReaderInstance, ref temp, (int)temp.OffsetInSectors, v, p_header);
+                // Offset is taken from OffsetInSectors as MapSectors left it. OffsetInSectors is
+                // then reset to the table's first LBA, so the two fields need not agree after
+                // mapping.
+                temp.Offset = temp.OffsetInSectors * 512;
+                temp.OffsetInSectors = BitConverter.ToInt64(dataBuffer, end);
+                temp.PartitionID = new PartitionId();
+                temp.PartitionID.ReaderId = this.ReaderID;
+                temp.PartitionID.PartitionIdOrOffset = temp.Offset;
+                end += 8;
+                long endLBA_Add = BitConverter.ToInt64(dataBuffer, end);
+                long starLBA_Add = temp.OffsetInSectors;
+                // GPT gives the first and last LBA. For example, 2048 and 206847 give 204799
+                // sectors, or 104857088 bytes.
+                temp.TotalSpace = (endLBA_Add - starLBA_Add) * 512;
+                temp.TotalSpace_KB = temp.TotalSpace / 1024;
+                temp.TotalSpace_MB = temp.TotalSpace_KB / 1024;
+                temp.TotalSpace_GB = temp.TotalSpace_MB / 1024;
+                end += 8;
+                end += 8;
+                // The name field is 72 bytes of UTF-16, 36 code units. Trailing NUL padding is
+                // stripped.
+                byte[] partition_label = new byte[72];
+                Array.Copy(dataBuffer, end, partition_label, 0, 72);
+                temp.PartitionLabel = Encoding.Unicode.GetString(partition_label);
+                temp.PartitionLabel = temp.PartitionLabel.Replace("\0", String.Empty);
+
+                gptEntries?.Add(temp);
+              }
+              catch (Exception e)
+              {
+                LoggerInstance.Error("Error Reading GPT Partition Entries : " + e);
+              }
+              finally
+              {
+                end += 72;
+                partitionCount++;
+              }
+            }
+          }
+        }
+        if (gptEntries?.Count > 0)
+        {
+          List<PartitionInfo> volumePartitions = new List<PartitionInfo>();
+          bool isStaticGPT = false;
+          if (Storage.Dynamic.GPT.GptDynamicReader.IsDynamicGPT(gptEntries))
+          {
+            LoggerInstance.Error("Dynamic Type (GPT) Partition found ");
+          }
+          else
+          {
+            isStaticGPT = true;
+            LoggerInstance.Error("Static Type (GPT) Partition found ");
+          }
+
+          for (int i = 0; i < gptEntries.Count; i++)
+          {
+
+            var currentPartition = gptEntries[i];
+
+            ReadBootSector(SysReaderInstance, ref currentPartition);
+
+            if (currentPartition.FileSystemType == FileSystemType.NTFS ||
+                currentPartition.FileSystemType == FileSystemType.RecoveredNTFS_FAT ||
+                currentPartition.FileSystemType == FileSystemType.BigFat_EBD ||
+                currentPartition.FileSystemType == FileSystemType.ExtendFAT ||
+                currentPartition.FileSystemType == FileSystemType.FAT16_2 ||
+                currentPartition.FileSystemType == FileSystemType.FAT)
+            {
+
+              // On a static GPT, every supported volume except one labelled "Microsoft reserved
+              // partition" gets a fresh random GUID in place of its type GUID, so this value
+              // differs between runs.
+              if ((isStaticGPT && currentPartition.PartitionLabel != "Microsoft reserved partition"))
+              {
+                currentPartition.PartitionGUID = Guid.NewGuid().ToString();
+              }
+
+              _partitionOffsets.Add(currentPartition.Offset);
+              volumePartitions.Add(currentPartition);
+            }
+            else
+            {
+              LoggerInstance.Error("Unsupported Filesystem Type (GPT) found:currentPartition.PartitionLabel: "
+                   + ((int)currentPartition.FileSystemType).ToString() + "at Partition Offset" + currentPartition.Offset);
+            }
+          }
+          // Only NTFS and FAT-family volumes are returned. When no entry is read, the empty
+          // gptEntries list is returned instead.
+          return volumePartitions;
+        }
+      }
+      catch (Exception)
+      {
+        // Errors outside the per-entry loop reach the caller; per-entry errors are only logged.
+        throw;
+      }
+      return gptEntries;
+    }
+
+    /// <summary>
+    /// Variant without a header or sector mapping. Size is the last LBA in bytes minus the start
+    /// byte offset; for example, 206847 * 512 - 1048576 = 104857088.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private List<PartitionInfo> GetGPTEntries(PrinoVex.IO.SysReader sysStorageReaderInstance, byte[] dataBuffer)
+    {
+
+      List<PartitionInfo> gptEntries = new List<PartitionInfo>();
+
+      try
+      {
+        if (dataBuffer != null && dataBuffer.Length >= 512 * 34)
+        {
+          if (IsGPTHeaderFound(dataBuffer))
+          {
+            int end = 512 * 2;
+            int NumberOfPartitionEntries = 128;
+            int partitionCount = 0;
+            while (end < dataBuffer.Length && partitionCount < NumberOfPartitionEntries)
+            {
+              try
+              {
+                if (_isStopGetFolderObjects)
+                {
+                  break;
+                }
+                if (!IsValidGPTPartition(dataBuffer, end))
+                  break;
+
+                PartitionInfo temp = new PartitionInfo();
+                temp.PartitionGUID = getPartitionTypeGuid(dataBuffer, end).ToString();
+                end += 32;
+                temp.OffsetInSectors = BitConverter.ToInt64(dataBuffer, end);
+                temp.Offset = temp.OffsetInSectors * 512;
+                temp.PartitionID = new PartitionId();
+                temp.PartitionID.ReaderId = this.ReaderID;
+                temp.PartitionID.PartitionIdOrOffset = temp.Offset;
+                end += 8;
+                long endLBA_Add = BitConverter.ToInt64(dataBuffer, end);
+                temp.TotalSpace = (endLBA_Add * 512) - temp.Offset;
+                temp.TotalSpace_KB = temp.TotalSpace / 1024;
+                temp.TotalSpace_MB = temp.TotalSpace_KB / 1024;
+                temp.TotalSpace_GB = temp.TotalSpace_MB / 1024;
+                end += 8;
+                end += 8;
+                byte[] partition_label = new byte[72];
+                Array.Copy(dataBuffer, end, partition_label, 0, 72);
+                temp.PartitionLabel = Encoding.Unicode.GetString(partition_label);
+                temp.PartitionLabel = temp.PartitionLabel.Replace("\0", String.Empty);
+
+                gptEntries?.Add(temp);
+              }
+              catch (Exception e)
+              {
+                LoggerInstance.Error("Error Reading GPT Partition Entries : " + e);
+              }
+              finally
+              {
+                end += 72;
+                partitionCount++;
+              }
+            }
+          }
+        }
+        if (gptEntries?.Count > 0)
+        {
+          List<PartitionInfo> volumePartitions = new List<PartitionInfo>();
+          bool isStaticGPT = false;
+          if (Storage.Dynamic.GPT.GptDynamicReader.IsDynamicGPT(gptEntries))
+          {
+            LoggerInstance.Error("Dynamic Type (GPT) Partition found ");
+          }
+          else
+          {
+            isStaticGPT = true;
+            LoggerInstance.Error("Static Type (GPT) Partition found ");
+          }
+
+          for (int i = 0; i < gptEntries.Count; i++)
+          {
+            var currentPartition = gptEntries[i];
+            ReadBootSector(SysReaderInstance, ref currentPartition);
+            if (currentPartition.FileSystemType == FileSystemType.NTFS ||
+                currentPartition.FileSystemType == FileSystemType.RecoveredNTFS_FAT ||
+                currentPartition.FileSystemType == FileSystemType.BigFat_EBD ||
+                currentPartition.FileSystemType == FileSystemType.ExtendFAT ||
+                currentPartition.FileSystemType == FileSystemType.FAT16_2 ||
+                currentPartition.FileSystemType == FileSystemType.FAT)
+            {
+
+              if ((isStaticGPT && currentPartition.PartitionLabel != "Microsoft reserved partition"))
+              {
+                currentPartition.PartitionGUID = Guid.NewGuid().ToString();
+              }
+
+              _partitionOffsets.Add(currentPartition.Offset);
+              volumePartitions.Add(currentPartition);
+            }
+            else
+            {
+              LoggerInstance.Error("Unsupported Filesystem Type (GPT) found:currentPartition.PartitionLabel: "
+                   + ((int)currentPartition.FileSystemType).ToString());
+            }
+          }
+          return volumePartitions;
+        }
+      }
+      catch (Exception)
+      {
+        throw;
+      }
+      return gptEntries;
+    }
+
+    #endregion
+
+
+    #region Reader Instance
+    /// <summary>
+    /// Builds a PartitionID and a file system reader for each non-extended entry, keyed by
+    /// PartitionID.ReaderId in fileSystemReaders.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool ReadPartitionPartialInformation(PrinoVex.IO.SysReader SysReaderInstance, ref PartitionInfo[] partitionTable, ref Dictionary<string, IFileSystemReader> fileSystemReaders)
+    {
+      bool status = true;
+      try
+      {
+        if (partitionTable != null && partitionTable.Length != 0)
+        {
+          if (fileSystemReaders == null)
+            fileSystemReaders = new Dictionary<string, IFileSystemReader>();
+
+          for (int i = 0; i < partitionTable.Length; i++)
+          {
+            partitionTable[i].PartitionID = new PartitionId(ReaderID, partitionTable[i].Offset.ToString());
+            // Extended entries get an ID but no reader and no device fields.
+            if (IsPartitionTypeExtended(partitionTable[i].FileSystemType))
+            {
+
+            }
+            else
+            {
+              if ((FileSystemType.NTFS) == partitionTable[i].FileSystemType)
+              {
+                if (status && IsNTFSSignatureFound(partitionTable[i].BootSector))
+                {
+                  NTFSReader ntfsReader = new NTFSReader(this, partitionTable[i], SysReaderInstance);
+                  ntfsReader.GetPartitionInformation(ref partitionTable[i]);
+                  if (!(fileSystemReaders.ContainsKey(partitionTable[i].PartitionID.ReaderId)))
+                    fileSystemReaders.Add(partitionTable[i].PartitionID.ReaderId, ntfsReader);
+                  else
+                    LoggerInstance.Error("ReaderID : " + partitionTable[i].PartitionID.ReaderId + "already added");
+
+                }
+                else if (status && IsexFATSignatureFound(partitionTable[i].BootSector))
+                {
+                  // The table types this entry as NTFS, but its boot sector carries the exFAT
+                  // signature, so it is retyped and read with the exFAT reader.
+                  partitionTable[i].FileSystemType = FileSystemType.RecoveredNTFS_FAT;
+                  exFATReader exfFATReader = new exFATReader(this, partitionTable[i], SysReaderInstance);
+                  exfFATReader.GetPartitionInformation(ref partitionTable[i]);
+                  if (!(fileSystemReaders.ContainsKey(partitionTable[i].PartitionID.ReaderId)))
+                    fileSystemReaders.Add(partitionTable[i].PartitionID.ReaderId, exfFATReader);
+                  else
+                    LoggerInstance.Error("ReaderID : " + partitionTable[i].PartitionID.ReaderId + "already added");
+                }
+                else
+                {
+                  // When neither signature is found, an NTFS reader is still registered, without
+                  // partition information. Dictionary.Add throws on a key already present, and the
+                  // outer catch then ends the whole loop.
+                  NTFSReader ntfsReader = new NTFSReader(this, partitionTable[i], SysReaderInstance);
+                  fileSystemReaders.Add(partitionTable[i].PartitionID.ReaderId, ntfsReader);
+                }
+              }
+              else if (FileSystemType.BigFat_EBD == partitionTable[i].FileSystemType || FileSystemType.ExtendFAT == partitionTable[i].FileSystemType)
+              {
+                // A fresh GUID as the key keeps FAT readers from colliding with another entry's
+                // key.
+                partitionTable[i].PartitionID.ReaderId = Guid.NewGuid().ToString();
+                FAT32Reader fat32Reader = new FAT32Reader(this, partitionTable[i], SysReaderInstance);
+                fat32Reader.GetPartitionInformation(ref partitionTable[i]);
+                if (!(fileSystemReaders.ContainsKey(partitionTable[i].PartitionID.ReaderId)))
+                  fileSystemReaders.Add(partitionTable[i].PartitionID.ReaderId, fat32Reader);
+                else
+                  LoggerInstance.Error("ReaderID : " + partitionTable[i].PartitionID.ReaderId + "already added");
+              }
+              else if (FileSystemType.FAT == partitionTable[i].FileSystemType || FileSystemType.FAT16_2 == partitionTable[i].FileSystemType)
+              {
+                partitionTable[i].PartitionID.ReaderId = Guid.NewGuid().ToString();
+                FAT16Reader fat16Reader = new FAT16Reader(this, partitionTable[i], SysReaderInstance);
+                fat16Reader.GetPartitionInformation(ref partitionTable[i]);
+                fileSystemReaders.Add(partitionTable[i].PartitionID.ReaderId, fat16Reader);
+              }
+              else
+              {
+                if (partitionTable[i].FileSystemType == FileSystemType.DataCarving)
+                {
+                  DataCaving dataCaving = new DataCaving(this, partitionTable[i], SysReaderInstance);
+                  dataCaving.GetPartitionInformation(ref partitionTable[i]);
+                  partitionTable[i].PartitionID.ReaderId = partitionTable[i].PartitionID.ReaderId;
+                  fileSystemReaders.Add(partitionTable[i].PartitionID.ReaderId, dataCaving);
+                }
+              }
+
+              // Set for every non-extended entry, even types that got no reader. A failing Size
+              // read leaves DeviceSize as it was.
+              partitionTable[i].DeviceID = SysReaderInstance.Name;
+              partitionTable[i].DeviceMediaType = PrinoVex.Storage.Common.DeviceMediaType;
+              try
+              {
+                partitionTable[i].DeviceSize = (ulong)SysReaderInstance.Size;
+              }
+              catch (System.Exception)
+              {
+
+              }
+            }
+          }
+          status = true;
+        }
+      }
+      catch (Exception)
+      {
+      }
+      // Always true. Exceptions inside the loop are swallowed and leave later entries unprocessed.
+      return status;
+    }
+
+    #endregion
+  }
+}

@@ -1,0 +1,90 @@
+using PrinoVex.IO;
+
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+using TORTEZA.FileSystemItems;
+using Storage.Dynamic.Blocks;
+using Storage.Dynamic.Database.Records;
+using Storage.Dynamic.GPT;
+using Storage.Dynamic.Volumes;
+namespace Storage.Dynamic.Volumes
+{
+  /// <summary>
+  /// Builds one partition entry per extent of a spanned volume and records each new start sector
+  /// once.
+  /// </summary>
+  internal class SpannedVolume
+  {
+    /// <summary>
+    /// Get the information about the spanned volume
+    /// </summary>
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+   public static void GetSpannedVolume(ComponentRecord componentRecord, VolumeRecord volumeRecord, List<ExtentRecord> extentRecords, List<DiskRecord> DiskReordList,
+                                     PrivateHeader privateHeader, ref PartitionInfo PartitionInfo, ref HashSet<long> _partitionOffsets,
+                                     ref List<PartitionInfo> partitionTable, ISysReader sysStorageReaderInstance)
+    {
+      long TotalSpace = 0;
+      foreach (ExtentRecord extentRecord in extentRecords)
+      {
+        PartitionInfo = new PartitionInfo();
+        PartitionInfo.PartitionGUID = volumeRecord.VolumeGuid.ToString();
+        PartitionInfo.PartitionID = new PartitionId();
+        PartitionInfo.PartitionLabel = volumeRecord.MountHint;
+        PartitionInfo.PartitionLabel = PartitionInfo.PartitionLabel.Replace("\0", string.Empty);
+        DiskRecord diskRecord = DiskRecord.FindDiskByDiskID(extentRecord.DiskId, DiskReordList);
+        long RelativeOffset = (long)extentRecord.DiskOffsetLBA;
+        long b = (long)privateHeader.PublicRegionStartLBA;
+        int c = 512;
+        // The offset is multiplied and divided by 512, so it stays in sectors: start 2048 plus
+        // offset 100 gives sector 2148.
+        long Sector = b + (RelativeOffset * 512) / c;
+        // Each pass creates a fresh PartitionInfo, so this test is always true and every extent
+        // takes its own start sector.
+        if (PartitionInfo.OffsetInSectors == 0)
+          PartitionInfo.OffsetInSectors = Sector;
+        TotalSpace = (long)extentRecord.SizeLBA * 512;
+        PartitionInfo.Offset = PartitionInfo.OffsetInSectors * 512;
+        PartitionInfo.PartitionID.PartitionIdOrOffset = PartitionInfo.Offset;
+        PartitionInfo.BootSector = sysStorageReaderInstance.ReadSectors(PartitionInfo.OffsetInSectors, 1);
+        PartitionInfo.FileSystemType = (FileSystemType)GptDynamicReader.ObtainFileSystemTypeFromSignature(PartitionInfo.BootSector);
+        if (!(PartitionInfo.FileSystemType == FileSystemType.Unknown))
+        {
+          try
+          {
+            // Names like "Disk1..." give a one-based digit at index 4; a name of "Disk1" alone
+            // (length 5) is skipped.
+            if (extentRecord.Name.StartsWith("Disk") && extentRecord.Name.Length > 5)
+            {
+              int deviceNumber = int.Parse(extentRecord.Name[4].ToString());
+              deviceNumber--;
+              if (sysStorageReaderInstance is SysStorageReader)
+              {
+                if ((sysStorageReaderInstance as SysStorageReader).storageDeviceNumber.DeviceNumber != deviceNumber)
+                  continue;
+              }
+            }
+          }
+          catch (Exception)
+          {
+          }
+
+
+          // The start sector is the key, so a second extent or volume at the same sector is never
+          // added twice.
+          if (!_partitionOffsets.Contains(PartitionInfo.OffsetInSectors))
+          {
+            _partitionOffsets.Add(PartitionInfo.OffsetInSectors);
+            if (partitionTable != null)
+              partitionTable.Add(PartitionInfo);
+          }
+        }
+      }
+      // Only the last PartitionInfo gets this size, and it is the size of the last extent, not a
+      // sum.
+      PartitionInfo.TotalSpace = TotalSpace;
+    }
+  }
+}
