@@ -163,7 +163,7 @@ namespace ReaderVMDK
             _csvWriter = new CSVWriter[1];
 
             //To configure log4net
-            log4net.Config.DOMConfigurator.Configure();
+            log4net.Config.XmlConfigurator.Configure();
             // This check runs after the fields are reset and log4net is configured, so a failed
             // construction still configures logging.
             if (storageReaderInstance == null || partitionInfo == null)

@@ -12,7 +12,6 @@ using TORTEZA.FileSystemReader;
 using TORTEZA.Storage;
 
 using log4net;
-using DeviceCopy.Utilities;
 using PrinoVex;
 using PrinoVex.Storage;
 

@@ -4,11 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Security.Principal;
 using System.Text;
-using CDT.FileSystemItems;
-using CDT.FileSystemReader;
-using CDT.Storage;
+using TORTEZA.FileSystemItems;
+using TORTEZA.FileSystemReader;
+using TORTEZA.Storage;
 using Microsoft.Win32;
-using PrinoVex.Core;
 using PrinoVex.Storage;
 using PrinoVex.Utils;
 using PrinoVex.VMDKStorage;
@@ -18,7 +17,7 @@ using log4net;
 
 namespace ReaderVMDK
 {
-    public partial class VMDKReader : CDT.Storage.IStorageReader, System.IDisposable
+    public partial class VMDKReader : TORTEZA.Storage.IStorageReader, System.IDisposable
     {
         #region Non Interface Methods
         /// <summary>
@@ -27,7 +26,7 @@ namespace ReaderVMDK
         /// matches.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void LableReading(CDT.FileSystemItems.PartitionInfo currentPartitionInfo)
+        private void LableReading(TORTEZA.FileSystemItems.PartitionInfo currentPartitionInfo)
         {
             // Twelve bytes, laid out like the 12-byte values compared below: a 4-byte
             // little-endian disk signature at 0 and an 8-byte little-endian byte offset at 4.
@@ -129,7 +128,7 @@ namespace ReaderVMDK
 
         // Read Boot Sector From the Partition!, only first 512 bytes of the parition!
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool ReadBootSector(PrinoVex.IO.SysReader SysReaderInstance, ref CDT.FileSystemItems.PartitionInfo partitionInfo)
+        private bool ReadBootSector(PrinoVex.IO.SysReader SysReaderInstance, ref TORTEZA.FileSystemItems.PartitionInfo partitionInfo)
         {
             bool isRead = false;
 
@@ -143,7 +142,7 @@ namespace ReaderVMDK
             if (isRead && dataBuffer != null && dataBuffer.Length == 512)
             {
                 // Identify the Type of the FileSystem between FAT32 and NTFS!
-                System.Nullable<CDT.FileSystemItems.FileSystemType> type = GetFileSystemType(dataBuffer);
+                System.Nullable<TORTEZA.FileSystemItems.FileSystemType> type = GetFileSystemType(dataBuffer);
                 // FileSystemType changes only when a known signature is found; otherwise the
                 // earlier value stays.
                 if (type.HasValue) partitionInfo.FileSystemType = type.Value;
@@ -171,7 +170,7 @@ namespace ReaderVMDK
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private long ObtainTotalSizeFromRecord(byte[] p_byteDataBuffer, CDT.FileSystemItems.FileSystemType p_objSystemType)
+        private long ObtainTotalSizeFromRecord(byte[] p_byteDataBuffer, TORTEZA.FileSystemItems.FileSystemType p_objSystemType)
         {
             // A null buffer, or any type other than NTFS, FAT32 and FAT16, returns 0.
             long lSize = 0;
@@ -209,9 +208,9 @@ namespace ReaderVMDK
 
         #region Compare Blocks
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private System.Nullable<CDT.FileSystemItems.FileSystemType> GetFileSystemType(byte[] dataBuffer)
+        private System.Nullable<TORTEZA.FileSystemItems.FileSystemType> GetFileSystemType(byte[] dataBuffer)
         {
-            System.Nullable<CDT.FileSystemItems.FileSystemType> type = null;
+            System.Nullable<TORTEZA.FileSystemItems.FileSystemType> type = null;
             // Tested in the order NTFS, FAT32, FAT16, exFAT, and the FAT16 signature yields
             // FAT16B. Returns null when none match. The buffer must hold at least 87 bytes.
             if (IsNTFSSignatureFound(dataBuffer)) type = FileSystemType.NTFS;
@@ -330,17 +329,17 @@ namespace ReaderVMDK
 
         // it is extended or not!
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool IsPartitionTypeExtended(CDT.FileSystemItems.FileSystemType type)
+        private bool IsPartitionTypeExtended(TORTEZA.FileSystemItems.FileSystemType type)
         {
             bool result = false;
-            if (type == CDT.FileSystemItems.FileSystemType.Extended ||
-            type == CDT.FileSystemItems.FileSystemType.ExtendedLBA)
+            if (type == TORTEZA.FileSystemItems.FileSystemType.Extended ||
+            type == TORTEZA.FileSystemItems.FileSystemType.ExtendedLBA)
                 result = true;
             return result;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool IsValidPartitionOffset(long startOffset, PrinoVex.IO.SysReader SysReaderInstance, CDT.FileSystemItems.PartitionInfo currentPartitionInfo)
+        private bool IsValidPartitionOffset(long startOffset, PrinoVex.IO.SysReader SysReaderInstance, TORTEZA.FileSystemItems.PartitionInfo currentPartitionInfo)
         {
             bool result = false;
             // Lets Read the File System type for the specified Starting offset!
@@ -358,7 +357,7 @@ namespace ReaderVMDK
                 }
                 // BootSector is replaced only when the partition already has a file-system type
                 // other than Default.
-                if (currentPartitionInfo.FileSystemType != CDT.FileSystemItems.FileSystemType.Default)
+                if (currentPartitionInfo.FileSystemType != TORTEZA.FileSystemItems.FileSystemType.Default)
                 {
                     currentPartitionInfo.BootSector = dataBuffer;
                 }
@@ -424,7 +423,7 @@ namespace ReaderVMDK
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool Display(CDT.FileSystemItems.PartitionInfo[] partitions)
+        private bool Display(TORTEZA.FileSystemItems.PartitionInfo[] partitions)
         {
             bool bSuccess = false;
             int iPartitionCounter = 0;
@@ -445,7 +444,7 @@ namespace ReaderVMDK
                 try
                 {
                     //Section 1:
-                    LoggerInstance.Error("FileSystemType     : " + System.Enum.GetName(typeof(CDT.FileSystemItems.FileSystemType), currentPartitionInfo.FileSystemType));
+                    LoggerInstance.Error("FileSystemType     : " + System.Enum.GetName(typeof(TORTEZA.FileSystemItems.FileSystemType), currentPartitionInfo.FileSystemType));
 
 
                     //Section 2:
@@ -511,9 +510,9 @@ namespace ReaderVMDK
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void FileSystemReader_eUpdatePercent(int Percent)
         {
-            if (eUpdateProgress != null)
+            if (eUpdatePercent != null)
             {
-                eUpdateProgress(Percent);
+                eUpdatePercent(Percent);
             }
         }
 
@@ -524,15 +523,15 @@ namespace ReaderVMDK
         /// </summary>
         /// <param name="objFolder">Send the folder objects to other module(s)</param>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void FileSystemReader_eFolderFoundEvent(CDT.FileSystemItems.SysFolder objFolder)
+        public void FileSystemReader_eFolderFoundEvent(TORTEZA.FileSystemItems.SysFolder objFolder)
         {
-            if (eFolderFoundEvent != null)
+            if (eFolderFound != null)
             {
                 // With no subscriber nothing happens, including the database insert. Deleted
                 // folders are neither raised nor stored.
                 if (!IsFolderDeleted(objFolder))
                 {
-                    eFolderFoundEvent(objFolder);
+                    eFolderFound(objFolder);
                     // Stored only while scanning and while _DALInstance.m_isDataBaseExists is
                     // false.
                     if (_scanningModeOn && _DALInstance.m_isDataBaseExists == false)
@@ -547,13 +546,13 @@ namespace ReaderVMDK
         /// </summary>
         /// <param name="objFile">Send the file objects to other module(s)</param>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void FileSystemReader_eFileFoundEvent(CDT.FileSystemItems.SysFile objFile)
+        public void FileSystemReader_eFileFoundEvent(TORTEZA.FileSystemItems.SysFile objFile)
         {
-            if (eFileFoundEvent != null)
+            if (eFileFound != null)
             {
                 if (!IsFileDeleted(objFile))
                 {
-                    eFileFoundEvent(objFile);
+                    eFileFound(objFile);
                     if (_scanningModeOn && _DALInstance.m_isDataBaseExists == false)
                     {
                         // Each parent node number is recorded once; List.Contains makes this a
@@ -765,7 +764,7 @@ namespace ReaderVMDK
                             SysFile file = _allRecycleBinFiles[iNodeNumber];
                             // The reader is found by the parent folder's ReaderID. Readers of any
                             // other type keep their entry.
-                            CDT.FileSystemReader.IFileSystemReader diskReader = GetFileSystemReaderFrom(file.FileID.ParentFolderID.ReaderID);
+                            TORTEZA.FileSystemReader.IFileSystemReader diskReader = GetFileSystemReaderFrom(file.FileID.ParentFolderID.ReaderID);
                             if (diskReader is NTFSReader)
                                 (diskReader as NTFSReader).Remove(file.FileID);
                             else if (diskReader is FAT32Reader)
@@ -829,7 +828,7 @@ namespace ReaderVMDK
                         }
 
                         lstFolderIDsAdded.Add(objFolder.FolderID.FolderNodeNumber);
-                        if (eFolderFoundEvent != null) eFolderFoundEvent(objFolder);
+                        if (eFolderFound != null) eFolderFound(objFolder);
                         if (_scanningModeOn && _DALInstance.m_isDataBaseExists == false)
                             _DALInstance.Insert(objFolder, null);
                         // Keys equal FolderID.FolderNodeNumber, as added in
@@ -840,7 +839,7 @@ namespace ReaderVMDK
                     else
                     {
                         lstFolderIDsAdded.Add(objFolder.FolderID.FolderNodeNumber);
-                        if (eFolderFoundEvent != null) eFolderFoundEvent(objFolder);
+                        if (eFolderFound != null) eFolderFound(objFolder);
                         if (_scanningModeOn && _DALInstance.m_isDataBaseExists == false)
                             _DALInstance.Insert(objFolder, null);
                         _allRecycleBinPendingFolders.Remove(objFolder.FolderID.FolderNodeNumber);
@@ -946,7 +945,7 @@ namespace ReaderVMDK
                         }
                     }
                     // Active!
-                    if (eFileFoundEvent != null) eFileFoundEvent(objFile);
+                    if (eFileFound != null) eFileFound(objFile);
                     if (_scanningModeOn && _DALInstance.m_isDataBaseExists == false)
                     {
                         if (!_lstAllFolderContainsItem.Contains(objFile.FileID.ParentFolderID.FolderNodeNumber))

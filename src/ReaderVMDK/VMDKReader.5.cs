@@ -7,9 +7,9 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using log4net;
-using CDT.FileSystemItems;
-using CDT.FileSystemReader;
-using CDT.Storage;
+using TORTEZA.FileSystemItems;
+using TORTEZA.FileSystemReader;
+using TORTEZA.Storage;
 using PrinoVex.IO;
 using PrinoVex.Storage;
 using PrinoVex.VMDKStorage;
@@ -171,7 +171,7 @@ namespace ReaderVMDK
                 // Progress is reported only when it rises. The caller stores the return value as
                 // the next previousPercentage.
                 if (percentProgress > previousPercentage)
-                    this.cy(percentProgress);
+                    this.eUpdatePercent(percentProgress);
             }
             catch (Exception)
             {
@@ -345,6 +345,7 @@ namespace ReaderVMDK
             ret = true;
             return ret;
         }
+        private SysReader da;
         public SysReader SysReaderInstance
         {
             [MethodImpl(MethodImplOptions.NoInlining)]

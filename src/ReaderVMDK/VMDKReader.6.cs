@@ -456,9 +456,9 @@ namespace ReaderVMDK
                     //Walk through all file systems and interplate the file records and directory records.
                     foreach (IFileSystemReader fileSystemReader in _fileSystemReaders.Values)
                     {
-                        if (cy != null)
+                        if (eUpdatePercent != null)
                         {
-                            cy(0);
+                            eUpdatePercent(0);
                             LoggerInstance.Error("UpdatePercent(0)");
                         }
                         //Register Events
@@ -486,9 +486,9 @@ namespace ReaderVMDK
                         {
                             blnResult = true;
                             IFileSystemReader objFileSystemReader = _fileSystemReaders[p_objScanParams.CurrentPartitionInfoToScan.PartitionID.ReaderId];
-                            if (cy != null)
+                            if (eUpdatePercent != null)
                             {
-                                cy(0);
+                                eUpdatePercent(0);
                                 LoggerInstance.Error("UpdatePercent(0)");
                             }
                             LoggerInstance.Error("Test-1");
@@ -576,9 +576,9 @@ namespace ReaderVMDK
             }
 
             LoggerInstance.Error("Test-5");
-            if (cy != null)
+            if (eUpdatePercent != null)
             {
-                cy(99);
+                eUpdatePercent(99);
                 LoggerInstance.Error("UpdatePercent(99)");
             }
             // Writes the rows collected during the scan, or during the database read, before
@@ -597,9 +597,9 @@ namespace ReaderVMDK
                     UpdateDatabaseForFolderID();
 
 
-        if (cy != null)
+        if (eUpdatePercent != null)
             {
-                cy(100);
+                eUpdatePercent(100);
                 LoggerInstance.Error("UpdatePercent(100)");
             }
             CurrentPercentage = 0;

@@ -1,9 +1,7 @@
 namespace ReaderVMDK
 {
-    using TORTEZA.Engines.OptimizedScanEngine;
     using TORTEZA.FileSystemItems;
     using TORTEZA.FileSystemReader;
-    using TORTEZA.HelperItems;
     using TORTEZA.Storage;
     using log4net;
     using Microsoft.Win32.SafeHandles;
@@ -20,9 +18,9 @@ namespace ReaderVMDK
 
     public partial class VMDKReader : IStorageReader, IDisposable
     {
-        private static readonly ILog LoggerInstance;
+        private static readonly ILog LoggerInstance = LogManager.GetLogger(typeof(VMDKReader));
         public bool _scanningModeOn;
-        public static Dictionary<string, IFileSystemReader> fileSystemReaders;
+        public static Dictionary<string, IFileSystemReader> fileSystemReaders = new Dictionary<string, IFileSystemReader>();
         public const long OrphanFolderNodeNumber = -1;
         public const long RootFolderNodeNumberInVMDK = 0;
         private long NumberOfClustersRead;
@@ -30,7 +28,7 @@ namespace ReaderVMDK
         private int driveLetter;
         private Stopwatch _stopWatch;
         public StorageDAL.DataAccessLayerClass _DALInstance;
-        public static SysFile m_objActiveTransferFile;
+        public static SysFile m_objActiveTransferFile = new SysFile();
 
         public event FileFound eFileFound;
         public event FolderFound eFolderFound;
@@ -111,7 +109,7 @@ namespace ReaderVMDK
             _partitionExtendedOffsets = null;
 
             // The log4net configuration is loaded again each time a reader is constructed.
-            log4net.Config.DOMConfigurator.Configure();
+            log4net.Config.XmlConfigurator.Configure();
 
             this._objStorageParams = p_objStorageParams;
 
@@ -780,5 +778,16 @@ namespace ReaderVMDK
             return lstDataRuns;
         }
 
+    
+
+        /// <summary>
+        /// Closes the image files this reader opened.
+        /// </summary>
+        public void Dispose()
+        {
+            foreach (SysReader sysReader in m_SysReaderObject.Values)
+                sysReader.Dispose();
+            m_SysReaderObject.Clear();
+        }
     }
 }
