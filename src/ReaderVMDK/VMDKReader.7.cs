@@ -187,7 +187,8 @@ namespace ReaderVMDK
                         case DiskCreateType.MonolithicFlat:
                         case DiskCreateType.Vmfs:
 
-
+                            m_Extents.Clear();
+                            m_Extents.AddRange(VMDKFile.Value.Extents);
                             // There is no catch per file here. An open failure reaches the outer
                             // catch and ends this folder, including its subfolders.
                             for (int i = 0; i < m_Extents.Count; i++)

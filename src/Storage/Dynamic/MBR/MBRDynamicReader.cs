@@ -176,7 +176,7 @@ namespace Storage.Dynamic.MBR
         /// both the FAT16 and the FAT32 markers is reported as FAT16.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static int ObtainFileSystemTypeFromSignature(byte[] p_byteDataBuffer)
+        internal static int ObtainFileSystemTypeFromSignature(byte[] p_byteDataBuffer)
         {
             int fileSystemType = -1;
             if (IsNTFSSignatureFound(p_byteDataBuffer) || IsexFATSignatureFound(p_byteDataBuffer))
