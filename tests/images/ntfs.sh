@@ -56,3 +56,15 @@ ntfs_flat() { ntfs_disk "$1"; flat raw.img "$1"; }
 
 image ntfs-sparse ntfs_sparse
 image ntfs-flat ntfs_flat
+
+# ntfs_large FOLDER: a flat disk with one 2 GiB NTFS partition (LARGE), long to sweep for MFT
+# records (J13); the flat extent stays sparse on the host.
+ntfs_large() {
+    part_ntfs large.img 2048 2048 LARGE
+    truncate -s 2049M raw.img
+    printf 'label: dos\nstart=2048, type=7\n' | sfdisk -q raw.img
+    dd if=large.img of=raw.img bs=1M seek=1 conv=notrunc,sparse status=none
+    flat raw.img "$1"
+}
+
+image ntfs-large ntfs_large

@@ -109,8 +109,7 @@ namespace PrinoVex.Storage
         /// <summary>
         /// Fills what GetPartitionInformation sets for every file system: a fresh reader id (as
         /// DataCaving does, so partitions of one disk get readers of their own), the geometry, the
-        /// volume label (the table's name, such as "Partition(0)", where the volume has none), and
-        /// a drive letter.
+        /// volume label where the partition table gave none, and a drive letter.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected void SetPartitionInformation(ref PartitionInfo currentPartitionInfo, long bytesPerSector, long sectorsPerCluster, string volumeLabel)
@@ -119,10 +118,8 @@ namespace PrinoVex.Storage
             currentPartitionInfo.BytesPerSectors = bytesPerSector;
             currentPartitionInfo.SectorsPerCluster = sectorsPerCluster;
             currentPartitionInfo.BytesPerCluster = bytesPerSector * sectorsPerCluster;
-            if (!string.IsNullOrWhiteSpace(volumeLabel))
-                currentPartitionInfo.PartitionLabel = volumeLabel.Trim();
-            else if (string.IsNullOrEmpty(currentPartitionInfo.PartitionLabel))
-                currentPartitionInfo.PartitionLabel = "Local Disk";
+            if (string.IsNullOrEmpty(currentPartitionInfo.PartitionLabel))
+                currentPartitionInfo.PartitionLabel = string.IsNullOrWhiteSpace(volumeLabel) ? "Local Disk" : volumeLabel.Trim();
             if (string.IsNullOrEmpty(currentPartitionInfo.PartitionLetter))
                 currentPartitionInfo.PartitionLetter = ((char)('C' + s_driveLetterCount++ % 24)).ToString() + ":";
             _currentPartitionInfo = currentPartitionInfo;
