@@ -1,23 +1,27 @@
 using System;
-using System.Collections.Generic;
+using System.IO;
 using PrinoVex.IO;
 using TORTEZA.FileSystemItems;
 using TORTEZA.Storage;
 
 namespace PrinoVex.Storage
 {
-    // Placeholder: a later issue writes this reader for real.
-    internal class FAT16Reader : FileSystemReaderBase
+    /// <summary>
+    /// Reads a FAT16 volume (and a FAT12 one, whose table the shared base reads as well). Paths
+    /// read \Label(Letter)\Partition(FAT16)\dir\name.
+    /// </summary>
+    internal class FAT16Reader : FATReaderBase
     {
+        /// <summary>
+        /// Folder of the CSV scan reports, ending with a separator.
+        /// </summary>
+        public static string AllCSVReportDirectoryPath = Path.Combine(AppContext.BaseDirectory, "Reports") + Path.DirectorySeparatorChar;
+
         public FAT16Reader(IStorageReader storageReaderInstance, PartitionInfo partitionInfo, ISysReader sysStorageReaderInstance)
-            : base(storageReaderInstance, partitionInfo, sysStorageReaderInstance) { }
+            : base(storageReaderInstance, partitionInfo, sysStorageReaderInstance)
+        {
+        }
 
         protected override string FileSystemName => "FAT16";
-        public override bool GetPartitionInformation(ref PartitionInfo currentPartitionInfo) { throw new NotImplementedException(); }
-        public override bool NormalScan(FSReaderScanParams p_objScanParams) { throw new NotImplementedException(); }
-        public override bool FormattedScan(FSReaderScanParams p_objScanParams) { throw new NotImplementedException(); }
-        public static string AllCSVReportDirectoryPath;
-        public bool ObtainStrayFileOffset(out List<long> offsets) { throw new NotImplementedException(); }
-        public bool CloneReader(out IStorageReader storageReader, out PartitionInfo partitionInfo, out ISysReader sysReader) { throw new NotImplementedException(); }
     }
 }

@@ -1,22 +1,19 @@
-using System;
-using System.Collections.Generic;
 using PrinoVex.IO;
 using TORTEZA.FileSystemItems;
 using TORTEZA.Storage;
 
 namespace PrinoVex.Storage
 {
-    // Placeholder: a later issue writes this reader for real.
-    internal class FAT32Reader : FileSystemReaderBase
+    /// <summary>
+    /// Reads a FAT32 volume. Paths read \Label(Letter)\Partition(FAT32)\dir\name.
+    /// </summary>
+    internal class FAT32Reader : FATReaderBase
     {
         public FAT32Reader(IStorageReader storageReaderInstance, PartitionInfo partitionInfo, ISysReader sysStorageReaderInstance)
-            : base(storageReaderInstance, partitionInfo, sysStorageReaderInstance) { }
+            : base(storageReaderInstance, partitionInfo, sysStorageReaderInstance)
+        {
+        }
 
         protected override string FileSystemName => "FAT32";
-        public override bool GetPartitionInformation(ref PartitionInfo currentPartitionInfo) { throw new NotImplementedException(); }
-        public override bool NormalScan(FSReaderScanParams p_objScanParams) { throw new NotImplementedException(); }
-        public override bool FormattedScan(FSReaderScanParams p_objScanParams) { throw new NotImplementedException(); }
-        public bool ObtainStrayFileOffset(out List<long> offsets) { throw new NotImplementedException(); }
-        public bool CloneReader(out IStorageReader storageReader, out PartitionInfo partitionInfo, out ISysReader sysReader) { throw new NotImplementedException(); }
     }
 }
