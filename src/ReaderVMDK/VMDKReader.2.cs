@@ -491,7 +491,7 @@ namespace ReaderVMDK
             try
             {
                 PartitionInfo partition = new PartitionInfo();
-                partition.FileSystemType = FileSystemType.UnAllocated;
+                partition.FileSystemType = FileSystemType.DataCarving;
 
                 partition.PartitionLabel = Common.DefaultPartitionLabel + p_PartitionCount.ToString();
 

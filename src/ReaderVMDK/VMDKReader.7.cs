@@ -133,6 +133,8 @@ namespace ReaderVMDK
                             }
                             break;
                         case DiskCreateType.TwoGbMaxExtentSparse:
+                            m_Extents.Clear();
+                            m_Extents.AddRange(VMDKFile.Value.Extents);
                             for (int i = 0; i < VMDKFile.Value.Extents.Count; i++)
                             {
                                 try
@@ -157,10 +159,8 @@ namespace ReaderVMDK
                                     if (i == 0)
                                     {
                                         bootSector = DetectBootSector(header);
-                                        // This writes into m_Extents at the same index, so
-                                        // m_Extents must already hold an entry there. An empty
-                                        // list makes the indexer throw, and the catch below logs
-                                        // it.
+                                        // This writes into m_Extents at the same index, loaded
+                                        // from this file's extents above.
                                         m_Extents[i] = VMDKFile.Value.Extents[i].SetOffset(VMDKFile.Value.Extents[i], bootSector);
                                         LoggerInstance.Error("Boot Sector at offset " + bootSector + " For File: " + FilePath);
                                     }
@@ -190,6 +190,8 @@ namespace ReaderVMDK
 
                             // There is no catch per file here. An open failure reaches the outer
                             // catch and ends this folder, including its subfolders.
+                            m_Extents.Clear();
+                            m_Extents.AddRange(VMDKFile.Value.Extents);
                             for (int i = 0; i < m_Extents.Count; i++)
                             {
                                 if (_isStopScan)
@@ -212,6 +214,7 @@ namespace ReaderVMDK
                                 dict = _fileSystemReaders.Union(dict).ToDictionary(k => k.Key, v => v.Value);
 
                             }
+                            m_Extents.Clear();
 
                             _partitionTable = innerPartInfo = sbParts.ToArray();
                             _fileSystemReaders = dict;
@@ -419,6 +422,8 @@ namespace ReaderVMDK
                             }
                             break;
                         case DiskCreateType.TwoGbMaxExtentSparse:
+                            m_Extents.Clear();
+                            m_Extents.AddRange(VMDKFile.Value.Extents);
                             for (int i = 0; i < VMDKFile.Value.Extents.Count; i++)
                             {
                                 try
@@ -467,6 +472,8 @@ namespace ReaderVMDK
                         case DiskCreateType.MonolithicFlat:
                         case DiskCreateType.Vmfs:
 
+                            m_Extents.Clear();
+                            m_Extents.AddRange(VMDKFile.Value.Extents);
                             for (int i = 0; i < m_Extents.Count; i++)
                             {
                                 if (_isStopScan)
@@ -490,6 +497,7 @@ namespace ReaderVMDK
                                 dict = _fileSystemReaders.Union(dict).ToDictionary(k => k.Key, v => v.Value);
 
                             }
+                            m_Extents.Clear();
 
                             _partitionTable = innerPartInfo = sbParts.ToArray();
                             _fileSystemReaders = dict;
@@ -507,6 +515,8 @@ namespace ReaderVMDK
 
                                 // This runs for each map entry of an unsupported type. It goes
                                 // over every .vmdk file in the folder, not just that entry's file.
+                                m_Extents.Clear();
+                                m_Extents.AddRange(VMDKFile.Value.Extents);
                                 for (int i = 0; i < listobjfiles.Length; i++)
                                 {
                                     try
@@ -542,10 +552,9 @@ namespace ReaderVMDK
                                             if (sbParts.Count == 0)
                                             {
                                                 GetPartitionFormDataCaving(SysReaderInstance, out _partitionTable, out _fileSystemReaders, i);
+                                                sbParts.InsertRange(sbParts.Count, _partitionTable);
+                                                dict = _fileSystemReaders.Union(dict).ToDictionary(k => k.Key, v => v.Value);
                                             }
-
-                                            sbParts.InsertRange(sbParts.Count, _partitionTable);
-                                            dict = _fileSystemReaders.Union(dict).ToDictionary(k => k.Key, v => v.Value);
                                            
                                         }
                                         catch (Exception ex)
@@ -560,6 +569,7 @@ namespace ReaderVMDK
                                         LoggerInstance.Error(ex);
                                     }
                                 }
+                                m_Extents.Clear();
 
                                 _partitionTable = innerPartInfo = sbParts.ToArray();
                                 _fileSystemReaders = dict;

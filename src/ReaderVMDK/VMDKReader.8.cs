@@ -75,11 +75,9 @@ namespace ReaderVMDK
                                 // only if the signature test passes.
                                 if (IsBootSignatureFound(ref F32Bytes))
                                 {
-                                    // isFound ends true only when the list holds at least one
-                                    // entry with an ID and no entry has the same ReaderId. With an
-                                    // empty list, or one whose entries all lack an ID, nothing is
-                                    // added.
-                                    bool isFound = false;
+                                    // isFound ends true unless an entry of the list has the same
+                                    // ReaderId.
+                                    bool isFound = true;
                                     foreach (PartitionInfo obj in f_partitionTableList)
                                     {
                                         if (obj.PartitionID != null)
