@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using TORTEZA.FileSystemItems;
 using Xunit;
 
@@ -36,6 +39,118 @@ namespace ReaderVMDK.Tests
             using (Host host = new Host(_images.Folder("empty")))
             {
                 Assert.Empty(host.Reader.GetPartitions());
+            }
+        }
+
+        // The MBR disk of mbr.sh in the other VMDK kinds; dataStart is where disk sector 0 lies.
+        [Theory]
+        [InlineData("flat-mbr", 0)]
+        [InlineData("two-gb-sparse", 128 * 512)]
+        public void OtherKindsListMbrPartitions(string image, long dataStart)
+        {
+            using (Host host = new Host(_images.Folder(image)))
+            {
+                PartitionInfo[] partitions = host.Reader.GetPartitions();
+
+                Assert.Equal(new[] { FileSystemType.NTFS, FileSystemType.ExtendFAT }, partitions.Select(p => p.FileSystemType));
+                Assert.Equal(new[] { dataStart + 2048 * 512, dataStart + 43008 * 512 }, partitions.Select(p => p.Offset));
+                Assert.Equal(new[] { 20L << 20, 88064L * 512 }, partitions.Select(p => p.TotalSpace));
+            }
+        }
+
+        [Fact]
+        public void ExtendedPartitionListsLogicalsNotContainer()
+        {
+            using (Host host = new Host(_images.Folder("flat-extended")))
+            {
+                PartitionInfo[] partitions = host.Reader.GetPartitions().OrderBy(p => p.Offset).ToArray();
+
+                Assert.Equal(new[] { FileSystemType.NTFS, FileSystemType.NTFS, FileSystemType.FAT16_2 }, partitions.Select(p => p.FileSystemType));
+                Assert.Equal(new[] { 2048L * 512, 45056L * 512, 67584L * 512 }, partitions.Select(p => p.Offset));
+                Assert.Equal(new[] { 20L << 20, 10L << 20, 16L << 20 }, partitions.Select(p => p.TotalSpace));
+            }
+        }
+
+        [Theory]
+        [InlineData("flat-gpt", 0)]
+        [InlineData("sparse-gpt", 128 * 512)]
+        public void GptVolumesCarryTheirNames(string image, long dataStart)
+        {
+            using (Host host = new Host(_images.Folder(image)))
+            {
+                PartitionInfo[] partitions = host.Reader.GetPartitions();
+
+                Assert.Equal(new[] { "NTFS data", "FAT data" }, partitions.Select(p => p.PartitionLabel));
+                Assert.Equal(new[] { FileSystemType.NTFS, FileSystemType.FAT32 }, partitions.Select(p => p.FileSystemType));
+                Assert.Equal(new[] { dataStart + 2048 * 512, dataStart + 43008 * 512 }, partitions.Select(p => p.Offset));
+            }
+        }
+
+        [Fact]
+        public void SubfoldersListEachDisk()
+        {
+            using (Host host = new Host(_images.Folder("subfolders")))
+            {
+                long[] offsets = host.Reader.GetPartitions().Select(p => p.Offset).OrderBy(o => o).ToArray();
+
+                // The flat disk's partitions at their disk offsets, the sparse disk's after its metadata.
+                Assert.Equal(new[] { 2048L * 512, 128 * 512 + 2048L * 512, 43008L * 512, 128 * 512 + 43008L * 512 }, offsets);
+            }
+        }
+
+        [Fact]
+        public void TextFileNamedVmdkGivesNoPartition()
+        {
+            using (Host host = new Host(_images.Folder("not-vmdk")))
+            {
+                Assert.Empty(host.Reader.GetPartitions());
+                Assert.Empty(host.Reader.GetPartitions(new FSReaderScanParams()));
+            }
+        }
+
+        [Fact]
+        public void AdvanceWalkFindsLostPartition()
+        {
+            using (Host host = new Host(_images.Folder("lost-partition")))
+            {
+                PartitionInfo lost = Assert.Single(host.Reader.GetPartitions(new FSReaderScanParams()), p => p.PartitionLabelWMI == "Lost-Partition");
+
+                Assert.Equal(FileSystemType.NTFS, lost.FileSystemType);
+                Assert.Equal(2048L * 512, lost.Offset);
+                Assert.Equal(20L << 20, lost.TotalSpace);
+            }
+        }
+
+        [Fact]
+        public void UnsupportedTypeFallsBackToOneCarvingPartition()
+        {
+            using (Host host = new Host(_images.Folder("unsupported")))
+            {
+                PartitionInfo raw = Assert.Single(host.Reader.GetPartitions(new FSReaderScanParams()));
+
+                Assert.Equal(FileSystemType.DataCarving, raw.FileSystemType);
+                Assert.Equal(64L << 20, raw.TotalSpace);
+                Assert.IsType<DataCaving>(VMDKReader.fileSystemReaders[raw.PartitionID.ReaderId]);
+            }
+        }
+
+        // The marker search works once per process, so it runs in the example host of its own.
+        [Fact]
+        public void MarkerSearchFindsDeletedNtfs()
+        {
+            string root = Path.GetDirectoryName(_images.Root);
+            while (!File.Exists(Path.Combine(root, "tests", "make-images.sh")))
+                root = Path.GetDirectoryName(root);
+            string output = Path.GetRelativePath(Path.Combine(root, "tests", "ReaderVMDK.Tests"), System.AppContext.BaseDirectory);
+            string hostDll = Path.Combine(root, "examples", "VmdkHost", output, "VmdkHost.dll");
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", new[] { hostDll, _images.Folder("unsupported-deleted"), "--advanced" });
+            start.RedirectStandardOutput = true;
+            using (Process process = Process.Start(start))
+            {
+                string listing = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+
+                Assert.Matches(@"\b1 partition\(s\)\r?\n\[0\] NTFS offset 1048576 size 20971520 ", listing);
             }
         }
     }

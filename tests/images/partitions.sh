@@ -1,0 +1,81 @@
+# Partition listing (J1) and the advanced discovery walk (J2) on 64 MiB disks. Uses mbr.sh's
+# mbr_ntfs_fat32 (NTFS 20 MiB at sector 2048, FAT32 type 0x0C at sector 43008).
+
+flat_mbr() { mbr_ntfs_fat32; flat raw.img "$1"; }
+
+# Primary NTFS 20 MiB at 2048; extended 0x0F from 43008 holding a logical NTFS (10 MiB at 45056)
+# and a logical FAT16 (type 0x0E, 16 MiB at 67584).
+flat_extended() {
+    part_ntfs ntfs.img 20 2048 PRIMARY
+    part_ntfs logical.img 10 45056 LOGICAL
+    part_fat fat.img 16 16 FAT16VOL
+    truncate -s 64M raw.img
+    printf 'label: dos\nstart=2048, size=40960, type=7\nstart=43008, type=f\nstart=45056, size=20480, type=7\nstart=67584, size=32768, type=e\n' | sfdisk -q raw.img
+    put raw.img ntfs.img 2048
+    put raw.img logical.img 45056
+    put raw.img fat.img 67584
+    flat raw.img "$1"
+}
+
+# GPT: NTFS 20 MiB at 2048 named "NTFS data", FAT32 42 MiB at 43008 named "FAT data".
+gpt_raw() {
+    part_ntfs ntfs.img 20 2048 NTFSVOL
+    part_fat fat.img 42 32 FATVOL
+    truncate -s 64M raw.img
+    sgdisk -o -n 1:2048:+20M -t 1:0700 -c 1:"NTFS data" -n 2:43008:+42M -t 2:0700 -c 2:"FAT data" raw.img >/dev/null
+    put raw.img ntfs.img 2048
+    put raw.img fat.img 43008
+}
+flat_gpt() { gpt_raw; flat raw.img "$1"; }
+sparse_gpt() { gpt_raw; sparse raw.img "$1"; }
+
+# twoGbMaxExtentSparse: descriptor disk.vmdk and one extent disk-s001.vmdk, grains in disk order.
+two_gb_sparse() {
+    mbr_ntfs_fat32
+    qemu-img convert -S 0 -f raw -O vmdk -o subformat=twoGbMaxExtentSparse raw.img "$1/disk.vmdk"
+}
+
+# Two subfolders with one disk each and nothing in the folder itself.
+subfolders() {
+    mbr_ntfs_fat32
+    mkdir "$1/a" "$1/b"
+    sparse raw.img "$1/a"
+    flat raw.img "$1/b"
+}
+
+not_vmdk() { echo "these are not the disks you are looking for" > "$1/notes.vmdk"; }
+
+# The NTFS entry is gone from the MBR; only the FAT32 entry is left, the NTFS volume stays.
+lost_partition() {
+    mbr_ntfs_fat32
+    printf 'label: dos\nstart=43008, type=c\n' | sfdisk -q --wipe never raw.img 2>/dev/null
+    flat raw.img "$1"
+}
+
+# A descriptor whose createType the reader does not handle, over a raw extent.
+unsupported() {
+    truncate -s 64M raw.img
+    flat raw.img "$1"
+    sed -i 's/createType="monolithicFlat"/createType="fullDevice"/' "$1/disk.vmdk"
+}
+
+# The same over a disk whose partition table is empty and whose NTFS volume (at 1 MiB) remains.
+unsupported_deleted() {
+    part_ntfs ntfs.img 20 2048 DELETED
+    truncate -s 64M raw.img
+    printf 'label: dos\n' | sfdisk -q raw.img
+    put raw.img ntfs.img 2048
+    flat raw.img "$1"
+    sed -i 's/createType="monolithicFlat"/createType="fullDevice"/' "$1/disk.vmdk"
+}
+
+image flat-mbr flat_mbr
+image flat-extended flat_extended
+image flat-gpt flat_gpt
+image sparse-gpt sparse_gpt
+image two-gb-sparse two_gb_sparse
+image subfolders subfolders
+image not-vmdk not_vmdk
+image lost-partition lost_partition
+image unsupported unsupported
+image unsupported-deleted unsupported_deleted
