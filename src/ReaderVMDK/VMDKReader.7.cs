@@ -537,7 +537,9 @@ namespace ReaderVMDK
                                             m_SysReaderObject.Add(FilePath, SysReaderInstance);
                                         try
                                         {
-                                            if (bool.Parse(System.Configuration.ConfigurationManager.AppSettings["SearchForDeletedPartition"]))
+                                            // The search reads the first extent whatever the file, so it
+                                            // runs once: again it would give the partitions found second readers.
+                                            if (i == 0 && bool.Parse(System.Configuration.ConfigurationManager.AppSettings["SearchForDeletedPartition"]))
                                             {
                                                 // The lists are passed by ref, so partitions and
                                                 // readers found here go straight into this folder's
