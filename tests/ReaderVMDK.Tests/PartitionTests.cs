@@ -126,11 +126,15 @@ namespace ReaderVMDK.Tests
         {
             using (Host host = new Host(_images.Folder("unsupported")))
             {
+                int readersBefore = VMDKReader.fileSystemReaders.Count;
                 PartitionInfo raw = Assert.Single(host.Reader.GetPartitions(new FSReaderScanParams()));
 
                 Assert.Equal(FileSystemType.DataCarving, raw.FileSystemType);
                 Assert.Equal(64L << 20, raw.TotalSpace);
                 Assert.IsType<DataCaving>(VMDKReader.fileSystemReaders[raw.PartitionID.ReaderId]);
+                Assert.Equal(readersBefore + 1, VMDKReader.fileSystemReaders.Count);
+                // The readers are static: a later scan of all partitions in this process would carve too.
+                VMDKReader.fileSystemReaders.Remove(raw.PartitionID.ReaderId);
             }
         }
 
