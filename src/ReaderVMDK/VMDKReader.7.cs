@@ -191,8 +191,6 @@ namespace ReaderVMDK
                             m_Extents.AddRange(VMDKFile.Value.Extents);
                             // There is no catch per file here. An open failure reaches the outer
                             // catch and ends this folder, including its subfolders.
-                            m_Extents.Clear();
-                            m_Extents.AddRange(VMDKFile.Value.Extents);
                             for (int i = 0; i < m_Extents.Count; i++)
                             {
                                 if (_isStopScan)
