@@ -31,6 +31,8 @@ namespace PrinoVex.Storage
         private const byte DosNameSpace = 2;
         /// <summary>File-name namespace of a name that is both the long and the 8.3 name.</summary>
         private const byte Win32AndDosNameSpace = 3;
+        /// <summary>Largest record size taken from a stray record's header.</summary>
+        private const int MaxStrayRecordSize = 4096;
 
         /// <summary>Size of an MFT record in bytes, from the boot sector.</summary>
         private int _mftRecordSize;
@@ -91,20 +93,7 @@ namespace PrinoVex.Storage
                 long mftSize;
                 if (ReadBootSector(out _, out _) && ReadMFTDataRuns(out mftDataRuns, out mftSize))
                 {
-                    long recordCount = mftSize / _mftRecordSize;
-                    long recordNumber = 0;
-                    foreach (DataRunAttribute dataRun in mftDataRuns)
-                    {
-                        for (long position = 0; position + _mftRecordSize <= dataRun.ClusterLength && recordNumber < recordCount && !_isStopScan; position += _mftRecordSize)
-                        {
-                            byte[] record;
-                            long recordOffset = dataRun.VCNOffset + position;
-                            if (_sysStorageReaderInstance.Read(out record, recordOffset, _mftRecordSize) && record.Length == _mftRecordSize)
-                                ProcessRecord(record, recordOffset, recordNumber);
-                            recordNumber++;
-                            ReportProgress(recordNumber, recordCount);
-                        }
-                    }
+                    WalkMFT(mftDataRuns, mftSize);
                     result = !_isStopScan;
                 }
                 EndScan();
@@ -161,14 +150,63 @@ namespace PrinoVex.Storage
             return result;
         }
 
+        /// <summary>
+        /// Cross-format: parses the MFT record at an absolute offset (one an earlier NTFS volume
+        /// left on the partition) into a SysFile or SysFolder; true when it is a valid record.
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool ProcessStrayFiles(long offset, out object item) { throw new NotImplementedException(); }
+        public bool ProcessStrayFiles(long offset, out object item)
+        {
+            item = null;
+            try
+            {
+                byte[] record;
+                if (ReadStrayRecord(offset, out record))
+                    item = ParseRecord(record, offset, BitConverter.ToUInt32(record, 0x2C));
+            }
+            catch (Exception ex)
+            {
+                LoggerInstance.Error("MFT record at " + offset + ": " + ex.Message);
+            }
+            return item != null;
+        }
 
+        /// <summary>
+        /// True when the item is $MFT's own record (0), whose data runs locate the whole MFT.
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool CheckForMFTOffset(object item) { throw new NotImplementedException(); }
+        public bool CheckForMFTOffset(object item)
+        {
+            SysFile file = item as SysFile;
+            return file != null && file.FileID.FileNodeNumber == 0 && file.Name == "$MFT";
+        }
 
+        /// <summary>
+        /// Cross-format: walks the MFT of an earlier volume from its $MFT record at an absolute
+        /// offset (the MFT itself or its mirror), following that record's data runs, and raises
+        /// what it holds as NormalScan does. The old boot sector may be overwritten: the record
+        /// size comes from the record, the cluster size is the partition's BytesPerCluster
+        /// (the caller sets it from DefaultAllocationSize).
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void StartScan(long offset) { throw new NotImplementedException(); }
+        public void StartScan(long offset)
+        {
+            try
+            {
+                BeginScan();
+                List<DataRunAttribute> mftDataRuns;
+                long mftSize;
+                _mftOffset = offset;
+                if (ReadStrayRecord(offset, out _) && ReadMFTDataRuns(out mftDataRuns, out mftSize))
+                    WalkMFT(mftDataRuns, mftSize);
+                EndScan();
+            }
+            catch (Exception ex)
+            {
+                LoggerInstance.Error(ex.StackTrace);
+                LoggerInstance.Error(ex.Message);
+            }
+        }
 
         #endregion
 
@@ -367,6 +405,47 @@ namespace PrinoVex.Storage
                 LoggerInstance.Error("MFT record " + recordNumber + " at " + recordOffset + ": " + ex.Message);
             }
             return item != null;
+        }
+
+        /// <summary>
+        /// Reads every record of $MFT through its data runs, numbering them in order, and raises
+        /// what they hold.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void WalkMFT(List<DataRunAttribute> mftDataRuns, long mftSize)
+        {
+            long recordCount = mftSize / _mftRecordSize;
+            long recordNumber = 0;
+            foreach (DataRunAttribute dataRun in mftDataRuns)
+            {
+                for (long position = 0; position + _mftRecordSize <= dataRun.ClusterLength && recordNumber < recordCount && !_isStopScan; position += _mftRecordSize)
+                {
+                    byte[] record;
+                    long recordOffset = dataRun.VCNOffset + position;
+                    if (_sysStorageReaderInstance.Read(out record, recordOffset, _mftRecordSize) && record.Length == _mftRecordSize)
+                        ProcessRecord(record, recordOffset, recordNumber);
+                    recordNumber++;
+                    ReportProgress(recordNumber, recordCount);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Reads a record found without the boot sector; its size is the allocated size in its
+        /// header (0x1C), which also becomes the record size of the walk.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool ReadStrayRecord(long offset, out byte[] record)
+        {
+            record = null;
+            byte[] header;
+            if (!_sysStorageReaderInstance.Read(out header, offset, 0x20) || header.Length < 0x20)
+                return false;
+            int recordSize = BitConverter.ToInt32(header, 0x1C);
+            if (recordSize < 512 || recordSize > MaxStrayRecordSize)
+                return false;
+            _mftRecordSize = recordSize;
+            return _sysStorageReaderInstance.Read(out record, offset, recordSize) && record.Length == recordSize;
         }
 
         /// <summary>
