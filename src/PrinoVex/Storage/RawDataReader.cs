@@ -107,9 +107,10 @@ namespace PrinoVex.Storage {
                     case (int)FileTypeIDEnum.FileType.MP3:
                         l_boolFoundFile = ReadMP3File(p_sysStorageReaderInstance, p_longOffset, p_longClusterSize, p_intFileTypeID, out l_longRawDataEndOffset, ref p_hashAllProcessedDiskOffsets);
                         // Frame walking reports false when it stops. A run is still built whenever
-                        // at least one frame size has been added to the end value.
+                        // at least one frame size has been added to the end value, which started
+                        // at -1: the size is one more.
                         if (!l_boolFoundFile && l_longRawDataEndOffset != -1) {
-                            l_boolFoundFile = ConvertRawDataClusterToDataRuns((int)FileTypeIDEnum.FileType.MP3, p_objFileFromRaw, p_longOffset, l_longRawDataEndOffset, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
+                            l_boolFoundFile = ConvertRawDataClusterToDataRuns((int)FileTypeIDEnum.FileType.MP3, p_objFileFromRaw, p_longOffset, l_longRawDataEndOffset + 1, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
                         }
                         break;
                     case (int)FileTypeIDEnum.FileType.OfficeRawFile:
@@ -118,7 +119,6 @@ namespace PrinoVex.Storage {
                     case (int)FileTypeIDEnum.FileType.OOXMLFile:
                         l_boolFoundFile = ConstructRawOOXMLFiles(p_sysStorageReaderInstance, p_longOffset, p_longClusterSize, ref p_intFileTypeID, out l_longRawDataEndOffset, p_objFileFromRaw, ref p_hashAllProcessedDiskOffsets);
                         break;
-                    case (int)FileTypeIDEnum.FileType.JPEG:
                     case (int)FileTypeIDEnum.FileType.WAV:
                         l_boolFoundFile = ReadRIFFBasedFile(p_sysStorageReaderInstance, p_longOffset, p_longClusterSize, p_objFileFromRaw, p_intFileTypeID, ref p_hashAllProcessedDiskOffsets);
                         break;
@@ -271,7 +271,7 @@ namespace PrinoVex.Storage {
         internal static bool ParseContentTypeXML(string p_strXMLDirectory, ref int p_intFileTypeID) {
             bool l_boolParsedXML = false;
             try {
-                string l_strContentTypeXMLFile = p_strXMLDirectory + "\\" + Common.OOXMLContentTypeName;
+                string l_strContentTypeXMLFile = p_strXMLDirectory + Path.DirectorySeparatorChar + Common.OOXMLContentTypeName;
 
                 if (File.Exists(l_strContentTypeXMLFile)) {
                     XDocument _XmlDocument = XDocument.Load(l_strContentTypeXMLFile);
@@ -306,13 +306,13 @@ namespace PrinoVex.Storage {
         internal static string GetTemporaryArchivePath() {
             // The path is relative to the current directory, so changing it mid-scan moves the
             // temp location.
-            string l_strTempPath = Environment.CurrentDirectory + "\\Temp";
+            string l_strTempPath = Environment.CurrentDirectory + Path.DirectorySeparatorChar + "Temp";
             string l_strArchiveName = "Temp.zip";
             string l_strPath = l_strTempPath + "\\" + l_strArchiveName;
             if (!Directory.Exists(l_strTempPath)) {
                 Directory.CreateDirectory(l_strTempPath);
             }
-            return l_strTempPath + "\\" + l_strArchiveName;
+            return l_strTempPath + Path.DirectorySeparatorChar + l_strArchiveName;
         }
 
         /// <summary>
@@ -321,12 +321,12 @@ namespace PrinoVex.Storage {
         /// <returns></returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static string GetExtractFolderPath() {
-            string l_strTempPath = Environment.CurrentDirectory + "\\Temp";
+            string l_strTempPath = Environment.CurrentDirectory + Path.DirectorySeparatorChar + "Temp";
             string l_strFolderRawDataRecovery = "Temp";
             String l_strPath = l_strTempPath + "\\" + l_strFolderRawDataRecovery;
             // Extraction goes into a Temp folder nested inside the Temp folder that holds the
             // archive. Deleting the outer folder removes both.
-            return l_strTempPath + "\\" + l_strFolderRawDataRecovery;
+            return l_strTempPath + Path.DirectorySeparatorChar + l_strFolderRawDataRecovery;
         }
 
         /// <summary>
@@ -444,9 +444,8 @@ namespace PrinoVex.Storage {
                 if (l_boolReadNextFrame) {
                     int l_intFrameSize = 0;
 
-                    // A frame header is read only when this offset lies in the last two bytes of
-                    // the buffer. Any other position returns false straight away.
-                    if (p_intSignatureOffset < (p_byteDataBuffer.Length - 2)) {
+                    // A frame header in the last two bytes of the buffer cannot be read: false.
+                    if (p_intSignatureOffset >= (p_byteDataBuffer.Length - 2)) {
                         return false;
                     }
                     else {
@@ -507,7 +506,7 @@ namespace PrinoVex.Storage {
         }
 
         /// <summary>
-        /// This function is to derive the file size and data-runs in case of RIFF-based file such as - WAV and JPEG
+        /// This function is to derive the file size and data-runs in case of RIFF-based file such as - WAV
         /// </summary>
         /// <param name="p_byteDataBuffer"></param>
         /// <param name="p_longFileSizeInBytes"></param>
