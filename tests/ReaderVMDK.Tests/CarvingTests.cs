@@ -50,13 +50,14 @@ namespace ReaderVMDK.Tests
                         Assert.Equal(File.ReadAllBytes(Path.Combine(folder, Written[type])), ReadAll(host, file));
                     }
 
-                    // A second scan of the partition loads it from its database: each file once.
+                    // A second scan of the partition loads its folders from the database; listing
+                    // them gives each file once.
                     host.Files.Clear();
+                    host.Folders.Clear();
                     host.Reader.Scan(scan);
                     foreach (SysFolder type in host.Folders.Where(f => f.FolderID.FolderNodeNumber < -2).ToList())
                         host.Reader.GetFolderFiles(type.FolderID, type.FolderPath);
-                    Assert.Equal(5, host.Files.Select(f => f.FolderPath).Distinct().Count());
-                    Assert.Equal(5, host.Files.Count);
+                    Assert.Equal(Written.Keys, host.Files.Select(f => Path.GetExtension(f.Name).Substring(1).ToUpper()));
                 }
                 finally
                 {
