@@ -778,8 +778,6 @@ namespace ReaderVMDK
             return lstDataRuns;
         }
 
-    
-
         /// <summary>
         /// Closes the image files this reader opened.
         /// </summary>
