@@ -46,7 +46,6 @@ namespace PrinoVex.Storage
         private Dictionary<long, long> _folderNodeByCluster;
         private Queue<DirectoryToWalk> _liveDirectories;
         private Queue<DirectoryToWalk> _deletedDirectories;
-        private List<long> _strayFileOffsets;
         private int _progress;
 
         /// <summary>A folder whose entries are still to be read.</summary>
@@ -116,29 +115,6 @@ namespace PrinoVex.Storage
         public override bool FormattedScan(FSReaderScanParams p_objScanParams)
         {
             return Scan(true);
-        }
-
-        /// <summary>
-        /// Offsets of the NTFS "FILE" records the last full scan met; true when there are any.
-        /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool ObtainStrayFileOffset(out List<long> offsets)
-        {
-            offsets = _strayFileOffsets ?? new List<long>();
-            return offsets.Count > 0;
-        }
-
-        /// <summary>
-        /// The reader's storage reader, partition and disk source, for a reader of another file
-        /// system over the same partition.
-        /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool CloneReader(out IStorageReader storageReader, out PartitionInfo partitionInfo, out ISysReader sysReader)
-        {
-            storageReader = _storageReaderInstance;
-            partitionInfo = _currentPartitionInfo;
-            sysReader = _sysStorageReaderInstance;
-            return true;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -39,6 +39,8 @@ namespace PrinoVex.Storage
         /// <summary>Folders and files waiting for their parent, by the parent's node number.</summary>
         private Dictionary<long, List<object>> _allPendingItems;
         private int _lastPercentage;
+        /// <summary>Absolute offsets of NTFS "FILE" records a FAT or exFAT full scan met.</summary>
+        protected List<long> _strayFileOffsets;
         protected static readonly ILog LoggerInstance = LogManager.GetLogger(typeof(FileSystemReaderBase));
 
         #endregion
@@ -360,6 +362,29 @@ namespace PrinoVex.Storage
             List<object> items;
             if (_allChildren != null && _allChildren.TryGetValue(p_objFileID.ParentFolderID.FolderNodeNumber, out items))
                 items.RemoveAll(item => item is SysFile && (item as SysFile).FileID.FileNodeNumber == p_objFileID.FileNodeNumber);
+        }
+
+        /// <summary>
+        /// Offsets of the NTFS "FILE" records the last full scan met; true when there are any.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool ObtainStrayFileOffset(out List<long> offsets)
+        {
+            offsets = _strayFileOffsets ?? new List<long>();
+            return offsets.Count > 0;
+        }
+
+        /// <summary>
+        /// The reader's storage reader, partition and disk source, for a reader of another file
+        /// system over the same partition.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool CloneReader(out IStorageReader storageReader, out PartitionInfo partitionInfo, out ISysReader sysReader)
+        {
+            storageReader = _storageReaderInstance;
+            partitionInfo = _currentPartitionInfo;
+            sysReader = _sysStorageReaderInstance;
+            return true;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

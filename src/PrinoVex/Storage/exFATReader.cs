@@ -44,8 +44,6 @@ namespace PrinoVex.Storage
         private long _fatBlockOffset;
         /// <summary>Clusters read as directories during the scan.</summary>
         private HashSet<long> _directoryClusters;
-        /// <summary>Absolute offsets of NTFS "FILE" records met by FormattedScan.</summary>
-        private List<long> _strayFileOffsets;
         private Queue<EntrySet> _directoriesInUse;
         private Queue<EntrySet> _deletedDirectories;
         private int _lastTreePercentage;
@@ -82,7 +80,6 @@ namespace PrinoVex.Storage
         public exFATReader(IStorageReader storageReaderInstance, PartitionInfo partitionInfo, ISysReader sysStorageReaderInstance)
             : base(storageReaderInstance, partitionInfo, sysStorageReaderInstance)
         {
-            _strayFileOffsets = new List<long>();
         }
 
         protected override string FileSystemName
@@ -480,34 +477,6 @@ namespace PrinoVex.Storage
         private long ClusterOffset(long cluster)
         {
             return _clusterHeapOffset + (cluster - 2) * _bytesPerCluster;
-        }
-
-        #endregion
-
-        #region Public Functions
-
-        /// <summary>
-        /// The absolute offsets of the NTFS "FILE" records the last FormattedScan met; true when
-        /// there are any.
-        /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool ObtainStrayFileOffset(out List<long> offsets)
-        {
-            offsets = _strayFileOffsets;
-            return offsets.Count > 0;
-        }
-
-        /// <summary>
-        /// The reader's own storage reader, partition and source, for a reader of another file
-        /// system over the same partition.
-        /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool CloneReader(out IStorageReader storageReader, out PartitionInfo partitionInfo, out ISysReader sysReader)
-        {
-            storageReader = _storageReaderInstance;
-            partitionInfo = _currentPartitionInfo;
-            sysReader = _sysStorageReaderInstance;
-            return storageReader != null && partitionInfo != null && sysReader != null;
         }
 
         #endregion
