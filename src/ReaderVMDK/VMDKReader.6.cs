@@ -445,11 +445,11 @@ namespace ReaderVMDK
             _stopWatch.Start();
             
             
+            _DALInstance = StorageDAL.DataAccessLayerClass.Instance();
             // A null partition scans every file system reader without creating a database: the
             // rows go to the database open in the shared instance (the default one at first).
             if (p_objScanParams.CurrentPartitionInfoToScan == null)
             {
-                _DALInstance = StorageDAL.DataAccessLayerClass.Instance();
                 //Raise the partition found events
                 RaisePartitionFoundEvents(_partitionTable);
                 if (_fileSystemReaders != null && _fileSystemReaders.Count > 0)

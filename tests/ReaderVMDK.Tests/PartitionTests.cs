@@ -43,6 +43,7 @@ namespace ReaderVMDK.Tests
         }
 
         // The MBR disk of mbr.sh in the other VMDK kinds; dataStart is where disk sector 0 lies.
+        // two-gb-sparse lists its extended entry third.
         [Theory]
         [InlineData("flat-mbr", 0)]
         [InlineData("two-gb-sparse", 128 * 512)]
@@ -50,11 +51,25 @@ namespace ReaderVMDK.Tests
         {
             using (Host host = new Host(_images.Folder(image)))
             {
-                PartitionInfo[] partitions = host.Reader.GetPartitions();
+                PartitionInfo[] partitions = host.Reader.GetPartitions().Take(2).ToArray();
 
                 Assert.Equal(new[] { FileSystemType.NTFS, FileSystemType.ExtendFAT }, partitions.Select(p => p.FileSystemType));
                 Assert.Equal(new[] { dataStart + 2048 * 512, dataStart + 43008 * 512 }, partitions.Select(p => p.Offset));
                 Assert.Equal(new[] { 20L << 20, 88064L * 512 }, partitions.Select(p => p.TotalSpace));
+            }
+        }
+
+        [Fact]
+        public void ScanOfPartitionWithoutReaderReturnsFalse()
+        {
+            using (Host host = new Host(_images.Folder("two-gb-sparse")))
+            {
+                PartitionInfo extended = host.Reader.GetPartitions()[2];
+                FSReaderScanParams scanParams = new FSReaderScanParams();
+                scanParams.CurrentPartitionInfoToScan = extended;
+
+                Assert.Equal(FileSystemType.ExtendedLBA, extended.FileSystemType);
+                Assert.False(host.Reader.Scan(scanParams));
             }
         }
 

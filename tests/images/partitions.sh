@@ -30,8 +30,11 @@ flat_gpt() { gpt_raw; flat raw.img "$1"; }
 sparse_gpt() { gpt_raw; sparse raw.img "$1"; }
 
 # twoGbMaxExtentSparse: descriptor disk.vmdk and one extent disk-s001.vmdk, grains in disk order.
+# The disk grows to 72 MiB for a third entry, an empty extended partition (0x0F) at 131072.
 two_gb_sparse() {
     mbr_ntfs_fat32
+    truncate -s 72M raw.img
+    printf 'start=131072, type=f\n' | sfdisk -q --append raw.img
     qemu-img convert -S 0 -f raw -O vmdk -o subformat=twoGbMaxExtentSparse raw.img "$1/disk.vmdk"
 }
 
