@@ -1,6 +1,6 @@
 // Stand-in for the host framework's TORTEZA.FileSystemItems (the recovery program's item model),
 // which is not available. Plain data types as the plug-in uses them; no logic beyond
-// constructors that fill their fields.
+// constructors that fill their fields and FolderID.ReaderID, which is its partition's reader id.
 using System;
 using System.Collections.Generic;
 
@@ -82,15 +82,16 @@ namespace TORTEZA.FileSystemItems
 
     public class FolderID
     {
-        public string ReaderID;
         public PartitionId PartitionID;
         public long FolderNodeNumber;
+
+        /// <summary>The reader id of the folder's partition: ids read from the database set only that.</summary>
+        public string ReaderID { get { return PartitionID?.ReaderId; } }
 
         public FolderID() { }
 
         public FolderID(string readerId, string partitionIdOrOffset, string folderNodeNumber)
         {
-            ReaderID = readerId;
             PartitionID = new PartitionId(readerId, partitionIdOrOffset);
             FolderNodeNumber = long.Parse(folderNodeNumber);
         }

@@ -95,6 +95,33 @@ namespace ReaderVMDK.Tests
         }
 
         [Fact]
+        public void DiskModeListsTheRootFolderARescanRaised()
+        {
+            using (Host host = new Host(_images.Folder("fat-flat")))
+            {
+                FSReaderScanParams scan = new FSReaderScanParams { CurrentPartitionInfoToScan = host.Reader.GetPartitions()[0], ScanType = ScanType.QuickScan };
+                host.Reader.Scan(scan);
+                host.Folders.Clear();
+                host.Reader.Scan(scan);
+                SysFolder root = host.Folders.Single(f => f.FolderID.FolderNodeNumber == 5);
+                host.Files.Clear();
+
+                bool setting = ConfigurationSettings.IsDataBaseMode;
+                ConfigurationSettings.IsDataBaseMode = false;
+                try
+                {
+                    host.Reader.GetFolderFiles(root.FolderID, root.FolderPath);
+                }
+                finally
+                {
+                    ConfigurationSettings.IsDataBaseMode = setting;
+                }
+
+                Assert.Equal(new[] { "A Long File Name With Spaces.bin", "Deleted File.bin", "empty.dat", "fragmented.bin", "small.txt" }, host.Files.Select(f => f.Name).OrderBy(n => n, StringComparer.Ordinal));
+            }
+        }
+
+        [Fact]
         public void FullScanOfReformattedVolumeFindsTheSubfoldersFilesUnderOrphanFolder()
         {
             using (Host host = new Host(_images.Folder("fat32-reformatted")))
