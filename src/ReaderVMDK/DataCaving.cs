@@ -160,7 +160,7 @@ namespace ReaderVMDK
             _allDuplicateFolders = null;
             _currentBytesRead = 0;
             _count = 1;
-            _csvWriter = new CSVWriter[1];
+            _csvWriter = new CSVWriter[3];
 
             //To configure log4net
             log4net.Config.XmlConfigurator.Configure();
@@ -258,6 +258,12 @@ namespace ReaderVMDK
             {
                 _csvWriter[0] = new CSVWriter(PrinoVex.Storage.FAT16Reader.AllCSVReportDirectoryPath + PrinoVex.Storage.ConfigurationSettings.GetDateTimeForReports() + " " + CurrentPartitionInfo.PartitionLabel.ToString() + " - Scan Report(Failed Items).csv");
                 _count++;
+                blnRetVal = true;
+            }
+            if (ConfigurationSettings.IsCSVReportGeneratedForDataCaving)
+            {
+                _csvWriter[1] = new CSVWriter(PrinoVex.Storage.FAT16Reader.AllCSVReportDirectoryPath + PrinoVex.Storage.ConfigurationSettings.GetDateTimeForReports() + " " + CurrentPartitionInfo.PartitionLabel.ToString() + " - Scan Report(Files).csv");
+                _csvWriter[2] = new CSVWriter(PrinoVex.Storage.FAT16Reader.AllCSVReportDirectoryPath + PrinoVex.Storage.ConfigurationSettings.GetDateTimeForReports() + " " + CurrentPartitionInfo.PartitionLabel.ToString() + " - Scan Report(Folders).csv");
                 blnRetVal = true;
             }
             return blnRetVal;
@@ -600,9 +606,6 @@ namespace ReaderVMDK
                     {
                         if (isFolderAdded)
                         {
-                            // Slot 2 of _csvWriter is used here. The constructor creates an array
-                            // of length 1, so the write only succeeds if the array was made larger
-                            // elsewhere; otherwise the exception is caught and logged.
                             _csvWriter[2].AddRow(folder);
                         }
                     }
@@ -724,8 +727,6 @@ namespace ReaderVMDK
                 {
                     if (isFileAdded)
                     {
-                        // Slot 1 is used here, and this method has no try/catch. Any exception
-                        // raised here reaches the scan loop.
                         _csvWriter[1].AddRow(file);
                     }
                 }
@@ -947,7 +948,7 @@ namespace ReaderVMDK
             // The stop flag is cleared at the start of each scan, so an earlier StopScan call does
             // not cancel a new one.
             _isStopScan = false;
-            if (ConfigurationSettings.IsErrorReportsGenerated)
+            if (ConfigurationSettings.IsErrorReportsGenerated || ConfigurationSettings.IsCSVReportGeneratedForDataCaving)
             {
                 CreateCSVReports();
             }

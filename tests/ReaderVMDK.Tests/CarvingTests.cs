@@ -67,6 +67,30 @@ namespace ReaderVMDK.Tests
             }
         }
 
+        [Fact]
+        public void CarvingWithTheReportSettingNamesEveryCarvedFileInTheFilesReport()
+        {
+            using (Host host = new Host(_images.Folder("raw-carving")))
+            {
+                PartitionInfo raw = Assert.Single(host.Reader.GetPartitions(new FSReaderScanParams()));
+                string[] reportsBefore = Directory.Exists(FAT16Reader.AllCSVReportDirectoryPath) ? Directory.GetFiles(FAT16Reader.AllCSVReportDirectoryPath) : new string[0];
+                ConfigurationSettings.IsCSVReportGeneratedForDataCaving = true;
+                try
+                {
+                    host.Reader.Scan(new FSReaderScanParams { ScanType = ScanType.FullScan, CurrentPartitionInfoToScan = raw });
+                }
+                finally
+                {
+                    ConfigurationSettings.IsCSVReportGeneratedForDataCaving = false;
+                    VMDKReader.fileSystemReaders.Remove(raw.PartitionID.ReaderId);
+                }
+
+                Assert.Equal(Written.Keys, host.Files.Select(f => Path.GetExtension(f.Name).Substring(1).ToUpper()));
+                string report = Assert.Single(Directory.GetFiles(FAT16Reader.AllCSVReportDirectoryPath, "*Scan Report(Files).csv").Except(reportsBefore));
+                Assert.Equal(host.Files.Select(f => "File," + f.Name), File.ReadAllLines(report).Skip(1).Select(l => string.Join(",", l.Split(',').Take(2))));
+            }
+        }
+
         [Theory]
         [InlineData("FFD8FFE00010", 0, "JPEG")]
         [InlineData("FFD8FFD9", 0, null)]
