@@ -262,8 +262,9 @@ namespace ReaderVMDK
             }
             if (ConfigurationSettings.IsCSVReportGeneratedForDataCaving)
             {
-                _csvWriter[1] = new CSVWriter(PrinoVex.Storage.FAT16Reader.AllCSVReportDirectoryPath + PrinoVex.Storage.ConfigurationSettings.GetDateTimeForReports() + " " + CurrentPartitionInfo.PartitionLabel.ToString() + " - Scan Report(Files).csv");
-                _csvWriter[2] = new CSVWriter(PrinoVex.Storage.FAT16Reader.AllCSVReportDirectoryPath + PrinoVex.Storage.ConfigurationSettings.GetDateTimeForReports() + " " + CurrentPartitionInfo.PartitionLabel.ToString() + " - Scan Report(Folders).csv");
+                string reportPath = PrinoVex.Storage.FAT16Reader.AllCSVReportDirectoryPath + PrinoVex.Storage.ConfigurationSettings.GetDateTimeForReports() + " " + CurrentPartitionInfo.PartitionLabel.ToString() + " - Scan Report(";
+                _csvWriter[1] = new CSVWriter(reportPath + "Files).csv");
+                _csvWriter[2] = new CSVWriter(reportPath + "Folders).csv");
                 blnRetVal = true;
             }
             return blnRetVal;
