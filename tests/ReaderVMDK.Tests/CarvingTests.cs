@@ -47,7 +47,7 @@ namespace ReaderVMDK.Tests
                     {
                         string type = Path.GetExtension(file.Name).Substring(1).ToUpper();
                         Assert.EndsWith(@"\Raw Files\" + type + @"\" + file.Name, file.FolderPath);
-                        Assert.Equal(File.ReadAllBytes(Path.Combine(folder, Written[type])), ReadAll(host, file));
+                        Assert.Equal(File.ReadAllBytes(Path.Combine(folder, Written[type])), host.ReadAll(file));
                     }
 
                     // A second scan of the partition loads its folders from the database; listing
@@ -217,15 +217,6 @@ namespace ReaderVMDK.Tests
             {
                 File.Delete(path);
             }
-        }
-
-        private static byte[] ReadAll(Host host, SysFile file)
-        {
-            MemoryStream data = new MemoryStream();
-            int read;
-            while (data.Length < file.ActualSize && (read = host.Reader.Read(file.FileID, out byte[] buffer, data.Length, 0, file.FolderPath)) > 0)
-                data.Write(buffer, 0, read);
-            return data.ToArray();
         }
 
         private static byte[] Hex(string hex)

@@ -30,15 +30,6 @@ namespace ReaderVMDK.Tests
             return partition;
         }
 
-        private static byte[] ReadAll(Host host, SysFile file)
-        {
-            MemoryStream data = new MemoryStream();
-            int read;
-            while (data.Length < file.ActualSize && (read = host.Reader.Read(file.FileID, out byte[] buffer, data.Length, 0, file.FolderPath)) > 0)
-                data.Write(buffer, 0, (int)Math.Min(read, file.ActualSize - data.Length));
-            return data.ToArray();
-        }
-
         private byte[] Source(string path)
         {
             return File.ReadAllBytes(Path.Combine(_folder, "files", path.Replace('\\', '/')));
@@ -60,7 +51,7 @@ namespace ReaderVMDK.Tests
                 {
                     SysFile file = host.Files.Single(f => f.FolderPath == volume + @"NTFS)\" + path);
                     Assert.Equal(ntfsReaderId, file.FileID.ParentFolderID.PartitionID.ReaderId);
-                    Assert.Equal(Source(path), ReadAll(host, file));
+                    Assert.Equal(Source(path), host.ReadAll(file));
                 }
             }
         }
@@ -80,8 +71,8 @@ namespace ReaderVMDK.Tests
                 Assert.Equal(new[] { bin, bin + @"\Projects", bin + @"\Projects\inner" }, host.Folders.Select(f => f.FolderPath).Where(p => p.StartsWith(bin)).OrderBy(p => p, StringComparer.Ordinal));
                 Assert.Equal(new[] { @"\$RLONE00.txt", @"\Projects\inner\deep.txt", @"\Projects\notes.txt", @"\report.txt" }.Select(p => bin + p), host.Files.Select(f => f.FolderPath).Where(p => p.StartsWith(bin)).OrderBy(p => p, StringComparer.Ordinal));
                 string source = @"bin\$RECYCLE.BIN\" + Sid;
-                Assert.Equal(Source(source + @"\$RABC123.txt"), ReadAll(host, host.Files.Single(f => f.Name == "report.txt")));
-                Assert.Equal(Source(source + @"\$RXYZ789\inner\deep.txt"), ReadAll(host, host.Files.Single(f => f.Name == "deep.txt")));
+                Assert.Equal(Source(source + @"\$RABC123.txt"), host.ReadAll(host.Files.Single(f => f.Name == "report.txt")));
+                Assert.Equal(Source(source + @"\$RXYZ789\inner\deep.txt"), host.ReadAll(host.Files.Single(f => f.Name == "deep.txt")));
 
                 // The database holds the new names and no $I file.
                 SysFolder sidFolder = host.Folders.Single(f => f.FolderPath == bin);

@@ -35,13 +35,7 @@ namespace ReaderVMDK.Tests
                     host.Files.Select(f => Tail(f.FolderPath) + " " + f.ActualSize + " " + f.Deleted));
                 Assert.Equal(100, host.Progress.Last());
                 foreach (SysFile file in host.Files)
-                {
-                    List<byte> data = new List<byte>();
-                    int read;
-                    while (data.Count < file.ActualSize && (read = host.Reader.Read(file.FileID, out byte[] buffer, data.Count, 0, file.FolderPath)) > 0)
-                        data.AddRange(buffer.Take(read));
-                    Assert.Equal(File.ReadAllBytes(Path.Combine(folder, file.Name + ".data")), data);
-                }
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(folder, file.Name + ".data")), host.ReadAll(file));
             }
         }
 

@@ -28,16 +28,6 @@ namespace ReaderVMDK.Tests
             return @"\" + partition.PartitionLabel + "(" + partition.PartitionLetter + @")\Partition(" + fileSystem + ")";
         }
 
-        /// <summary>Reads a file chunk by chunk, as the host saves it.</summary>
-        private static byte[] ReadAll(Host host, SysFile file)
-        {
-            MemoryStream data = new MemoryStream();
-            int read;
-            while (data.Length < file.ActualSize && (read = host.Reader.Read(file.FileID, out byte[] buffer, data.Length, 0, file.FolderPath)) > 0)
-                data.Write(buffer, 0, (int)Math.Min(read, file.ActualSize - data.Length));
-            return data.ToArray();
-        }
-
         private static IEnumerable<string> SourceFiles(string source)
         {
             return Directory.GetFiles(source, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(source, f).Replace('/', '\\'));
@@ -74,7 +64,7 @@ namespace ReaderVMDK.Tests
                 foreach (string relative in SourceFiles(source))
                 {
                     SysFile file = host.Files.Single(f => f.FolderPath == prefix + @"\" + relative);
-                    Assert.Equal(File.ReadAllBytes(Path.Combine(source, relative.Replace('\\', Path.DirectorySeparatorChar))), ReadAll(host, file));
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(source, relative.Replace('\\', Path.DirectorySeparatorChar))), host.ReadAll(file));
                 }
             }
         }
@@ -134,7 +124,7 @@ namespace ReaderVMDK.Tests
                     new[] { @"Folder3\readme.md", @"Docs\readme.md" }, new[] { @"Folder5\Holiday Photo 2024.jpeg", @"Pictures\Holiday Photo 2024.jpeg" } })
                 {
                     SysFile file = host.Files.Single(f => f.FolderPath == orphan + found[0]);
-                    Assert.Equal(File.ReadAllBytes(Path.Combine(source, found[1].Replace('\\', Path.DirectorySeparatorChar))), ReadAll(host, file));
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(source, found[1].Replace('\\', Path.DirectorySeparatorChar))), host.ReadAll(file));
                 }
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using TORTEZA.FileSystemItems;
 using TORTEZA.Storage;
 
@@ -25,6 +26,16 @@ namespace ReaderVMDK.Tests
             Reader.eFileFound += Files.Add;
             Reader.ePartitionFound += PartitionsFound.Add;
             Reader.eUpdatePercent += Progress.Add;
+        }
+
+        /// <summary>Reads a file chunk by chunk, as the host saves it.</summary>
+        public byte[] ReadAll(SysFile file)
+        {
+            MemoryStream data = new MemoryStream();
+            int read;
+            while (data.Length < file.ActualSize && (read = Reader.Read(file.FileID, out byte[] buffer, data.Length, 0, file.FolderPath)) > 0)
+                data.Write(buffer, 0, read);
+            return data.ToArray();
         }
 
         public void Dispose()

@@ -67,13 +67,7 @@ namespace ReaderVMDK.Tests
                 Scan(host, ScanType.QuickScan);
 
                 foreach (SysFile file in UserFiles(host))
-                {
-                    List<byte> data = new List<byte>();
-                    int read;
-                    while (data.Count < file.ActualSize && (read = host.Reader.Read(file.FileID, out byte[] buffer, data.Count, 0, file.FolderPath)) > 0)
-                        data.AddRange(buffer.Take((int)Math.Min(read, file.ActualSize - data.Count)));
-                    Assert.Equal(File.ReadAllBytes(Path.Combine(folder, "files", file.Name)), data);
-                }
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(folder, "files", file.Name)), host.ReadAll(file));
                 FileID unknown = new FileID { FileNodeNumber = 9999, ParentFolderID = host.Files[0].FileID.ParentFolderID };
                 Assert.Equal(-1, host.Reader.Read(unknown, out byte[] _, 0, 0, @"\nowhere"));
             }
