@@ -254,15 +254,15 @@ namespace ReaderVMDK
         private bool CreateCSVReports()
         {
             bool blnRetVal = false;
+            string reportPath = PrinoVex.Storage.FAT16Reader.AllCSVReportDirectoryPath + PrinoVex.Storage.ConfigurationSettings.GetDateTimeForReports() + " " + CurrentPartitionInfo.PartitionLabel.ToString() + " - Scan Report(";
             if (ConfigurationSettings.IsErrorReportsGenerated)
             {
-                _csvWriter[0] = new CSVWriter(PrinoVex.Storage.FAT16Reader.AllCSVReportDirectoryPath + PrinoVex.Storage.ConfigurationSettings.GetDateTimeForReports() + " " + CurrentPartitionInfo.PartitionLabel.ToString() + " - Scan Report(Failed Items).csv");
+                _csvWriter[0] = new CSVWriter(reportPath + "Failed Items).csv");
                 _count++;
                 blnRetVal = true;
             }
             if (ConfigurationSettings.IsCSVReportGeneratedForDataCaving)
             {
-                string reportPath = PrinoVex.Storage.FAT16Reader.AllCSVReportDirectoryPath + PrinoVex.Storage.ConfigurationSettings.GetDateTimeForReports() + " " + CurrentPartitionInfo.PartitionLabel.ToString() + " - Scan Report(";
                 _csvWriter[1] = new CSVWriter(reportPath + "Files).csv");
                 _csvWriter[2] = new CSVWriter(reportPath + "Folders).csv");
                 blnRetVal = true;
