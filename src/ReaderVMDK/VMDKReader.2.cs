@@ -87,6 +87,7 @@ namespace ReaderVMDK
                         // Read Partitions from MBR
                         List<PartitionInfo> PartitionTable1 = null;
                         result = ReadPartitionsFromMonolithicSparse(SysReaderInstance, 0, ref dataBuffer, out PartitionTable1, null, 0, ref CurrentExtentNo, p_header);
+                        PartitionTable1 = RemoveAllExtendedPartitionsIfAny(PartitionTable1);
                         if (result && PartitionTable1 != null && PartitionTable1.Count > 0)
                         {
                             partitionTable = PartitionTable1.ToArray();
@@ -115,8 +116,12 @@ namespace ReaderVMDK
             {
                 LoggerInstance.Error(ex.StackTrace);
                 LoggerInstance.Error(ex);
+                result = false;
             }
-			return true;
+            // Cleared as the other disk kinds do, so the extended tables of the next disk are read.
+            _partitionOffsets?.Clear();
+            _partitionExtendedOffsets?.Clear();
+			return result;
 		}
         
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -137,7 +142,7 @@ namespace ReaderVMDK
 
                     result = SysReaderInstance.Read(out dataBuffer, m_Extents[0].Offset, 33554432);
 
-                    if (dataBuffer != null && dataBuffer.Length == 33554432)
+                    if (dataBuffer != null)
                     {
                         // Read Partitions from MBR
                         List<PartitionInfo> PartitionTable1 = null;
@@ -545,7 +550,7 @@ namespace ReaderVMDK
                     {
                         try
                         {
-                            if (numberOfPartitions > 2)
+                            if (numberOfPartitions > 3)
                                 break;
 
                             if (_isStopGetFolderObjects)

@@ -22,7 +22,7 @@ namespace ReaderVMDK
     #region Partition API
     /// <summary>
     /// Parses the primary MBR entries of the sector in dataBuffer into partitionTable, switching to
-    /// GPT parsing on a protective entry.
+    /// GPT parsing on a protective entry, then adds the entries of the extended tables.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool ReadPartitionsFromMonolithicSparse(PrinoVex.IO.SysReader SysReaderInstance, int index, ref byte[] dataBuffer, out List<PartitionInfo> partitionTable, PartitionInfo partitionInfo, long nextPartitionDiskOffsetFromExtended, 
@@ -120,11 +120,11 @@ namespace ReaderVMDK
                   }
                 }
 
-                // An extended entry ends the scan before it is added, so neither it nor any later
-                // primary entry appears in the returned table.
+                // An extended entry is added like the others; its start is the base of the link
+                // entries in its tables, which are read after the scan.
                 if (temp.FileSystemType == FileSystemType.Extended_LBA)
                 {
-                  break;
+                  Extended13HBlock_OffsetInSector = temp.OffsetInSectors;
                 }
 
                 // A 0xEE type byte marks a GPT disk. The MBR results gathered so far are
@@ -177,6 +177,7 @@ namespace ReaderVMDK
 
             i++;
           }
+          ReadExtendedPartitionsFromMonolithicSparse(SysReaderInstance, ref dataBuffer, ref partitionTable);
         }
         else
         {
@@ -232,11 +233,10 @@ namespace ReaderVMDK
             int end = index;
 
             PartitionInfo temp_1 = new PartitionInfo();
+            temp_1.Header = partitionInfo.Header;
             temp_1.FileSystemType = (FileSystemType)dataBuffer[end];
             end += 4;
             temp_1_LBA_Address = BitConverter.ToUInt32(dataBuffer, end);
-            // Mapped with index 4 and no header, unlike primary entries.
-            MapSectors(SysReaderInstance, ref temp_1, (int)temp_1_LBA_Address, 4, null);
             end += 4;
 
             // Extended_CHS start addresses are taken relative to the
@@ -246,9 +246,11 @@ namespace ReaderVMDK
               temp_1_LBA_Address = temp_1_LBA_Address + Extended13HBlock_OffsetInSector;
             else
               temp_1_LBA_Address = temp_1_LBA_Address + (partitionInfo == null ? 0 : partitionInfo.OffsetInSectors);
+            // Mapped with index 4 and the primary entry's header, as primary entries are.
+            MapSectors(SysReaderInstance, ref temp_1, temp_1_LBA_Address, 4, (HostedSparseExtentHeader)partitionInfo.Header);
 
-            // Despite its name this holds a byte offset; for example, LBA 63 gives 32256.
-            temp_1_OffsetInSector = temp_1_LBA_Address * 512;
+            // Despite its name this holds a byte offset, the mapped one in the file.
+            temp_1_OffsetInSector = temp_1.OffsetInSectors * 512;
             temp_1_Num_SectorCount = BitConverter.ToUInt32(dataBuffer, end);
             temp_1.TotalSpace = temp_1_Num_SectorCount * 512;
             temp_1.TotalSpace_KB = temp_1.TotalSpace / 1024;
@@ -296,8 +298,8 @@ namespace ReaderVMDK
             partitionDiscByteOffset = temp_1.OffsetInSectors + temp_1_Num_SectorCount;
             if (m_ListNextPartitionOffset == null)
               m_ListNextPartitionOffset = new List<long>();
-            if (!m_ListNextPartitionOffset.Contains(nextPartitionDiskOffsetFromExtended))
-              m_ListNextPartitionOffset.Add((partitionDiscByteOffset / 512));
+            if (!m_ListNextPartitionOffset.Contains(partitionDiscByteOffset))
+              m_ListNextPartitionOffset.Add(partitionDiscByteOffset);
           }
           index += 16;
         }
@@ -396,8 +398,8 @@ namespace ReaderVMDK
             partitionDiscByteOffset = temp_1.OffsetInSectors + temp_1_Num_SectorCount;
             if (m_ListNextPartitionOffset == null)
               m_ListNextPartitionOffset = new List<long>();
-            if (!m_ListNextPartitionOffset.Contains(nextPartitionDiskOffsetFromExtended))
-              m_ListNextPartitionOffset.Add((partitionDiscByteOffset / 512));
+            if (!m_ListNextPartitionOffset.Contains(partitionDiscByteOffset))
+              m_ListNextPartitionOffset.Add(partitionDiscByteOffset);
           }
           index += 16;
         }
@@ -569,9 +571,9 @@ namespace ReaderVMDK
                 end += 8;
                 long endLBA_Add = BitConverter.ToInt64(dataBuffer, end);
                 long starLBA_Add = temp.OffsetInSectors;
-                // GPT gives the first and last LBA. For example, 2048 and 206847 give 204799
-                // sectors, or 104857088 bytes.
-                temp.TotalSpace = (endLBA_Add - starLBA_Add) * 512;
+                // GPT gives the first and last LBA, both inclusive. For example, 2048 and 206847
+                // give 204800 sectors, or 104857600 bytes.
+                temp.TotalSpace = (endLBA_Add - starLBA_Add + 1) * 512;
                 temp.TotalSpace_KB = temp.TotalSpace / 1024;
                 temp.TotalSpace_MB = temp.TotalSpace_KB / 1024;
                 temp.TotalSpace_GB = temp.TotalSpace_MB / 1024;
@@ -658,8 +660,8 @@ namespace ReaderVMDK
     }
 
     /// <summary>
-    /// Variant without a header or sector mapping. Size is the last LBA in bytes minus the start
-    /// byte offset; for example, 206847 * 512 - 1048576 = 104857088.
+    /// Variant without a header or sector mapping. Size is the end of the last LBA in bytes minus
+    /// the start byte offset; for example, 206848 * 512 - 1048576 = 104857600.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private List<PartitionInfo> GetGPTEntries(PrinoVex.IO.SysReader sysStorageReaderInstance, byte[] dataBuffer)
@@ -697,7 +699,7 @@ namespace ReaderVMDK
                 temp.PartitionID.PartitionIdOrOffset = temp.Offset;
                 end += 8;
                 long endLBA_Add = BitConverter.ToInt64(dataBuffer, end);
-                temp.TotalSpace = (endLBA_Add * 512) - temp.Offset;
+                temp.TotalSpace = ((endLBA_Add + 1) * 512) - temp.Offset;
                 temp.TotalSpace_KB = temp.TotalSpace / 1024;
                 temp.TotalSpace_MB = temp.TotalSpace_KB / 1024;
                 temp.TotalSpace_GB = temp.TotalSpace_MB / 1024;
@@ -828,8 +830,9 @@ namespace ReaderVMDK
                 else
                 {
                   // When neither signature is found, an NTFS reader is still registered, without
-                  // partition information. Dictionary.Add throws on a key already present, and the
-                  // outer catch then ends the whole loop.
+                  // partition information, under a fresh GUID as the FAT readers are, so a second
+                  // such entry does not collide with the first one's key.
+                  partitionTable[i].PartitionID.ReaderId = Guid.NewGuid().ToString();
                   NTFSReader ntfsReader = new NTFSReader(this, partitionTable[i], SysReaderInstance);
                   fileSystemReaders.Add(partitionTable[i].PartitionID.ReaderId, ntfsReader);
                 }

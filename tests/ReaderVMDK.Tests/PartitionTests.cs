@@ -86,6 +86,60 @@ namespace ReaderVMDK.Tests
             }
         }
 
+        // The extended entry is followed, not ended on: each of the two disks lists its logical
+        // drives and the primary entries after it (at their physical offsets, after 128 sectors of
+        // metadata).
+        [Fact]
+        public void SparseExtendedListsLogicalsAndLaterPrimaries()
+        {
+            using (Host host = new Host(_images.Folder("sparse-extended")))
+            {
+                PartitionInfo[] partitions = host.Reader.GetPartitions().OrderBy(p => p.Offset).ToArray();
+
+                Assert.Equal(new[] { FileSystemType.NTFS, FileSystemType.NTFS, FileSystemType.FAT16_2, FileSystemType.NTFS, FileSystemType.NTFS }.SelectMany(t => new[] { t, t }), partitions.Select(p => p.FileSystemType));
+                Assert.Equal(new[] { 2048L, 45056, 67584, 100352, 116736 }.SelectMany(s => new[] { (128 + s) * 512, (128 + s) * 512 }), partitions.Select(p => p.Offset));
+                Assert.Equal(new[] { 20L, 10, 16, 8, 7 }.SelectMany(m => new[] { m << 20, m << 20 }), partitions.Select(p => p.TotalSpace));
+            }
+        }
+
+        // The table is read from an extent file shorter than the 32 MiB asked for.
+        [Fact]
+        public void TwoGbSparseWithFewGrainsListsPartitions()
+        {
+            using (Host host = new Host(_images.Folder("two-gb-small")))
+            {
+                Assert.Equal(new[] { FileSystemType.NTFS, FileSystemType.ExtendFAT }, host.Reader.GetPartitions().Select(p => p.FileSystemType));
+            }
+        }
+
+        // All four primary entries are read, the fourth after the extended slot.
+        [Fact]
+        public void TwoGbSparseListsFourthPrimaryEntry()
+        {
+            using (Host host = new Host(_images.Folder("two-gb-extended")))
+            {
+                PartitionInfo[] partitions = host.Reader.GetPartitions();
+
+                Assert.Equal(new[] { FileSystemType.NTFS, FileSystemType.ExtendedLBA, FileSystemType.NTFS, FileSystemType.NTFS }, partitions.Select(p => p.FileSystemType));
+                Assert.Equal((128 + 116736L) * 512, partitions[3].Offset);
+            }
+        }
+
+        // NTFS-typed entries without an NTFS boot sector get a reader each, and the FAT32 entry after
+        // them still gets its own.
+        [Fact]
+        public void UnformattedNtfsEntriesLeaveLaterReadersInPlace()
+        {
+            using (Host host = new Host(_images.Folder("unformatted-ntfs")))
+            {
+                PartitionInfo[] partitions = host.Reader.GetPartitions();
+
+                Assert.Equal(new[] { FileSystemType.NTFS, FileSystemType.NTFS, FileSystemType.ExtendFAT }, partitions.Select(p => p.FileSystemType));
+                Assert.All(partitions, p => Assert.True(VMDKReader.fileSystemReaders.ContainsKey(p.PartitionID.ReaderId)));
+                Assert.Equal(3, partitions.Select(p => p.PartitionID.ReaderId).Distinct().Count());
+            }
+        }
+
         [Theory]
         [InlineData("flat-gpt", 0)]
         [InlineData("sparse-gpt", 128 * 512)]
@@ -98,6 +152,8 @@ namespace ReaderVMDK.Tests
                 Assert.Equal(new[] { "NTFS data", "FAT data" }, partitions.Select(p => p.PartitionLabel));
                 Assert.Equal(new[] { FileSystemType.NTFS, FileSystemType.FAT32 }, partitions.Select(p => p.FileSystemType));
                 Assert.Equal(new[] { dataStart + 2048 * 512, dataStart + 43008 * 512 }, partitions.Select(p => p.Offset));
+                // The last LBA of an entry is inclusive.
+                Assert.Equal(new[] { 20L << 20, 42L << 20 }, partitions.Select(p => p.TotalSpace));
             }
         }
 

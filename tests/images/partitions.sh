@@ -17,6 +17,39 @@ flat_extended() {
     flat raw.img "$1"
 }
 
+# Four primary entries: NTFS 20 MiB at 2048, extended 0x0F at 43008 holding flat_extended's two
+# logical drives, then NTFS 8 MiB at 100352 and NTFS 7 MiB at 116736 after the extended slot.
+four_primaries() {
+    part_ntfs ntfs.img 20 2048 PRIMARY
+    part_ntfs logical.img 10 45056 LOGICAL
+    part_fat fat.img 16 16 FAT16VOL
+    part_ntfs third.img 8 100352 THIRD
+    part_ntfs fourth.img 7 116736 FOURTH
+    truncate -s 64M raw.img
+    printf 'label: dos\nraw.img1 : start=2048, size=40960, type=7\nraw.img2 : start=43008, size=57344, type=f\nraw.img3 : start=100352, size=16384, type=7\nraw.img4 : start=116736, type=7\nraw.img5 : start=45056, size=20480, type=7\nraw.img6 : start=67584, size=32768, type=e\n' | sfdisk -q raw.img
+    put raw.img ntfs.img 2048
+    put raw.img logical.img 45056
+    put raw.img fat.img 67584
+    put raw.img third.img 100352
+    put raw.img fourth.img 116736
+}
+# Two such disks in one folder.
+sparse_extended() {
+    four_primaries
+    sparse raw.img "$1"
+    qemu-img convert -S 0 -f raw -O vmdk -o subformat=monolithicSparse raw.img "$1/second.vmdk"
+}
+two_gb_extended() { four_primaries; qemu-img convert -S 0 -f raw -O vmdk -o subformat=twoGbMaxExtentSparse raw.img "$1/disk.vmdk"; }
+
+# Two NTFS-typed entries over unformatted space (as BitLocker volumes look), then FAT32.
+unformatted_ntfs() {
+    part_fat fat.img 43 32 FATVOL
+    truncate -s 64M raw.img
+    printf 'label: dos\nstart=2048, size=20480, type=7\nstart=22528, size=20480, type=7\nstart=43008, type=c\n' | sfdisk -q raw.img
+    put raw.img fat.img 43008
+    flat raw.img "$1"
+}
+
 # GPT: NTFS 20 MiB at 2048 named "NTFS data", FAT32 42 MiB at 43008 named "FAT data".
 gpt_raw() {
     part_ntfs ntfs.img 20 2048 NTFSVOL
@@ -37,6 +70,9 @@ two_gb_sparse() {
     printf 'start=131072, type=f\n' | sfdisk -q --append raw.img
     qemu-img convert -S 0 -f raw -O vmdk -o subformat=twoGbMaxExtentSparse raw.img "$1/disk.vmdk"
 }
+
+# The same disk with its zero grains left out, so the extent holds less than 32 MiB.
+two_gb_small() { mbr_ntfs_fat32; qemu-img convert -f raw -O vmdk -o subformat=twoGbMaxExtentSparse raw.img "$1/disk.vmdk"; }
 
 # Two subfolders with one disk each and nothing in the folder itself.
 subfolders() {
@@ -75,8 +111,12 @@ unsupported_deleted() {
 image flat-mbr flat_mbr
 image flat-extended flat_extended
 image flat-gpt flat_gpt
+image sparse-extended sparse_extended
+image two-gb-extended two_gb_extended
+image unformatted-ntfs unformatted_ntfs
 image sparse-gpt sparse_gpt
 image two-gb-sparse two_gb_sparse
+image two-gb-small two_gb_small
 image subfolders subfolders
 image not-vmdk not_vmdk
 image lost-partition lost_partition
