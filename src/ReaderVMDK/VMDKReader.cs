@@ -203,15 +203,10 @@ namespace ReaderVMDK
                         // file, because the folder listing does not change inside the loop.
                         ParentDescriptorFile = FindDescriptorFile(filesInfo);
 
-                        // This continue also bypasses the list reset at the end of the loop body,
-                        // so the entries parsed from this file remain in the lists while the next
-                        // file is read.
-                        if (fileInfo.FullName == ParentDescriptorFile)
-                            continue;
-
                         // The descriptor is parsed into the same lists, after any entries already
-                        // added from this file's own partial parse.
-                        if (ProcessDescriptorFile(ParentDescriptorFile))
+                        // added from this file's own partial parse. The descriptor itself is not
+                        // parsed again; the lists are reset at the end of the loop body either way.
+                        if (fileInfo.FullName != ParentDescriptorFile && ProcessDescriptorFile(ParentDescriptorFile))
                         {
                             foreach (var item in m_header)
                             {
@@ -255,9 +250,9 @@ namespace ReaderVMDK
                     if (extentFile == lstextentfiles[0])
                         continue;
 
-                    // This path must match FileInfo.FullName exactly. If FolderPath ends with a
-                    // separator or uses a different form, nothing is removed.
-                    string fullPath = FolderPath + "\\" + extentFile;
+                    // Built from the folder's full name, as FileInfo.FullName is, so it matches
+                    // whether FolderPath ends with a separator or not.
+                    string fullPath = Path.Combine(directoryInfo.FullName, extentFile);
 
                     if (m_VMDKFileinfoUnderFolder.ContainsKey(fullPath))
                         m_VMDKFileinfoUnderFolder.Remove(fullPath);
@@ -294,20 +289,20 @@ namespace ReaderVMDK
                 // is never tested for the sparse layout.
                 for (int iLoop = 0; iLoop < filesInfo.Length; iLoop++)
                 {
+                    // Each file starts from 0, so an offset found in an earlier sparse file is not
+                    // carried over.
+                    bootSectoroffsetInMonolithicSparseFile = 0;
                     // if the file is monolithic flat file with boot signature at the 511 , 512 position.
                     if (isMonolithicFlatFileType(filesInfo[iLoop].FullName))
                     {
                         ExtentDescriptor extentDesc = new ExtentDescriptor(ExtentAccess.ReadOnly, filesInfo[iLoop].Length, ExtentType.Flat, filesInfo[iLoop].Name, 0);
-                        // Insert at iLoop needs every earlier file to have added an extent.
-                        // Otherwise the index exceeds the list count, and the exception ends the
-                        // loop through the catch below.
-                        m_Extents.Insert(iLoop, extentDesc.SetOffset(extentDesc, bootSectoroffsetInMonolithicSparseFile));
+                        m_Extents.Add(extentDesc.SetOffset(extentDesc, bootSectoroffsetInMonolithicSparseFile));
                         diskType = DiskCreateType.MonolithicFlat;
                     }
                     else if (isMonolithicSparseFileType(filesInfo[iLoop].FullName, ref bootSectoroffsetInMonolithicSparseFile)) // File must contain VMDK signature
                     {
                         ExtentDescriptor extentDesc = new ExtentDescriptor(ExtentAccess.ReadOnly, filesInfo[iLoop].Length, ExtentType.Flat, filesInfo[iLoop].Name, 0);
-                        m_Extents.Insert(iLoop, extentDesc.SetOffset(extentDesc, bootSectoroffsetInMonolithicSparseFile));
+                        m_Extents.Add(extentDesc.SetOffset(extentDesc, bootSectoroffsetInMonolithicSparseFile));
                         diskType = DiskCreateType.MonolithicSparse;
                     }
                 }
@@ -552,7 +547,7 @@ namespace ReaderVMDK
                         currLine.StartsWith("RDONLY", StringComparison.Ordinal) ||
                         currLine.StartsWith("NOACCESS", StringComparison.Ordinal))
                         {
-                            bool existsextent = m_Extents.Any(x => x.FileName.ToString() == currLine);
+                            bool existsextent = m_Extents.Any(x => x.FileName == ExtentDescriptor.Parse(currLine).FileName);
 
                             if (!existsextent)
                             {
@@ -691,8 +686,8 @@ namespace ReaderVMDK
                         if (file == null)
                             file = new SysFile();
                         // Columns are read by position, so their order must match the query in the
-                        // data layer. A DBNull in any cast column throws, and the partly filled
-                        // file is still returned through the catch.
+                        // data layer. A DBNull in any cast column throws, and the catch then
+                        // returns null rather than the partly filled file.
                         file.ActualSize = (long)dr[0];
                         file.Attributes = (int)dr[1];
                         file.Created = (DateTime)dr[2];
@@ -737,6 +732,7 @@ namespace ReaderVMDK
             {
                 LoggerInstance.Error(ex.StackTrace);
                 LoggerInstance.Error(ex.Message);
+                file = null;
             }
 
             return file;
@@ -749,8 +745,8 @@ namespace ReaderVMDK
             {
                 foreach (DataRow dr in dt_AllDataRunAttributes.Tables[0].Rows)
                 {
-                    // When stopped or after an exception, the runs read so far are returned, not
-                    // an empty list.
+                    // When stopped, the runs read so far are returned, not an empty list; after
+                    // an exception, null, so no file is read from part of its runs.
                     if (_isStopGetFolderObjects)
                     {
                         break;
@@ -774,6 +770,7 @@ namespace ReaderVMDK
             {
                 LoggerInstance.Error(ex.StackTrace);
                 LoggerInstance.Error(ex.Message);
+                lstDataRuns = null;
             }
             return lstDataRuns;
         }
