@@ -74,6 +74,10 @@ namespace Storage.Dynamic.MBR
                     PartitionInfo partitionInfo = null;
 
                     List<ComponentRecord> componentRecordsRelatedToVolume = VolumeManagerDatabase.FindComponentsByVolumeID(volumeRecord.Id, componentRecords);
+                    // A volume without components has nothing to list; the volumes after it are
+                    // still read.
+                    if (componentRecordsRelatedToVolume.Count == 0)
+                        continue;
                     // A volume with exactly one component only gets the extents that belong to
                     // that component.
                     if (componentRecordsRelatedToVolume.Count == 1)
@@ -87,9 +91,7 @@ namespace Storage.Dynamic.MBR
                         //It is for Spanned volume
                         var componentRecord = componentRecordsRelatedToVolume[0];
                         // With more than one component, only the first component is used and it
-                        // gets the full extent list. A volume with no components throws on the
-                        // index above, and the catch below then returns the partitions gathered so
-                        // far.
+                        // gets the full extent list.
                         GetVolume(volumeRecord, componentRecord, extentRecords, diskReordList, privateHeader, ref partitionInfo, ref _partitionOffsets, ref partitionTable, sysStorageReaderInstance);
                     }
                 }
@@ -147,6 +149,8 @@ namespace Storage.Dynamic.MBR
                     PartitionInfo partitionInfo = null;
 
                     List<ComponentRecord> componentRecordsRelatedToVolume = VolumeManagerDatabase.FindComponentsByVolumeID(volumeRecord.Id, componentRecords);
+                    if (componentRecordsRelatedToVolume.Count == 0)
+                        continue;
                     if (componentRecordsRelatedToVolume.Count == 1)
                     {
                         var componentRecord = componentRecordsRelatedToVolume[0];

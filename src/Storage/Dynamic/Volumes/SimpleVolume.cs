@@ -46,7 +46,7 @@ namespace Storage.Dynamic.Volumes
         // "Disk1-01" names the one-based disk; an extent on another physical device is left out.
         if (extentRecord.Name.StartsWith("Disk") && extentRecord.Name.Length > 5 && sysStorageReaderInstance is SysStorageReader)
         {
-          if ((sysStorageReaderInstance as SysStorageReader).storageDeviceNumber.DeviceNumber != int.Parse(extentRecord.Name[4].ToString()) - 1)
+          if ((sysStorageReaderInstance as SysStorageReader).storageDeviceNumber.DeviceNumber != int.Parse(extentRecord.Name.Substring(4, extentRecord.Name.IndexOf('-') - 4)) - 1)
             return;
         }
       }

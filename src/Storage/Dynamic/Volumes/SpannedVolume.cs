@@ -26,7 +26,8 @@ namespace Storage.Dynamic.Volumes
                                      PrivateHeader privateHeader, ref PartitionInfo PartitionInfo, ref HashSet<long> _partitionOffsets,
                                      ref List<PartitionInfo> partitionTable, ISysReader sysStorageReaderInstance)
     {
-      long TotalSpace = 0;
+      // Every entry gets the volume's size, the sum of its extents.
+      long TotalSpace = extentRecords.Sum(extent => (long)extent.SizeLBA) * 512;
       foreach (ExtentRecord extentRecord in extentRecords)
       {
         PartitionInfo = new PartitionInfo();
@@ -45,7 +46,7 @@ namespace Storage.Dynamic.Volumes
         // takes its own start sector.
         if (PartitionInfo.OffsetInSectors == 0)
           PartitionInfo.OffsetInSectors = Sector;
-        TotalSpace = (long)extentRecord.SizeLBA * 512;
+        PartitionInfo.TotalSpace = TotalSpace;
         PartitionInfo.Offset = PartitionInfo.OffsetInSectors * 512;
         PartitionInfo.PartitionID.PartitionIdOrOffset = PartitionInfo.Offset;
         PartitionInfo.BootSector = sysStorageReaderInstance.ReadSectors(PartitionInfo.OffsetInSectors, 1);
@@ -54,11 +55,11 @@ namespace Storage.Dynamic.Volumes
         {
           try
           {
-            // Names like "Disk1..." give a one-based digit at index 4; a name of "Disk1" alone
-            // (length 5) is skipped.
+            // Names like "Disk1-01" give the one-based disk number between "Disk" and the
+            // dash; a name of "Disk1" alone (length 5) is skipped.
             if (extentRecord.Name.StartsWith("Disk") && extentRecord.Name.Length > 5)
             {
-              int deviceNumber = int.Parse(extentRecord.Name[4].ToString());
+              int deviceNumber = int.Parse(extentRecord.Name.Substring(4, extentRecord.Name.IndexOf('-') - 4));
               deviceNumber--;
               if (sysStorageReaderInstance is SysStorageReader)
               {
@@ -82,9 +83,6 @@ namespace Storage.Dynamic.Volumes
           }
         }
       }
-      // Only the last PartitionInfo gets this size, and it is the size of the last extent, not a
-      // sum.
-      PartitionInfo.TotalSpace = TotalSpace;
     }
   }
 }

@@ -29,6 +29,8 @@ namespace Storage.Dynamic.Volumes
       // Only extents whose component ID matches this record are used; an empty match leaves the
       // ref output unchanged.
       List<ExtentRecord> RelavantExtentRecords = ComponentRecord.FindExtentsByComponentID(componentRecord.Id, extentRecords);
+      // Every entry gets the volume's size, the sum of its extents.
+      TotalSpace = RelavantExtentRecords.Sum(extent => (long)extent.SizeLBA) * 512;
       foreach (ExtentRecord extentRecord in RelavantExtentRecords)
       {
         PartitionInfo = new PartitionInfo();
@@ -44,7 +46,7 @@ namespace Storage.Dynamic.Volumes
         // LBA offset.
         long Sector = b + (RelativeOffset * 512) / c;
         PartitionInfo.OffsetInSectors = Sector;
-        TotalSpace = (long)extentRecord.SizeLBA * 512;
+        PartitionInfo.TotalSpace = TotalSpace;
         PartitionInfo.Offset = PartitionInfo.OffsetInSectors * 512;
         PartitionInfo.PartitionID.PartitionIdOrOffset = PartitionInfo.Offset;
         PartitionInfo.BootSector = sysStorageReaderInstance.ReadSectors(PartitionInfo.OffsetInSectors, 1);
@@ -55,9 +57,9 @@ namespace Storage.Dynamic.Volumes
           {
             if (extentRecord.Name.StartsWith("Disk") && extentRecord.Name.Length > 5)
             {
-              // One digit at index 4 gives the disk number; it is made zero-based to compare with
-              // the reader's device number.
-              int deviceNumber = int.Parse(extentRecord.Name[4].ToString());
+              // The number between "Disk" and the dash gives the disk; it is made zero-based to
+              // compare with the reader's device number.
+              int deviceNumber = int.Parse(extentRecord.Name.Substring(4, extentRecord.Name.IndexOf('-') - 4));
               deviceNumber--;
               if (sysStorageReaderInstance is SysStorageReader)
               {
@@ -82,9 +84,6 @@ namespace Storage.Dynamic.Volumes
           }
         }
       }
-      // Only the last extent's size is stored, on the last PartitionInfo built; an empty extent
-      // list leaves TotalSpace at 0.
-      PartitionInfo.TotalSpace = TotalSpace;
     }
   }
 }
