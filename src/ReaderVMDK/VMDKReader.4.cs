@@ -39,8 +39,8 @@ namespace ReaderVMDK
             // Offset is cast to ulong, so only a non-negative offset can match.
             Utilities.LittleEndianWriter.WriteUInt64(diskOffset, 4, (ulong)currentPartitionInfo.Offset);
 
-            // Open the subkey
-            Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\MountedDevices");
+            // Open the subkey; it is closed when the method returns.
+            using Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\MountedDevices");
 
             // Read all values in the sub key:
             foreach (string strValueName in key.GetValueNames())
@@ -85,11 +85,14 @@ namespace ReaderVMDK
                             {
                                 UInt16 NO_ERROR = 234;
                                 // When the first call fails with last error 234, it is repeated
-                                // once with a buffer of the size the first call reported.
+                                // once with a buffer of the size the first call reported, and its
+                                // paths are appended as above.
                                 if (System.Runtime.InteropServices.Marshal.GetLastWin32Error() == NO_ERROR)
                                 {
                                     pathNames = new string('\0', (int)size);
                                     bIsRetriveDriveLetterSuccessful = DLLImportClass.GetVolumePathNamesForVolumeNameW(volumeName, pathNames, (uint)pathNames.Length, ref size);
+                                    if (bIsRetriveDriveLetterSuccessful)
+                                        currentPartitionInfo.PartitionLabel += "(" + pathNames.Substring(0, (int)size) + ")";
                                 }
                             }
                             // The search stops at the first matching value named \??\Volume.
@@ -198,6 +201,10 @@ namespace ReaderVMDK
                 {
                     iOffset = 32;
                     lSize = BitConverter.ToInt32(p_byteDataBuffer, iOffset);
+                    // A volume of fewer than 65536 sectors keeps its count in the 16-bit field at
+                    // bytes 19-20 and leaves the 32-bit one zero.
+                    if (lSize == 0)
+                        lSize = BitConverter.ToUInt16(p_byteDataBuffer, 19);
                 }
                 // Every type is scaled by a fixed 512 bytes per sector, whatever sector size the
                 // boot sector declares.
@@ -848,7 +855,9 @@ namespace ReaderVMDK
             }
             catch (System.Exception ex)
             {
-                // An exception ends the pass silently, and folders still pending are not reported.
+                // An exception ends the pass; it is logged, and folders still pending are not
+                // reported.
+                LoggerInstance.Error(ex);
                 result = false;
             }
             return result;
