@@ -27,6 +27,7 @@ namespace ReaderVMDK.Tests
         private static readonly Dictionary<string, string> Written = new Dictionary<string, string>
         {
             { "BMP", "picture.bmp" }, { "WAV", "tone.wav" }, { "JPEG", "photo.jpg" }, { "MP3", "silence.mp3" }, { "DOCX", "letter.docx" },
+            { "DOC", "report.doc" },
         };
 
         [Fact]
@@ -155,6 +156,12 @@ namespace ReaderVMDK.Tests
         [InlineData("PST", "2142444E 00000000 534D", 184, "204E0000", 20000)]
         [InlineData("JPEG", "FFD8FFE00010", 3000, "FFD9", 3002)]
         [InlineData("MP3", "FFFB90C4", 417, "FFFB90C4", 2 * 417)]
+        [InlineData("MP3", "FFF380C4", 208, "FFF380C4", 2 * 208)]
+        [InlineData("MP3", "494433 0300 00 00001F74", 4094, "FFFB90C4", 4094 + 417)]
+        [InlineData("RA", "2E7261FD", 16, "EA60 00000000 0000 6C00 6C7063", 31)]
+        // 110 FAT sectors: the last is listed in the DIFAT sector (sector 0, all zeros), is sector
+        // 0 itself and marks all its 128 sectors used.
+        [InlineData("OfficeRawFile", "D0CF11E0A1B11AE1", 44, "6E000000", (110 * 128 + 1) * 512)]
         public void CarvedFileSizeComesFromItsHeaderOrTrailer(string type, string header, int at, string bytes, long expectedSize)
         {
             byte[] disk = new byte[64 * 1024];
@@ -167,6 +174,18 @@ namespace ReaderVMDK.Tests
             DataRunAttribute run = Assert.Single((List<DataRunAttribute>)file.VMReaderStream);
             Assert.Equal(1024, run.VCNOffset);
             Assert.Equal(expectedSize, run.ClusterLength);
+        }
+
+        [Fact]
+        public void MP3FrameRunningPastTheDiskEndEndsTheWalk()
+        {
+            // The one frame starts 100 bytes before the end: the next cluster cannot be read.
+            byte[] disk = new byte[8 * 1024];
+            Hex("FFFB90C4").CopyTo(disk, disk.Length - 100);
+
+            SysFile file = Carve(disk, disk.Length - 100, (int)FileType.MP3, out _);
+
+            Assert.Equal(417, file.ActualSize);
         }
 
         [Theory]

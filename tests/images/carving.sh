@@ -1,8 +1,9 @@
-# Raw carving (J12): 64 MiB of random bytes (fixed seed) holding a BMP, a WAV, a JPEG, an MP3 and
-# a DOCX at 1024-byte-aligned offsets, behind a twoGbMaxExtentFlat descriptor (a createType the
-# reader does not handle). The files written are kept beside the disk (the reader reads *.vmdk only).
+# Raw carving (J12): 64 MiB of random bytes (fixed seed) holding a BMP, a WAV, a JPEG, an MP3, a
+# DOCX and a Word 97-2003 DOC at 1024-byte-aligned offsets, behind a twoGbMaxExtentFlat descriptor
+# (a createType the reader does not handle). The files written are kept beside the disk (the
+# reader reads *.vmdk only).
 
-# carved_files FOLDER: writes the five files, by the formats' own layouts, into FOLDER.
+# carved_files FOLDER: writes the six files, by the formats' own layouts, into FOLDER.
 carved_files() { python3 - "$1" <<'PY'
 import io, math, struct, sys, wave, zipfile
 out = sys.argv[1]
@@ -56,6 +57,29 @@ with zipfile.ZipFile(buffer, 'w', zipfile.ZIP_DEFLATED) as z:
     z.writestr('_rels/.rels', '<?xml version="1.0" encoding="UTF-8"?><Relationships xmlns="http://schemas.openxmlformats.org/package/2006/relationships"><Relationship Id="rId1" Type="http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument" Target="word/document.xml"/></Relationships>')
     z.writestr('word/document.xml', '<?xml version="1.0" encoding="UTF-8"?><w:document xmlns:w="http://schemas.openxmlformats.org/wordprocessingml/2006/main"><w:body><w:p><w:r><w:t>Carved from raw data.</w:t></w:r></w:p></w:body></w:document>')
 save('letter.docx', buffer.getvalue())
+
+# DOC: a version 3 compound file (MS-CFB 2.2-2.6), 512-byte sectors: 0 the FAT, 1 the directory,
+# 2-9 the SummaryInformation property set (MS-OLEPS 2.20-2.21; code page, author, last author and
+# application name), 10-19 a WordDocument stream. Both streams are 4096 bytes or more, so no mini
+# stream.
+def lpstr(text): text = text.encode() + b'\0'; return struct.pack('<II', 0x1E, len(text)) + text.ljust(-(-len(text) // 4) * 4, b'\0')
+values = [(1, struct.pack('<II', 2, 1252)), (4, lpstr('Carver')), (8, lpstr('Carver')), (0x12, lpstr('Microsoft Office Word'))]
+pairs, body = b'', b''
+for pid, value in values:
+    pairs += struct.pack('<II', pid, 8 + 8 * len(values) + len(body)); body += value
+section = struct.pack('<II', 8 + len(pairs) + len(body), len(values)) + pairs + body
+summary = (struct.pack('<HHI16sI', 0xFFFE, 0, 0x20006, bytes(16), 1) + bytes.fromhex('E0859FF2F94F6810AB9108002B27B3D9')
+           + struct.pack('<I', 48) + section).ljust(4096, b'\0')
+word = b'\xec\xa5' + (b'Carved from raw data, Word 97-2003. ' * 139)[:4998]
+def entry(name, kind, right, child, start, size):
+    name = name.encode('utf-16-le')
+    return struct.pack('<64sHBBiii16sI16siI', name, len(name) + 2, kind, 1, -1, right, child, bytes(16), 0, bytes(16), start, size) + bytes(4)
+directory = entry('Root Entry', 5, -1, 1, -2, 0) + entry('WordDocument', 2, 2, -1, 10, len(word)) + entry('\x05SummaryInformation', 2, -1, -1, 2, len(summary)) + bytes(128)
+fat = [0xFFFFFFFD, 0xFFFFFFFE] + list(range(3, 10)) + [0xFFFFFFFE] + list(range(11, 20)) + [0xFFFFFFFE]
+fat = struct.pack('<128I', *(fat + [0xFFFFFFFF] * (128 - len(fat))))
+header = (bytes.fromhex('D0CF11E0A1B11AE1') + bytes(16) + struct.pack('<HHHHH6xIIIIIIIII', 0x3E, 3, 0xFFFE, 9, 6, 0, 1, 1, 0, 4096, 0xFFFFFFFE, 0, 0xFFFFFFFE, 0)
+          + struct.pack('<109I', 0, *([0xFFFFFFFF] * 108)))
+save('report.doc', header + fat + directory + summary + word.ljust(5120, b'\0'))
 PY
 }
 
@@ -64,7 +88,7 @@ PY
 raw_carving() {
     carved_files "$1"
     python3 -c "import random, sys; sys.stdout.buffer.write(random.Random(12).randbytes(64 << 20))" > raw.img
-    for entry in picture.bmp:1025 tone.wav:5121 photo.jpg:32766 silence.mp3:40961 letter.docx:50177; do
+    for entry in picture.bmp:1025 tone.wav:5121 photo.jpg:32766 silence.mp3:40961 letter.docx:50177 report.doc:57345; do
         dd if="$1/${entry%%:*}" of=raw.img bs=1024 seek="${entry##*:}" conv=notrunc status=none
     done
     qemu-img convert -f raw -O vmdk -o subformat=twoGbMaxExtentFlat raw.img "$1/disk.vmdk"

@@ -388,14 +388,16 @@ namespace PrinoVex.Storage {
             bool l_boolReadNextCluster = false;
             int l_intSignatureOffset = 0;
             int l_intOffsetInNextFrame = 0;
+            int l_intTagSize = 0;
 
             l_boolDerivedMP3FileSize = p_sysStorageInstance.Read(out l_longDataBuffer, p_longOffset, (int)p_longClusterSize);
 
             if (l_boolDerivedMP3FileSize) {
-                // An ID3v2 tag at the start moves the first frame search past its 10-byte header.
-                // The tag body itself is not skipped.
+                // An ID3v2 tag at the start (ID3v2.4 3.1) moves the first frame search past the
+                // whole tag: its 10-byte header, its sync-safe size and a footer if flagged.
                 if (l_longDataBuffer[0] == 'I' && l_longDataBuffer[1] == 'D' && l_longDataBuffer[2] == '3') { // Indicates presence of ID3V2 Header
-                    l_intSignatureOffset = 10;
+                    l_intTagSize = 10 + ((l_longDataBuffer[6] << 21) | (l_longDataBuffer[7] << 14) | (l_longDataBuffer[8] << 7) | l_longDataBuffer[9]) + ((l_longDataBuffer[5] & 0x10) != 0 ? 10 : 0);
+                    l_intSignatureOffset = l_intTagSize;
                 }
 
             }
@@ -412,15 +414,28 @@ namespace PrinoVex.Storage {
                     // not scanned again as a new file start.
                     p_longOffset = p_longOffset + p_longClusterSize;
                     l_boolDerivedMP3FileSize = p_sysStorageInstance.Read(out l_longDataBuffer, p_longOffset, (int)p_longClusterSize);
+                    // Set again below from the cluster just read; a failed read (past the disk's
+                    // end) leaves it cleared and ends the loop.
+                    l_boolReadNextCluster = false;
                     if (p_hashAllProcessedDiskOffsets == null)
                         p_hashAllProcessedDiskOffsets = new HashSet<long>();
                     if (!p_hashAllProcessedDiskOffsets.Contains(p_longOffset))
                         p_hashAllProcessedDiskOffsets.Add(p_longOffset);
                 }
-                if (l_boolDerivedMP3FileSize) {
+                if (l_boolDerivedMP3FileSize && l_intSignatureOffset > 0 && l_intSignatureOffset >= l_longDataBuffer.Length - 2) {
+                    // A frame header cut by the buffer's end, or a tag that ends past it, is read
+                    // from the next buffer, which then starts where it does.
+                    p_longOffset += l_intSignatureOffset - p_longClusterSize;
+                    l_intSignatureOffset = 0;
+                    l_boolReadNextCluster = true;
+                }
+                else if (l_boolDerivedMP3FileSize) {
                     l_boolDerivedMP3FileSize = ReadMP3Frames(ref l_longDataBuffer, out l_boolReadNextCluster, ref l_intSignatureOffset, ref l_intOffsetInNextFrame, ref p_RawDataEndOffset);
                 }
             }
+            // The tag counts into the size once a frame has been found after it.
+            if (p_RawDataEndOffset != -1)
+                p_RawDataEndOffset += l_intTagSize;
             return l_boolDerivedMP3FileSize;
         }
 
@@ -467,10 +482,12 @@ namespace PrinoVex.Storage {
                         if (paddingBit == 0) {
                             //The length of the frame, including header, in bytes:  
                             //FrameLengthInBytes = 144 * BitRate / SampleRate + PaddingBit         
-                            l_intFrameSize = ((144 * (bitRateIndex * 1000)) / samplingRateFrequencyIndex);
+                            //(72 for MPEG-2, whose frames hold half the samples; copyrightBit is the
+                            //version bit, 1 for MPEG-1)
+                            l_intFrameSize = (((copyrightBit == 1 ? 144 : 72) * (bitRateIndex * 1000)) / samplingRateFrequencyIndex);
                         }
                         else {
-                            l_intFrameSize = ((144 * (bitRateIndex * 1000)) / samplingRateFrequencyIndex) + paddingBit;
+                            l_intFrameSize = (((copyrightBit == 1 ? 144 : 72) * (bitRateIndex * 1000)) / samplingRateFrequencyIndex) + paddingBit;
                         }
                         // A frame that reaches or passes the buffer end carries its remainder into
                         // the next cluster. The next search starts that many bytes into the new
@@ -1153,7 +1170,7 @@ namespace PrinoVex.Storage {
                     l_intIndex = l_intIndex + 4;
                     // The size grows by one for every byte scanned before the end pattern. Running
                     // off the buffer throws, and the catch then returns false.
-                    while (f_byteDataBuffer[l_intIndex] != 0x6C && f_byteDataBuffer[l_intIndex + 1] != 0x70 && f_byteDataBuffer[l_intIndex + 2] != 0x63)
+                    while (!(f_byteDataBuffer[l_intIndex] == 0x6C && f_byteDataBuffer[l_intIndex + 1] == 0x70 && f_byteDataBuffer[l_intIndex + 2] == 0x63))
                     {
                         f_longFileSizeInBytes += 1;
                         l_intIndex += 1;
@@ -1311,12 +1328,15 @@ namespace PrinoVex.Storage {
             string l_strAuthorForName = string.Join("_", (l_strFileAuthor ?? string.Empty).Split(Path.GetInvalidFileNameChars()));
             p_objFileFromRaw.Name = l_strAuthorForName + (S_intRawFilesIterator++).ToString() + "." + extension.ToLower();
 
-            // The end offset is left at 0 by the reader, so this path builds no data runs here.
+            // The reader gives the end as a disk position, as the OOXML path has it. A file whose
+            // FAT could not be read has no end and is not carved.
+            l_boolIsFileFound = l_boolIsFileFound && f_longRawDataEnd > p_longOffset &&
+                ConvertRawDataClusterToDataRuns(p_objFileFromRaw, p_longOffset, f_longRawDataEnd, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
             return l_boolIsFileFound;
         }
 
         /// <summary>
-        /// Function to Read Properties (Author, Application Name) from Raw Office 97-2003 File
+        /// Function to Read Properties (Author, Application Name) and the end of a Raw Office 97-2003 File
         /// </summary>
         /// <param name="p_intOffset"></param>
         /// <param name="p_longClusterSize"></param>
@@ -1352,6 +1372,25 @@ namespace PrinoVex.Storage {
                     PropertySetStreamOffset += p_intOffset;
 
                     ParsePropertySetStream(p_sysStorageReaderInstance, PropertySetStreamOffset, l_longPropertyStreamLength, out p_strFileAuthor, out p_strOfficeApp);
+
+                    // The file ends with the last sector its last FAT sector marks used (MS-CFB
+                    // 2.2-2.5). Sectors are 4096 bytes in version 4 and 512 in version 3. FAT
+                    // sectors are listed from byte 76 of the header, 109 of them, then in DIFAT
+                    // sectors whose last 4 bytes give the next DIFAT sector.
+                    int l_intSectorSize = l_byteDataBuffer[26] == 4 ? 4096 : 512;
+                    int l_intLastFATSector = BitConverter.ToInt32(l_byteDataBuffer, 44) - 1;
+                    int l_intEntry = 76 + 4 * l_intLastFATSector, l_intEntriesEnd = 512, l_intNextDIFAT = 68;
+                    byte[] l_byteSector = l_byteDataBuffer;
+                    while (l_intEntry >= l_intEntriesEnd) {
+                        l_intEntry -= l_intEntriesEnd;
+                        p_sysStorageReaderInstance.Read(out l_byteSector, p_intOffset + (BitConverter.ToUInt32(l_byteSector, l_intNextDIFAT) + 1L) * l_intSectorSize, l_intSectorSize);
+                        l_intEntriesEnd = l_intNextDIFAT = l_intSectorSize - 4;
+                    }
+                    p_sysStorageReaderInstance.Read(out l_byteSector, p_intOffset + (BitConverter.ToUInt32(l_byteSector, l_intEntry) + 1L) * l_intSectorSize, l_intSectorSize);
+                    int l_intLastUsed = l_intSectorSize / 4 - 1;
+                    while (l_intLastUsed > 0 && BitConverter.ToUInt32(l_byteSector, 4 * l_intLastUsed) == 0xFFFFFFFF)
+                        l_intLastUsed--;
+                    p_longRawDataEndOffset = p_intOffset + ((long)l_intLastFATSector * (l_intSectorSize / 4) + l_intLastUsed + 2) * l_intSectorSize;
 
                     l_boolIsOffice97_2003FileFound = true;
                 }
@@ -1444,13 +1483,10 @@ namespace PrinoVex.Storage {
                         break;
                     }
                     else if (l_byteDataBuffer[l_intIndex] == 0x04 && l_byteDataBuffer[l_intIndex + 1] == 0x00 && l_byteDataBuffer[l_intIndex + 2] == 0x00 && l_byteDataBuffer[l_intIndex + 3] == 0x00) {
-                        l_intIndex += 4;
-                        l_intPropertyValueOffset = BitConverter.ToInt32(l_byteDataBuffer, l_intIndex);
+                        l_intPropertyValueOffset = BitConverter.ToInt32(l_byteDataBuffer, l_intIndex + 4);
                         ReadPropertyValue(ref l_byteDataBuffer, l_intPropertyOffset, l_intPropertyValueOffset, out p_strAuthor);
-                        l_intIndex += 4;
                     }
-                    // Each identifier and offset pair takes 8 bytes. The extra 4-byte steps inside
-                    // the branches move past an entry's two fields.
+                    // Each identifier and offset pair takes 8 bytes.
                     l_intIndex += 8;
                 }
                 l_boolParsePropertySetStream = true;
