@@ -208,7 +208,7 @@ namespace ReaderVMDK
             currentPartitionInfo.BytesPerCluster = currentPartitionInfo.BytesPerSectors *
                                                    currentPartitionInfo.SectorsPerCluster;
             _currentPartitionInfo = currentPartitionInfo;
-            // This always returns false, even though the structure is filled in.
+            isRetStructGenerated = true;
             return isRetStructGenerated;
         }
 
@@ -248,6 +248,8 @@ namespace ReaderVMDK
             _count = 0;
             _currentBytesRead = 0;
             _mftNodeNumber = uint.MaxValue;
+            // The folders are gone, so the next scan raises its Raw Files folder again.
+            m_boolIsRawFilesNodeCreated = false;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -451,7 +453,7 @@ namespace ReaderVMDK
                                 ParentSysFolder = _allFolders[ParentSysFolder.ParentFolderID][ParentSysFolder.ParentFolderID] as SysFolder;
                             else
                             {
-                                parentDirIndexNode.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + "(" + CurrentPartitionInfo.PartitionLetter + ")" + @"\" + ParentSysFolder.FolderPath + @"\" + currentSysFile.Name;
+                                currentSysFile.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + "(" + CurrentPartitionInfo.PartitionLetter + ")" + @"\" + ParentSysFolder.FolderPath + @"\" + currentSysFile.Name;
                                 break;
                             }
                         }

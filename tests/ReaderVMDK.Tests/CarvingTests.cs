@@ -59,6 +59,12 @@ namespace ReaderVMDK.Tests
                     foreach (SysFolder type in host.Folders.Where(f => f.FolderID.FolderNodeNumber < -2).ToList())
                         host.Reader.GetFolderFiles(type.FolderID, type.FolderPath);
                     Assert.Equal(Written.Keys, host.Files.Select(f => Path.GetExtension(f.Name).Substring(1).ToUpper()));
+
+                    // A scan of all partitions carves again with the same reader, which raises its
+                    // Raw Files folder again: each file is found under its type folder once more.
+                    host.Files.Clear();
+                    host.Reader.Scan(new FSReaderScanParams { ScanType = ScanType.FullScan });
+                    Assert.Equal(Written.Keys, host.Files.Select(f => Path.GetExtension(f.Name).Substring(1).ToUpper()));
                 }
                 finally
                 {
