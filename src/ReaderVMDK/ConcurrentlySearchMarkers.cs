@@ -25,32 +25,35 @@ namespace ReaderVMDK
         public void ReadPartitionMarker(CancellationTokenSource p_cancelToken)
         {
             byte[] ntfsFileSystemMarker = { (byte)0xEB, (byte)0x52, (byte)0x90, (byte)0x4E, (byte)0x54, (byte)0x46, (byte)0x53, (byte)0x20 };
-            byte[] fat16MarkerBytes = { 0x20, 0x20, 0x46, 0x42, 0x54, 0x31, 0x36, 0x20 };
-            byte[] fat32MarkerBytes = { 0x20, 0x20, 0x46, 0x42, 0x54, 0x33, 0x32, 0x20 };
+            // "  FAT16 " and "  FAT32 ": the end of the volume label and the file-system type,
+            // 52 and 80 bytes into a FAT16 and a FAT32 boot sector.
+            byte[] fat16MarkerBytes = { 0x20, 0x20, 0x46, 0x41, 0x54, 0x31, 0x36, 0x20 };
+            byte[] fat32MarkerBytes = { 0x20, 0x20, 0x46, 0x41, 0x54, 0x33, 0x32, 0x20 };
 
             byte[] signatureBytes = { (byte)0x55, (byte)0xAA };
 
             int signatureSize = 512;
             byte[] block = null;
 
-            // Reads go in chunks of this size. bytesToRead tracks where the current chunk ends,
-            // counted from offset zero.
-            int blockSize = 1024 * 1024;
+            // Reads go in chunks of this size, or in one chunk as long as a shorter range.
+            // bytesToRead tracks where the current chunk ends in the file.
+            int blockSize = (int)Math.Min(1024 * 1024, m_EndOffset - m_StartOffset);
             Int64 currOffset = m_StartOffset;
-            Int64 bytesToRead = blockSize;
+            Int64 bytesToRead = m_StartOffset + blockSize;
 
             PrinoVex.IO.SysReader reader = new PrinoVex.IO.SysReader(m_FilePath);
             try
             {
                 reader.Open();
-                while (m_EndOffset >= bytesToRead)
+                while (currOffset < m_EndOffset && !p_cancelToken.IsCancellationRequested)
                 {
-                    reader.Read(out block, currOffset, blockSize);
-                    // Stopping 512 bytes before the end keeps every 8-byte comparison at idx
-                    // inside the block.
-                    for (int idx = 0; idx + signatureSize < block.Length; idx++)
+                    // One sector more than the chunk is read, so a sector starting in the chunk's
+                    // last 512 bytes is whole; the next chunk starts at the chunk's end.
+                    reader.Read(out block, currOffset, blockSize + signatureSize);
+                    for (int idx = 0; idx < blockSize && idx + signatureSize <= block.Length; idx++)
                     {
-                        if (block[510] == signatureBytes[0] && block[511] == signatureBytes[1])
+                        // The boot signature closes the 512-byte sector that starts at idx.
+                        if (block[idx + 510] == signatureBytes[0] && block[idx + 511] == signatureBytes[1])
                         {
                             if (block[idx] == ntfsFileSystemMarker[0] && block[idx + 1] == ntfsFileSystemMarker[1] &&
                             block[idx + 2] == ntfsFileSystemMarker[2] && block[idx + 3] == ntfsFileSystemMarker[3] &&
@@ -59,41 +62,42 @@ namespace ReaderVMDK
                             {
                                 // idx is relative to the chunk, so adding currOffset gives the
                                 // offset within the image file.
-                                m_NTFSOffset.Add(idx + currOffset);
+                                m_NTFSOffset.Add(idx + currOffset, p_cancelToken.Token);
                             }
 
-                            if (block[idx] == fat16MarkerBytes[0] && block[idx + 1] == fat16MarkerBytes[1] &&
-                            block[idx + 2] == fat16MarkerBytes[2] && block[idx + 3] == fat16MarkerBytes[3] &&
-                            block[idx + 4] == fat16MarkerBytes[4] && block[idx + 5] == fat16MarkerBytes[5] &&
-                            block[idx + 6] == fat16MarkerBytes[6] && block[idx + 7] == fat16MarkerBytes[7])
+                            if (block[idx + 52] == fat16MarkerBytes[0] && block[idx + 53] == fat16MarkerBytes[1] &&
+                            block[idx + 54] == fat16MarkerBytes[2] && block[idx + 55] == fat16MarkerBytes[3] &&
+                            block[idx + 56] == fat16MarkerBytes[4] && block[idx + 57] == fat16MarkerBytes[5] &&
+                            block[idx + 58] == fat16MarkerBytes[6] && block[idx + 59] == fat16MarkerBytes[7])
                             {
-                                m_FAT16Offset.Add(idx + currOffset);
+                                m_FAT16Offset.Add(idx + currOffset, p_cancelToken.Token);
                             }
 
-                            if (block[idx] == fat32MarkerBytes[0] && block[idx + 1] == fat32MarkerBytes[1] &&
-                            block[idx + 2] == fat32MarkerBytes[2] && block[idx + 3] == fat32MarkerBytes[3] &&
-                            block[idx + 4] == fat32MarkerBytes[4] && block[idx + 5] == fat32MarkerBytes[5] &&
-                            block[idx + 6] == fat32MarkerBytes[6] && block[idx + 7] == fat32MarkerBytes[7])
+                            if (block[idx + 80] == fat32MarkerBytes[0] && block[idx + 81] == fat32MarkerBytes[1] &&
+                            block[idx + 82] == fat32MarkerBytes[2] && block[idx + 83] == fat32MarkerBytes[3] &&
+                            block[idx + 84] == fat32MarkerBytes[4] && block[idx + 85] == fat32MarkerBytes[5] &&
+                            block[idx + 86] == fat32MarkerBytes[6] && block[idx + 87] == fat32MarkerBytes[7])
                             {
-                                m_FAT32Offset.Add(idx + currOffset);
+                                m_FAT32Offset.Add(idx + currOffset, p_cancelToken.Token);
                             }
                         }
                     }
                     currOffset += blockSize;
                     bytesToRead += blockSize;
                     // Shrinks the final read so it ends at m_EndOffset. With 1 MiB chunks starting
-                    // at 0 and an end of 2.5 MiB, the third read takes 0.5 MiB at 2 MiB.
+                    // at 0 and an end of 2.25 MiB, the third read takes 0.25 MiB at 2 MiB.
                     if (bytesToRead > m_EndOffset)
                     {
                         if (currOffset > m_EndOffset) break;
-                        var temp = bytesToRead - m_EndOffset;
+                        var temp = m_EndOffset - currOffset;
                         bytesToRead = m_EndOffset;
                         blockSize = (int)temp;
                     }
                 }
             }
-            catch (Exception)
+            finally
             {
+                reader.Dispose();
             }
         }
     }

@@ -99,12 +99,10 @@ namespace ReaderVMDK
                                     // collected and 2 new ones, the new ones land at indices 3 and
                                     // 4.
                                     sbParts.InsertRange(sbParts.Count, _partitionTable);
-                                    // Union compares whole key and reader pairs. {"C"→r1} with
-                                    // {"C"→r1} merges to one entry, but {"C"→r1} with {"C"→r2}
-                                    // gives two pairs, and ToDictionary throws. The catch below
-                                    // logs it; the partitions appended above stay, but this file's
-                                    // readers are dropped.
-                                    dict = _fileSystemReaders.Union(dict).ToDictionary(k => k.Key, v => v.Value);
+                                    // A key already taken keeps the reader first registered
+                                    // under it, and this file's other readers are still added.
+                                    foreach (var item in _fileSystemReaders)
+                                        dict.TryAdd(item.Key, item.Value);
                                 }
                                 catch (Exception ex)
                                 {
@@ -167,7 +165,8 @@ namespace ReaderVMDK
                                     m_grainTableStartSector = null;
                                     GetPartitionFromTableTwoGBExtendedSparts(out _partitionTable, out _fileSystemReaders, header);
                                     sbParts.InsertRange(sbParts.Count, _partitionTable);
-                                    dict = _fileSystemReaders.Union(dict).ToDictionary(k => k.Key, v => v.Value);
+                                    foreach (var item in _fileSystemReaders)
+                                        dict.TryAdd(item.Key, item.Value);
                                 }
                                 catch (Exception ex)
                                 {
@@ -209,18 +208,24 @@ namespace ReaderVMDK
                                 m_Extents[i] = m_Extents[i].SetOffset(m_Extents[i], bootSector);
                                 LoggerInstance.Error("Boot Sector at offset " + bootSector + " For File: " + FilePath);
                                 GetPartitionFromMonolithicFlat(header, out _partitionTable, out _fileSystemReaders, i, false);
-                                sbParts.InsertRange(sbParts.Count, _partitionTable);
-                                dict = _fileSystemReaders.Union(dict).ToDictionary(k => k.Key, v => v.Value);
+                                // A disk without partitions gives no table and no readers.
+                                if (_partitionTable != null)
+                                {
+                                    sbParts.InsertRange(sbParts.Count, _partitionTable);
+                                    foreach (var item in _fileSystemReaders)
+                                        dict.TryAdd(item.Key, item.Value);
+                                }
 
                             }
                             m_Extents.Clear();
 
                             _partitionTable = innerPartInfo = sbParts.ToArray();
                             _fileSystemReaders = dict;
-                            // This merge does not skip keys that are already present, unlike the
-                            // other cases. A key held by both dictionaries with different readers
-                            // makes ToDictionary throw into the outer catch.
-                            fileSystemReaders = _fileSystemReaders.Union(fileSystemReaders).ToDictionary(k => k.Key, v => v.Value);
+                            foreach (var item in dict)
+                            {
+                                if (!fileSystemReaders.ContainsKey(item.Key))
+                                    fileSystemReaders.Add(item.Key, item.Value);
+                            }
                             break;
                         default:
                             LoggerInstance.Error(" VMDK Type " + diskType.ToString() + " is Not Supported ");
@@ -304,15 +309,15 @@ namespace ReaderVMDK
                 {
                     DiskCreateType VmdkFileDiskType = DiskCreateType.None;
                     // The setting is read again for every file. VmdkFileDiskType only keeps the
-                    // previous value for the log.
+                    // previous value for the log; the forced type becomes the file's own.
                     if (bool.Parse(System.Configuration.ConfigurationManager.AppSettings["SetDiskCreateType"]))
                     {
                         VmdkFileDiskType = diskType;
                         diskType = (DiskCreateType)long.Parse(System.Configuration.ConfigurationManager.AppSettings["DiskCreateType"]);
                         LoggerInstance.Error("SetDiskCreateType from '" + VmdkFileDiskType.ToString() + "' To " + diskType.ToString());
+                        VMDKFile.Value.Type = diskType;
                     }
-                    // The switch goes by each file's own Type. In this method diskType is only
-                    // written to the log.
+                    // The switch goes by each file's own Type.
                     switch (VMDKFile.Value.Type)
                     {
                         case DiskCreateType.None:
@@ -397,7 +402,8 @@ namespace ReaderVMDK
                                     m_Extents.AddRange(VMDKFile.Value.Extents);
                                     GetPartitionFromMonolithicSparse(header, out _partitionTable, out _fileSystemReaders, 0,true);
                                     sbParts.InsertRange(sbParts.Count, _partitionTable);
-                                    dict = _fileSystemReaders.Union(dict).ToDictionary(k => k.Key, v => v.Value);
+                                    foreach (var item in _fileSystemReaders)
+                                        dict.TryAdd(item.Key, item.Value);
                                 }
                                 catch (Exception ex)
                                 {
@@ -450,7 +456,8 @@ namespace ReaderVMDK
                                     m_grainTableStartSector = null;
                                     GetPartitionFromTableTwoGBExtendedSparts(out _partitionTable, out _fileSystemReaders, header);
                                     sbParts.InsertRange(sbParts.Count, _partitionTable);
-                                    dict = _fileSystemReaders.Union(dict).ToDictionary(k => k.Key, v => v.Value);
+                                    foreach (var item in _fileSystemReaders)
+                                        dict.TryAdd(item.Key, item.Value);
                                 }
                                 catch (Exception ex)
                                 {
@@ -492,8 +499,12 @@ namespace ReaderVMDK
                               
                                 LoggerInstance.Error("Boot Sector at offset " + bootSector + " For File: " + FilePath);
                                 GetPartitionFromMonolithicFlat(header, out _partitionTable, out _fileSystemReaders, i, true);
-                                sbParts.InsertRange(sbParts.Count, _partitionTable);
-                                dict = _fileSystemReaders.Union(dict).ToDictionary(k => k.Key, v => v.Value);
+                                if (_partitionTable != null)
+                                {
+                                    sbParts.InsertRange(sbParts.Count, _partitionTable);
+                                    foreach (var item in _fileSystemReaders)
+                                        dict.TryAdd(item.Key, item.Value);
+                                }
 
                             }
                             m_Extents.Clear();
@@ -536,8 +547,8 @@ namespace ReaderVMDK
                                             m_SysReaderObject.Add(FilePath, SysReaderInstance);
                                         try
                                         {
-                                            // The search reads the first extent whatever the file, so it
-                                            // runs once: again it would give the partitions found second readers.
+                                            // The search reads the disk's first extent whatever the file, so
+                                            // it runs once for the disk.
                                             if (i == 0 && bool.Parse(System.Configuration.ConfigurationManager.AppSettings["SearchForDeletedPartition"]))
                                             {
                                                 // The lists are passed by ref, so partitions and

@@ -134,7 +134,7 @@ namespace ReaderVMDK
 
                                 if (IsBootSignatureFound(ref F16Bytes))
                                 {
-                                    bool isFound = false;
+                                    bool isFound = true;
                                     foreach (PartitionInfo obj in f_partitionTableList)
                                     {
                                         if (obj.PartitionID != null)
@@ -190,7 +190,7 @@ namespace ReaderVMDK
 
                                 if (IsBootSignatureFound(ref F32Bytes))
                                 {
-                                    bool isFound = false;
+                                    bool isFound = true;
                                     foreach (PartitionInfo obj in f_partitionTableList)
                                     {
                                         if (obj.PartitionID != null)
@@ -246,7 +246,7 @@ namespace ReaderVMDK
 
                                 if (IsBootSignatureFound(ref F32Bytes))
                                 {
-                                    bool isFound = false;
+                                    bool isFound = true;
                                     foreach (PartitionInfo obj in f_partitionTableList)
                                     {
                                         if (obj.PartitionID != null)
@@ -296,8 +296,9 @@ namespace ReaderVMDK
             Task[] allTasks = new Task[treadCount];
             var end = SysReaderInstance.Size;
             var start = (long)0;
-            // Example: with Size 1000 and 4 tasks, each range is 250 bytes. The starts and ends
-            // set below are 0–250, 251–500, 501–750 and 751–1000.
+            // Example: with Size 1000 and 4 tasks, each range is 250 bytes. A scanner reads from
+            // its start up to its end, not the end itself: the ranges are 0–250, 250–500, 500–750
+            // and 750–1000.
             var eachThreadGetBytes = end / treadCount;
             var eachThreadEnd = eachThreadGetBytes;
             try
@@ -314,27 +315,29 @@ namespace ReaderVMDK
                     Task objTask = new Task(() => f_concurrentlyScan.ReadPartitionMarker(f_cancleToken));
                     allTasks[i] = objTask;
                     objTask.Start();
-                    // The next range starts one byte after this range's end.
-                    start = eachThreadEnd + 1;
+                    // The next range starts where this range ends.
+                    start = eachThreadEnd;
                     eachThreadEnd = eachThreadEnd + eachThreadGetBytes;
                 }
 
                 // CompleteAdding must wait until every scanner has finished. Otherwise the
                 // consumer could see a queue as completed while offsets are still being added to
-                // it.
+                // it. WaitAll throws once every task has ended if one of them failed.
                 Task.WaitAll(allTasks);
-
-                // This is what lets the consumer's IsCompleted checks become true so its loop can
-                // end.
-                ConcurrentlySearchMarkers.m_NTFSOffset.CompleteAdding();
-                ConcurrentlySearchMarkers.m_FAT16Offset.CompleteAdding();
-                ConcurrentlySearchMarkers.m_FAT32Offset.CompleteAdding();
-                ConcurrentlySearchMarkers.m_exFATOffset.CompleteAdding();
             }
             catch (Exception ex)
             {
                 LoggerInstance.Error(ex.StackTrace);
                 LoggerInstance.Error(ex.Message);
+            }
+            finally
+            {
+                // This is what lets the consumer's IsCompleted checks become true so its loop can
+                // end, also when a scanner failed.
+                ConcurrentlySearchMarkers.m_NTFSOffset.CompleteAdding();
+                ConcurrentlySearchMarkers.m_FAT16Offset.CompleteAdding();
+                ConcurrentlySearchMarkers.m_FAT32Offset.CompleteAdding();
+                ConcurrentlySearchMarkers.m_exFATOffset.CompleteAdding();
             }
         }
 
@@ -348,6 +351,9 @@ namespace ReaderVMDK
             // seen by the caller.
             List<PartitionInfo> f_partitionTableList = p_partitionTableList;
             Dictionary<string, IFileSystemReader> f_fileSystemReaders = p_fileSystemReaders;
+            // Partitions listed before this search, from an earlier disk of the folder, have
+            // their readers already.
+            int f_knownPartitions = f_partitionTableList.Count;
 
             try
             {
@@ -377,9 +383,9 @@ namespace ReaderVMDK
                 taskProcessResult.Wait();
                 #region partition system files
 
-                // An array copy is passed on, while _partitionTable is built again from the list
-                // afterwards.
-                PartitionInfo[] arrTotalPartition = f_partitionTableList.ToArray();
+                // An array copy of the partitions this search added is passed on, while
+                // _partitionTable is built again from the whole list afterwards.
+                PartitionInfo[] arrTotalPartition = f_partitionTableList.Skip(f_knownPartitions).ToArray();
                 ReadPartitionPartialInformation(SysReaderInstance, ref arrTotalPartition, ref f_fileSystemReaders);
                 #endregion
 

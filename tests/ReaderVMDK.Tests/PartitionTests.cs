@@ -1,6 +1,13 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using PrinoVex.IO;
 using TORTEZA.FileSystemItems;
 using Xunit;
 
@@ -153,23 +160,127 @@ namespace ReaderVMDK.Tests
             }
         }
 
-        // The marker search works once per process, so it runs in the example host of its own.
+        // Entries typed NTFS that hold no volume get readers under one id, the disk reader's: the
+        // second disk keeps its other readers and the folders below a flat disk are still read,
+        // as they are below a flat disk without partitions.
         [Fact]
-        public void MarkerSearchFindsDeletedNtfs()
+        public void ReadersUnderOneIdLoseNoDiskOrFolder()
+        {
+            using (Host host = new Host(_images.Folder("unformatted")))
+            {
+                PartitionInfo[] partitions = host.Reader.GetPartitions();
+                PartitionInfo[] fat = partitions.Where(p => p.FileSystemType == FileSystemType.FAT16_2).ToArray();
+
+                Assert.Equal(8, partitions.Length);
+                Assert.Equal(4, fat.Length);
+                Assert.All(fat, p => Assert.True(host.Reader.Scan(new FSReaderScanParams { CurrentPartitionInfoToScan = p })));
+            }
+        }
+
+        // The marker search works once per process, so it runs in the example host of its own.
+        // unsupported-deleted3's boot sectors end a MiB, lie inside one and start a search range.
+        [Theory]
+        [InlineData("unsupported-deleted", "NTFS offset 1048576 size 20971520")]
+        [InlineData("unsupported-deleted3", "NTFS offset 1048064 size 6291456", "NTFS offset 8257536 size 8388608", "NTFS offset 33554432 size 8388608")]
+        [InlineData("unsupported-deleted-fat", "FAT16 offset 1048576 size 35651584", "FAT32 offset 37748736 size 50331648")]
+        public void MarkerSearchFindsDeletedVolumes(string image, params string[] partitions)
+        {
+            string listing = RunHost(_images.Folder(image), "--advanced");
+
+            Assert.Matches(@"\b" + partitions.Length + @" partition\(s\)\r?\n", listing);
+            foreach (string partition in partitions)
+                Assert.Matches(@"\] " + partition + " ", listing);
+        }
+
+        // With two such disks in a folder the search runs for each: the partition found keeps one
+        // reader, so a scan of all partitions raises its files once.
+        [Fact]
+        public void MarkerSearchGivesAPartitionFoundOneReader()
+        {
+            string output = RunHost(_images.Folder("unsupported-two"), "--advanced", "--scan", "all");
+
+            Assert.Single(output.Split('\n'), line => line.StartsWith("file: ") && line.Contains(@"\$Volume "));
+        }
+
+        private string RunHost(params string[] args)
         {
             string root = Path.GetDirectoryName(_images.Root);
             while (!File.Exists(Path.Combine(root, "tests", "make-images.sh")))
                 root = Path.GetDirectoryName(root);
             string output = Path.GetRelativePath(Path.Combine(root, "tests", "ReaderVMDK.Tests"), System.AppContext.BaseDirectory);
             string hostDll = Path.Combine(root, "examples", "VmdkHost", output, "VmdkHost.dll");
-            ProcessStartInfo start = new ProcessStartInfo("dotnet", new[] { hostDll, _images.Folder("unsupported-deleted"), "--advanced" });
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", new[] { hostDll }.Concat(args));
             start.RedirectStandardOutput = true;
             using (Process process = Process.Start(start))
             {
                 string listing = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
+                return listing;
+            }
+        }
 
-                Assert.Matches(@"\b1 partition\(s\)\r?\n\[0\] NTFS offset 1048576 size 20971520 ", listing);
+        // A scanner queues the boot sectors that start in its range, from 1 MiB to 64 KiB past
+        // 7 MiB: DEL1's copy at 7 MiB - 1 KiB, not DEL1 itself nor DEL2 at 7.875 MiB; and none
+        // once cancelled.
+        [Theory]
+        [InlineData(false, new long[] { 7339008 })]
+        [InlineData(true, new long[0])]
+        public void MarkerScannerKeepsToItsRange(bool cancelled, long[] expected)
+        {
+            ConcurrentlySearchMarkers scanner = new ConcurrentlySearchMarkers { m_StartOffset = 1 << 20, m_EndOffset = (7 << 20) + (64 << 10) };
+            scanner.m_FilePath = Path.Combine(_images.Folder("unsupported-deleted3"), "disk-flat.vmdk");
+            CancellationTokenSource cancel = new CancellationTokenSource();
+            if (cancelled)
+                cancel.Cancel();
+            WithFreshQueues(() =>
+            {
+                scanner.ReadPartitionMarker(cancel);
+                Assert.Equal(expected, ConcurrentlySearchMarkers.m_NTFSOffset.ToArray());
+            });
+        }
+
+        // A scan task that fails (the image is gone when it opens it) still completes the queues,
+        // so the consumer ends.
+        [Fact]
+        public void MarkerSearchEndsWhenAScanTaskFails()
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, new byte[1 << 20]);
+            using (Host host = new Host(_images.Folder("empty")))
+            using (SysReader image = new SysReader(path))
+            {
+                typeof(VMDKReader).GetProperty("SysReaderInstance").SetValue(host.Reader, image);
+                File.Delete(path);
+                MethodInfo consume = typeof(VMDKReader).GetMethod("concurentlyProcessMarkers", BindingFlags.NonPublic | BindingFlags.Instance);
+                MethodInfo search = typeof(VMDKReader).GetMethod("concurentlyReadingMarkers", BindingFlags.NonPublic | BindingFlags.Instance);
+                WithFreshQueues(() =>
+                {
+                    Task consumer = Task.Run(() => consume.Invoke(host.Reader, new object[] { new List<PartitionInfo>() }));
+                    search.Invoke(host.Reader, null);
+                    Assert.True(consumer.Wait(10000));
+                });
+            }
+        }
+
+        // The marker queues are static and completed once per process: the test gets fresh ones,
+        // completed after it (which ends a consumer left waiting).
+        private static void WithFreshQueues(Action test)
+        {
+            FieldInfo[] queues = typeof(ConcurrentlySearchMarkers).GetFields(BindingFlags.Public | BindingFlags.Static);
+            object[] saved = queues.Select(q => q.GetValue(null)).ToArray();
+            foreach (FieldInfo queue in queues)
+                queue.SetValue(null, new BlockingCollection<long>(30));
+            try
+            {
+                test();
+            }
+            finally
+            {
+                for (int i = 0; i < queues.Length; i++)
+                {
+                    ((BlockingCollection<long>)queues[i].GetValue(null)).CompleteAdding();
+                    queues[i].SetValue(null, saved[i]);
+                }
             }
         }
     }

@@ -72,6 +72,62 @@ unsupported_deleted() {
     sed -i 's/createType="monolithicFlat"/createType="fullDevice"/' "$1/disk.vmdk"
 }
 
+# The same with three NTFS volumes left over: at sector 2047 (its boot sector ends the first MiB),
+# at 16128 (a cylinder start, inside a MiB) and at 65536 (32 MiB, where a search range ends). Each
+# gets a serial number of its own (mkntfs seeds it from the clock).
+unsupported_deleted3() {
+    part_ntfs a.img 6 2047 DEL1
+    part_ntfs b.img 8 16128 DEL2
+    part_ntfs c.img 8 65536 DEL3
+    for v in a b c; do ntfslabel -q --new-serial="$(printf '%016x' "0x${v}d")" $v.img >/dev/null; done
+    truncate -s 64M raw.img
+    printf 'label: dos\n' | sfdisk -q raw.img
+    put raw.img a.img 2047
+    put raw.img b.img 16128
+    put raw.img c.img 65536
+    flat raw.img "$1"
+    sed -i 's/createType="monolithicFlat"/createType="fullDevice"/' "$1/disk.vmdk"
+}
+
+# The same with a FAT16 volume left over at sector 2048 and a FAT32 one at 73728.
+unsupported_deleted_fat() {
+    part_fat a.img 34 16 DEL4
+    part_fat b.img 48 32 DEL5
+    truncate -s 96M raw.img
+    printf 'label: dos\n' | sfdisk -q raw.img
+    put raw.img a.img 2048
+    put raw.img b.img 73728
+    flat raw.img "$1"
+    sed -i 's/createType="monolithicFlat"/createType="fullDevice"/' "$1/disk.vmdk"
+}
+
+# Two disks of that type in one folder, each with a copy of an NTFS volume at 1 MiB.
+unsupported_two() {
+    part_ntfs ntfs.img 8 2048 DELETED
+    truncate -s 24M raw.img
+    printf 'label: dos\n' | sfdisk -q raw.img
+    put raw.img ntfs.img 2048
+    for d in d1 d2; do
+        qemu-img convert -f raw -O vmdk -o subformat=monolithicFlat raw.img "$1/$d.vmdk"
+        sed -i 's/createType="monolithicFlat"/createType="fullDevice"/' "$1/$d.vmdk"
+    done
+}
+
+# Disks whose first entry is typed NTFS (0x07) but holds no volume, the second a FAT16 volume: two
+# sparse disks here beside a flat one without partitions, a flat one in sub/, another in sub/deeper/.
+unformatted() {
+    part_fat fat.img 16 16 FAT16VOL
+    truncate -s 24M raw.img blank.img
+    printf 'label: dos\nstart=2048, size=8192, type=7\nstart=10240, size=32768, type=e\n' | sfdisk -q raw.img
+    printf 'label: dos\n' | sfdisk -q blank.img
+    put raw.img fat.img 10240
+    for d in a b; do qemu-img convert -S 0 -f raw -O vmdk -o subformat=monolithicSparse raw.img "$1/$d.vmdk"; done
+    qemu-img convert -f raw -O vmdk -o subformat=monolithicFlat blank.img "$1/c.vmdk"
+    mkdir -p "$1/sub/deeper"
+    flat raw.img "$1/sub"
+    flat raw.img "$1/sub/deeper"
+}
+
 image flat-mbr flat_mbr
 image flat-extended flat_extended
 image flat-gpt flat_gpt
@@ -82,3 +138,7 @@ image not-vmdk not_vmdk
 image lost-partition lost_partition
 image unsupported unsupported
 image unsupported-deleted unsupported_deleted
+image unsupported-deleted3 unsupported_deleted3
+image unsupported-deleted-fat unsupported_deleted_fat
+image unformatted unformatted
+image unsupported-two unsupported_two
