@@ -252,8 +252,8 @@ namespace ReaderVMDK
                                 ret = ntfsReader.ProcessStrayFiles(strayFileOffset, out fFile);
                                 if (ret && fFile != null)
                                 {
-                                    if (((fFile as SysFile).Name != null) || ((fFile as SysFolder).Name != null))
-                                        ret = ntfsReader.CheckForMFTOffset(fFile);
+                                    // A folder, or a file without a name, is no $MFT record.
+                                    ret = ((fFile as SysFile)?.Name != null || (fFile as SysFolder)?.Name != null) && ntfsReader.CheckForMFTOffset(fFile);
                                 }
                                 else
                                     ret = false;
@@ -309,10 +309,10 @@ namespace ReaderVMDK
                 // -100 is written after the loop even when a stop request cut the loop short.
                 _DALInstance.InsertIntoFolderItem(-100);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
-
+                LoggerInstance.Error(ex.StackTrace);
+                LoggerInstance.Error(ex.Message);
             }
             finally
             {
@@ -366,13 +366,14 @@ namespace ReaderVMDK
                 if (_fileSystemReaders != null && _fileSystemReaders.Count > 0)
                 {
                     // An unknown ReaderId makes the indexer throw KeyNotFoundException, which is
-                    // logged. The method still returns true on every path.
+                    // logged, and false is returned.
                     objReader = _fileSystemReaders[p_objFolderID.PartitionID.ReaderId];
                     if (!PrinoVex.Storage.ConfigurationSettings.IsDataBaseMode)
                     {
-                        // In disk mode, objects are fetched only when the reader's ID matches the
-                        // folder's ReaderID, ignoring case.
-                        if (objReader != null && string.Compare(objReader.ReaderID, p_objFolderID.ReaderID, true) == 0)
+                        // In disk mode, the reader found under the folder's reader ID lists it. Its
+                        // own ID can differ: the cross-format NTFS reader is found under its FAT
+                        // reader's ID reversed, and shares that reader's partition and ID.
+                        if (objReader != null)
                         {
                             objReader.GetFolderObjects(p_objFolderID);
                         }
@@ -433,6 +434,7 @@ namespace ReaderVMDK
             {
                 LoggerInstance.Error(_ex.StackTrace);
                 LoggerInstance.Error(_ex.Message);
+                ret = false;
             }
 
             // The percentage is reset on every exit, including after an exception or a stop

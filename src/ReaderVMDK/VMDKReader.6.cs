@@ -128,10 +128,10 @@ namespace ReaderVMDK
             }
             catch (Exception ex)
             {
-                // The exception is logged and the object built so far is returned, or null.
+                // The exception is logged and null is returned, not a partly filled object.
                 LoggerInstance.Error(ex.StackTrace);
                 LoggerInstance.Error(ex.Message);
-
+                cFile = null;
             }
 
             return cFile;
@@ -200,8 +200,8 @@ namespace ReaderVMDK
             try
             {
                 
-                // An unknown ReaderId makes the dictionary lookup throw. The empty catch then
-                // turns that, like any other failure, into a return value of -1.
+                // An unknown ReaderId makes the dictionary lookup throw. The catch then logs
+                // that, like any other failure, and -1 is returned.
                 IFileSystemReader currentFileSystemReader = _fileSystemReaders[p_objFileID.ParentFolderID.PartitionID.ReaderId];
 
                
@@ -224,8 +224,10 @@ namespace ReaderVMDK
                     intResult = ReadFromexFAT(currentFileSystemReader, p_objFileID, out p_btBuffer, p_intSize);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LoggerInstance.Error(ex.StackTrace);
+                LoggerInstance.Error(ex.Message);
             }
             return intResult;
         }
@@ -343,11 +345,11 @@ namespace ReaderVMDK
                 if (_fileSystemReaders != null && _fileSystemReaders.Count > 0)
                 {
                     currentFileSystemReader = _fileSystemReaders[p_objFolderID.PartitionID.ReaderId];
-                    // Outside database mode, the reader itself lists the folder, but only when its
-                    // ReaderID matches the folder's, ignoring case.
+                    // Outside database mode, the reader found under the folder's reader ID lists
+                    // the folder (the cross-format NTFS reader's own ID is its FAT reader's).
                     if (!PrinoVex.Storage.ConfigurationSettings.IsDataBaseMode)
                     {
-                        if (currentFileSystemReader != null && string.Compare(currentFileSystemReader.ReaderID, p_objFolderID.ReaderID, true) == 0)
+                        if (currentFileSystemReader != null)
                         {
                             currentFileSystemReader.GetFolderObjects(p_objFolderID);
                         }
@@ -402,10 +404,10 @@ namespace ReaderVMDK
             }
             catch (Exception ex)
             {
-                // Errors, including an unknown ReaderId, are only logged. The method still returns
-                // true.
+                // Errors, including an unknown ReaderId, are logged and false is returned.
                 LoggerInstance.Error(ex.StackTrace);
                 LoggerInstance.Error(ex.Message);
+                blnResult = false;
             }
             // The progress value is reset whether listing succeeded or failed.
             CurrentPercentage = 0;
@@ -526,6 +528,9 @@ namespace ReaderVMDK
                             {
                                 LoggerInstance.Error(ex.StackTrace);
                                 LoggerInstance.Error(ex.Message);
+                                _stopWatch.Stop();
+                                _isScanningInProgress = false;
+                                _scanningModeOn = false;
                                 return false;
                             }
                             // A database that already exists for this partition and scan type is
@@ -543,10 +548,10 @@ namespace ReaderVMDK
                                     objFileSystemReader.FormattedScan(p_objScanParams);
 
 
-                                    // bool.Parse throws if the setting is missing or is not "true"
-                                    // or "false". The exception is then logged by the outer catch,
-                                    // after the formatted scan has already run.
-                                    if (bool.Parse(ConfigurationManager.AppSettings["CrossFormatSupported"]))
+                                    // A missing setting, or one that is not "true" or "false",
+                                    // leaves the NTFS records on FAT and exFAT volumes alone.
+                                    bool crossFormatSupported;
+                                    if (bool.TryParse(ConfigurationManager.AppSettings["CrossFormatSupported"], out crossFormatSupported) && crossFormatSupported)
                                     {
                                         if (objFileSystemReader is FAT16Reader || objFileSystemReader is FAT32Reader || objFileSystemReader is exFATReader)
                                             ProcessNTFSonFATPartitions(objFileSystemReader);

@@ -1,8 +1,11 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using PrinoVex.IO;
 using PrinoVex.Storage;
 using TORTEZA.FileSystemItems;
@@ -88,6 +91,36 @@ namespace ReaderVMDK.Tests
                 Assert.Equal(Written.Keys, host.Files.Select(f => Path.GetExtension(f.Name).Substring(1).ToUpper()));
                 string report = Assert.Single(Directory.GetFiles(FAT16Reader.AllCSVReportDirectoryPath, "*Scan Report(Files).csv").Except(reportsBefore));
                 Assert.Equal(host.Files.Select(f => "File," + f.Name), File.ReadAllLines(report).Skip(1).Select(l => string.Join(",", l.Split(',').Take(2))));
+            }
+        }
+
+        // Without the cross-format setting a full scan still forgets the offsets it carved, so a
+        // later carving scan in the process skips none.
+        [Fact]
+        public void FullScanWithoutTheCrossFormatSettingForgetsTheCarvedOffsets()
+        {
+            // The settings are read-only and write through to the file: the key leaves the memory only.
+            NameValueCollection settings = System.Configuration.ConfigurationManager.AppSettings;
+            Func<string, MemberInfo> member = name => typeof(NameObjectCollectionBase).GetMember(name, BindingFlags.NonPublic | BindingFlags.Instance)[0];
+            string setting = settings["CrossFormatSupported"];
+            ((PropertyInfo)member("IsReadOnly")).SetValue(settings, false);
+            ((MethodInfo)member("BaseRemove")).Invoke(settings, new object[] { "CrossFormatSupported" });
+            using (Host host = new Host(_images.Folder("raw-carving")))
+            {
+                PartitionInfo raw = Assert.Single(host.Reader.GetPartitions(new FSReaderScanParams()));
+                try
+                {
+                    host.Reader.Scan(new FSReaderScanParams { ScanType = ScanType.FullScan, CurrentPartitionInfoToScan = raw });
+                }
+                finally
+                {
+                    ((MethodInfo)member("BaseAdd")).Invoke(settings, new object[] { "CrossFormatSupported", new ArrayList { setting } });
+                    ((PropertyInfo)member("IsReadOnly")).SetValue(settings, true);
+                    VMDKReader.fileSystemReaders.Remove(raw.PartitionID.ReaderId);
+                }
+
+                Assert.Equal(Written.Count, host.Files.Count);
+                Assert.Empty(RawDataReader.m_ProcessedDiskOffsets);
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using PrinoVex.Storage;
 using TORTEZA.FileSystemItems;
 using Xunit;
 
@@ -53,6 +54,20 @@ namespace ReaderVMDK.Tests
                     Assert.Equal(ntfsReaderId, file.FileID.ParentFolderID.PartitionID.ReaderId);
                     Assert.Equal(Source(path), host.ReadAll(file));
                 }
+
+                // Outside database mode the NTFS reader lists the old root folder itself.
+                SysFolder root = host.Folders.Single(f => f.FolderPath == volume + "NTFS)");
+                host.Files.Clear();
+                ConfigurationSettings.IsDataBaseMode = false;
+                try
+                {
+                    host.Reader.GetFolderFiles(root.FolderID, root.FolderPath);
+                }
+                finally
+                {
+                    ConfigurationSettings.IsDataBaseMode = true;
+                }
+                Assert.Equal(new[] { "top.txt" }, host.Files.Select(f => f.Name));
             }
         }
 
