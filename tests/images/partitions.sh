@@ -91,11 +91,17 @@ lost_partition() {
     flat raw.img "$1"
 }
 
+# unsupported_flat RAW FOLDER [NAME]: a monolithicFlat VMDK (NAME.vmdk, default disk.vmdk) whose
+# descriptor gives a createType the reader does not handle.
+unsupported_flat() {
+    qemu-img convert -f raw -O vmdk -o subformat=monolithicFlat "$1" "$2/${3:-disk}.vmdk"
+    sed -i 's/createType="monolithicFlat"/createType="fullDevice"/' "$2/${3:-disk}.vmdk"
+}
+
 # A descriptor whose createType the reader does not handle, over a raw extent.
 unsupported() {
     truncate -s 64M raw.img
-    flat raw.img "$1"
-    sed -i 's/createType="monolithicFlat"/createType="fullDevice"/' "$1/disk.vmdk"
+    unsupported_flat raw.img "$1"
 }
 
 # The same over a disk whose partition table is empty and whose NTFS volume (at 1 MiB) remains.
@@ -104,8 +110,7 @@ unsupported_deleted() {
     truncate -s 64M raw.img
     printf 'label: dos\n' | sfdisk -q raw.img
     put raw.img ntfs.img 2048
-    flat raw.img "$1"
-    sed -i 's/createType="monolithicFlat"/createType="fullDevice"/' "$1/disk.vmdk"
+    unsupported_flat raw.img "$1"
 }
 
 # The same with three NTFS volumes left over: at sector 2047 (its boot sector ends the first MiB),
@@ -121,8 +126,7 @@ unsupported_deleted3() {
     put raw.img a.img 2047
     put raw.img b.img 16128
     put raw.img c.img 65536
-    flat raw.img "$1"
-    sed -i 's/createType="monolithicFlat"/createType="fullDevice"/' "$1/disk.vmdk"
+    unsupported_flat raw.img "$1"
 }
 
 # The same with a FAT16 volume left over at sector 2048 and a FAT32 one at 73728.
@@ -133,8 +137,7 @@ unsupported_deleted_fat() {
     printf 'label: dos\n' | sfdisk -q raw.img
     put raw.img a.img 2048
     put raw.img b.img 73728
-    flat raw.img "$1"
-    sed -i 's/createType="monolithicFlat"/createType="fullDevice"/' "$1/disk.vmdk"
+    unsupported_flat raw.img "$1"
 }
 
 # Two disks of that type in one folder, each with a copy of an NTFS volume at 1 MiB.
@@ -144,8 +147,7 @@ unsupported_two() {
     printf 'label: dos\n' | sfdisk -q raw.img
     put raw.img ntfs.img 2048
     for d in d1 d2; do
-        qemu-img convert -f raw -O vmdk -o subformat=monolithicFlat raw.img "$1/$d.vmdk"
-        sed -i 's/createType="monolithicFlat"/createType="fullDevice"/' "$1/$d.vmdk"
+        unsupported_flat raw.img "$1" $d
     done
 }
 
