@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Makes the disk images the tests read, with real tools, into the folder given (default
-# tests/.images). The images of each job are defined in tests/images/*.sh; an image folder is made
+# tests/.images). The images are defined in tests/images/*.sh; an image folder is made
 # again only when its definition changes.
 # Needs: qemu-utils fdisk gdisk dosfstools mtools ntfs-3g exfatprogs.
 set -euo pipefail

@@ -9,8 +9,8 @@ using Xunit;
 namespace ReaderVMDK.Tests
 {
     /// <summary>
-    /// NTFS files left under a FAT32 volume made over them (J5 cross-format) and recycle-bin
-    /// names (J8), through VMDKReader as a host does (tests/images/recycle.sh); then the $I/$R
+    /// NTFS files left under a FAT32 volume made over them (cross-format) and recycle-bin
+    /// names, through VMDKReader as a host does (tests/images/recycle.sh); then the $I/$R
     /// pairing rule.
     /// </summary>
     [Collection("images")]

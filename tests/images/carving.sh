@@ -1,4 +1,4 @@
-# Raw carving (J12): 64 MiB of random bytes (fixed seed) holding a BMP, a WAV, a JPEG, an MP3, a
+# Raw carving: 64 MiB of random bytes (fixed seed) holding a BMP, a WAV, a JPEG, an MP3, a
 # DOCX and a Word 97-2003 DOC at 1024-byte-aligned offsets, behind a twoGbMaxExtentFlat descriptor
 # (a createType the reader does not handle). The files written are kept beside the disk (the
 # reader reads *.vmdk only).

@@ -1,4 +1,4 @@
-# NTFS volumes to scan and read (J4-J7, J9-J11, J13). ntfs-3g's tools have no mkdir or rm, so
+# NTFS volumes to scan and read. ntfs-3g's tools have no mkdir or rm, so
 # folders are made and a file is deleted through an ntfs-3g (FUSE) mount; files go in with ntfscp.
 # The source files are kept in files/ beside the disk to compare what is read back.
 
@@ -58,7 +58,7 @@ image ntfs-sparse ntfs_sparse
 image ntfs-flat ntfs_flat
 
 # ntfs_large FOLDER: a flat disk with one 2 GiB NTFS partition (LARGE), long to sweep for MFT
-# records (J13); the flat extent stays sparse on the host.
+# records; the flat extent stays sparse on the host.
 ntfs_large() {
     part_ntfs large.img 2048 2048 LARGE
     truncate -s 2049M raw.img

@@ -1,4 +1,4 @@
-# Partition listing (J1) and the advanced discovery walk (J2) on 64 MiB disks. Uses mbr.sh's
+# Partition listing and the advanced discovery walk on 64 MiB disks. Uses mbr.sh's
 # mbr_ntfs_fat32 (NTFS 20 MiB at sector 2048, FAT32 type 0x0C at sector 43008).
 
 flat_mbr() { mbr_ntfs_fat32; flat raw.img "$1"; }

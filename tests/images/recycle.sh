@@ -1,4 +1,4 @@
-# Recycle bins (J8) and NTFS left under a re-formatted FAT32 volume (J5 cross-format), on one
+# Recycle bins and NTFS left under a re-formatted FAT32 volume (cross-format), on one
 # monolithicFlat disk. Uses in_ntfs from ntfs.sh (sourced before this file). Sources in files/.
 #   p1 BINNTFS (NTFS, 8 MiB at 2048), p2 NEWFAT (FAT32, 48 MiB at 18432): each holds
 #   $RECYCLE.BIN\<SID>\ with $IABC123.txt + $RABC123.txt (was C:\Docs\report.txt) and
