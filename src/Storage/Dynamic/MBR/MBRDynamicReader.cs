@@ -16,14 +16,14 @@ namespace Storage.Dynamic.MBR
         /// <summary>
         /// Check whether the partition type is 0x42 or not
         /// </summary>
-        /// <param name="gptEntries"></param>
+        /// <param name="partitionEntries"></param>
         /// <returns></returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool IsDynamicMBR(List<PartitionInfo> gptEntries)
+        internal static bool IsDynamicMBR(List<PartitionInfo> partitionEntries)
         {
             // Only the first entry is checked, so an empty list throws here instead of returning
             // false.
-            if (0x42 == (int)gptEntries[0].FileSystemType)
+            if (partitionEntries[0].FileSystemType == FileSystemType.DynamicMBR)
             {
                 return true;
             }
@@ -35,32 +35,32 @@ namespace Storage.Dynamic.MBR
         {
             List<PartitionInfo> partitionTable = new List<PartitionInfo>();
 
-            DynamicHeadersReading dynamic = null;
+            DynamicHeadersReading headersReading = null;
             PrivateHeader privateHeader = null;
             TocBlock tocBlock = null;
             VolumeManagerDatabaseHeader VMDBHeader = null;
             List<DatabasesRecord> databaseRecords = null;
 
             List<VolumeRecord> volumeRecords = null;
-            List<DiskRecord> diskReordList = null;
+            List<DiskRecord> diskRecords = null;
             List<ComponentRecord> componentRecords = null;
             List<ExtentRecord> extentRecords = null;
             HashSet<long> _partitionOffsets = null;
             try
             {
-                dynamic = new DynamicHeadersReading();
+                headersReading = new DynamicHeadersReading();
 
                 // Each header read takes the result of the one before it, so these four calls must
                 // stay in this order.
-                privateHeader = dynamic.PrivateHeaderReading(sysStorageReaderInstance, null);
-                tocBlock = dynamic.TOCBlockReading(sysStorageReaderInstance, privateHeader);
-                VMDBHeader = dynamic.VolumeManagerDatabaseHeaderReading(sysStorageReaderInstance, privateHeader, tocBlock);
-                databaseRecords = dynamic.DatabaseRecordReading(sysStorageReaderInstance, privateHeader, tocBlock, VMDBHeader);
+                privateHeader = headersReading.PrivateHeaderReading(sysStorageReaderInstance, null);
+                tocBlock = headersReading.TOCBlockReading(sysStorageReaderInstance, privateHeader);
+                VMDBHeader = headersReading.VolumeManagerDatabaseHeaderReading(sysStorageReaderInstance, privateHeader, tocBlock);
+                databaseRecords = headersReading.DatabaseRecordReading(sysStorageReaderInstance, privateHeader, tocBlock, VMDBHeader);
                 // A null record list ends the read with an empty table, not an exception.
                 if (null == databaseRecords)
                     return partitionTable;
                 volumeRecords = databaseRecords.Where(item => item.RecordType == RecordType.Volume).Select(a => (VolumeRecord)a).ToList();
-                diskReordList = databaseRecords.Where(item => item.RecordType == RecordType.Disk).Select(a => (DiskRecord)a).ToList();
+                diskRecords = databaseRecords.Where(item => item.RecordType == RecordType.Disk).Select(a => (DiskRecord)a).ToList();
                 componentRecords = databaseRecords.Where(item => item.RecordType == RecordType.Component).Select(a => (ComponentRecord)a).ToList();
                 extentRecords = databaseRecords.Where(item => item.RecordType == RecordType.Extent).Select(a => (ExtentRecord)a).ToList();
 
@@ -84,7 +84,7 @@ namespace Storage.Dynamic.MBR
                     {
                         var componentRecord = componentRecordsRelatedToVolume[0];
                         var extentRecordsForFirstComponent = ComponentRecord.FindExtentsByComponentID(componentRecord.Id, extentRecords);
-                        GetVolume(volumeRecord, componentRecord, extentRecordsForFirstComponent, diskReordList, privateHeader, ref partitionInfo, ref _partitionOffsets, ref partitionTable, sysStorageReaderInstance);
+                        GetVolume(volumeRecord, componentRecord, extentRecordsForFirstComponent, diskRecords, privateHeader, ref partitionInfo, ref _partitionOffsets, ref partitionTable, sysStorageReaderInstance);
                     }
                     else
                     {
@@ -92,11 +92,11 @@ namespace Storage.Dynamic.MBR
                         var componentRecord = componentRecordsRelatedToVolume[0];
                         // With more than one component, only the first component is used and it
                         // gets the full extent list.
-                        GetVolume(volumeRecord, componentRecord, extentRecords, diskReordList, privateHeader, ref partitionInfo, ref _partitionOffsets, ref partitionTable, sysStorageReaderInstance);
+                        GetVolume(volumeRecord, componentRecord, extentRecords, diskRecords, privateHeader, ref partitionInfo, ref _partitionOffsets, ref partitionTable, sysStorageReaderInstance);
                     }
                 }
             }
-            catch (Exception exObj)
+            catch (Exception)
             {
 
             }
@@ -114,30 +114,30 @@ namespace Storage.Dynamic.MBR
         {
             List<PartitionInfo> partitionTable = new List<PartitionInfo>();
 
-            DynamicHeadersReading dynamic = null;
+            DynamicHeadersReading headersReading = null;
             PrivateHeader privateHeader = null;
             TocBlock tocBlock = null;
             VolumeManagerDatabaseHeader VMDBHeader = null;
             List<DatabasesRecord> databaseRecords = null;
 
             List<VolumeRecord> volumeRecords = null;
-            List<DiskRecord> diskReordList = null;
+            List<DiskRecord> diskRecords = null;
             List<ComponentRecord> componentRecords = null;
             List<ExtentRecord> extentRecords = null;
             HashSet<long> _partitionOffsets = null;
             try
             {
-                dynamic = new DynamicHeadersReading();
+                headersReading = new DynamicHeadersReading();
 
-                privateHeader = dynamic.PrivateHeaderReading(sysStorageReaderInstance, null);
-                tocBlock = dynamic.TOCBlockReading(sysStorageReaderInstance, privateHeader);
-                VMDBHeader = dynamic.VolumeManagerDatabaseHeaderReading(sysStorageReaderInstance, privateHeader, tocBlock);
-                databaseRecords = dynamic.DatabaseRecordReading(sysStorageReaderInstance, privateHeader, tocBlock, VMDBHeader);
+                privateHeader = headersReading.PrivateHeaderReading(sysStorageReaderInstance, null);
+                tocBlock = headersReading.TOCBlockReading(sysStorageReaderInstance, privateHeader);
+                VMDBHeader = headersReading.VolumeManagerDatabaseHeaderReading(sysStorageReaderInstance, privateHeader, tocBlock);
+                databaseRecords = headersReading.DatabaseRecordReading(sysStorageReaderInstance, privateHeader, tocBlock, VMDBHeader);
                 // A null record list ends the read with an empty table, not an exception.
                 if (null == databaseRecords)
                     return partitionTable;
                 volumeRecords = databaseRecords.Where(item => item.RecordType == RecordType.Volume).Select(a => (VolumeRecord)a).ToList();
-                diskReordList = databaseRecords.Where(item => item.RecordType == RecordType.Disk).Select(a => (DiskRecord)a).ToList();
+                diskRecords = databaseRecords.Where(item => item.RecordType == RecordType.Disk).Select(a => (DiskRecord)a).ToList();
                 componentRecords = databaseRecords.Where(item => item.RecordType == RecordType.Component).Select(a => (ComponentRecord)a).ToList();
                 extentRecords = databaseRecords.Where(item => item.RecordType == RecordType.Extent).Select(a => (ExtentRecord)a).ToList();
 
@@ -155,17 +155,17 @@ namespace Storage.Dynamic.MBR
                     {
                         var componentRecord = componentRecordsRelatedToVolume[0];
                         var extentRecordsForFirstComponent = ComponentRecord.FindExtentsByComponentID(componentRecord.Id, extentRecords);
-                        GetVolume(volumeRecord, componentRecord, extentRecordsForFirstComponent, diskReordList, privateHeader, ref partitionInfo, ref _partitionOffsets, ref partitionTable, sysStorageReaderInstance);
+                        GetVolume(volumeRecord, componentRecord, extentRecordsForFirstComponent, diskRecords, privateHeader, ref partitionInfo, ref _partitionOffsets, ref partitionTable, sysStorageReaderInstance);
                     }
                     else
                     {
                         //It is for Spanned volume
                         var componentRecord = componentRecordsRelatedToVolume[0];
-                        GetVolume(volumeRecord, componentRecord, extentRecords, diskReordList, privateHeader, ref partitionInfo, ref _partitionOffsets, ref partitionTable, sysStorageReaderInstance);
+                        GetVolume(volumeRecord, componentRecord, extentRecords, diskRecords, privateHeader, ref partitionInfo, ref _partitionOffsets, ref partitionTable, sysStorageReaderInstance);
                     }
                 }
             }
-            catch (Exception exObj)
+            catch (Exception)
             {
 
             }
@@ -184,11 +184,11 @@ namespace Storage.Dynamic.MBR
         {
             int fileSystemType = -1;
             if (IsNTFSSignatureFound(p_byteDataBuffer) || IsexFATSignatureFound(p_byteDataBuffer))
-                fileSystemType = 7;
+                fileSystemType = (int)FileSystemType.NTFS;
             else if (IsFAT16SignatureFound(p_byteDataBuffer))
-                fileSystemType = 4;
+                fileSystemType = (int)FileSystemType.FAT16;
             else if (IsFAT32SignatureFound(p_byteDataBuffer))
-                fileSystemType = 0xb;
+                fileSystemType = (int)FileSystemType.FAT32;
             return fileSystemType;
         }
 
@@ -244,14 +244,12 @@ namespace Storage.Dynamic.MBR
         {
             bool bFlag = false;
 
-            // The indices are char literals, which C# converts to their character codes, so '6'
-            // reads offset 0x36 and ':' reads offset 0x3A. These five bytes sit just before the
-            // FAT32 check range at 0x52.
-            if (dataBuffer['6'] == 0x46 &&
-                dataBuffer['7'] == 0x41 &&
-                dataBuffer['8'] == 0x54 &&
-                dataBuffer['9'] == 0x31 &&
-                dataBuffer[':'] == 0x36)
+            // These five bytes, at 0x36 to 0x3A, sit just before the FAT32 check range at 0x52.
+            if (dataBuffer[0x36] == 0x46 &&
+                dataBuffer[0x37] == 0x41 &&
+                dataBuffer[0x38] == 0x54 &&
+                dataBuffer[0x39] == 0x31 &&
+                dataBuffer[0x3A] == 0x36)
                 bFlag = true;
 
             return bFlag;
@@ -264,7 +262,7 @@ namespace Storage.Dynamic.MBR
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void GetVolume(VolumeRecord volumeRecord, ComponentRecord componentRecord,
-            List<ExtentRecord> extentRecords, List<DiskRecord> DiskReordList, PrivateHeader privateHeader,
+            List<ExtentRecord> extentRecords, List<DiskRecord> diskRecords, PrivateHeader privateHeader,
             ref PartitionInfo PartitionInfo, ref HashSet<long> _partitionOffsets,
             ref List<PartitionInfo> partitionTable, ISysReader sysStorageReaderInstance)
         {
@@ -275,7 +273,7 @@ namespace Storage.Dynamic.MBR
                 {
                    // The partition info, the offset set and the table are passed by ref, so
                    // SimpleVolume can replace them as well as fill them.
-                   Volumes.SimpleVolume.GetSimpleVolume(componentRecord, volumeRecord, extentRecords, DiskReordList, privateHeader, ref PartitionInfo, ref _partitionOffsets, ref partitionTable, sysStorageReaderInstance);
+                   Volumes.SimpleVolume.GetSimpleVolume(componentRecord, volumeRecord, extentRecords, diskRecords, privateHeader, ref PartitionInfo, ref _partitionOffsets, ref partitionTable, sysStorageReaderInstance);
                 }
                 else
                 {

@@ -19,15 +19,15 @@ namespace Storage.Dynamic.Volumes
     /// </summary>
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-   public static void GetSimpleVolume(ComponentRecord componentRecord, VolumeRecord volumeRecord, List<ExtentRecord> extentRecords, List<DiskRecord> DiskReordList,
+   public static void GetSimpleVolume(ComponentRecord componentRecord, VolumeRecord volumeRecord, List<ExtentRecord> extentRecords, List<DiskRecord> diskRecords,
                                      PrivateHeader privateHeader, ref PartitionInfo PartitionInfo, ref HashSet<long> _partitionOffsets,
                                      ref List<PartitionInfo> partitionTable, ISysReader sysStorageReaderInstance)
     {
       // The caller may pass every extent of the database, so only the component's own is used.
-      List<ExtentRecord> RelavantExtentRecords = ComponentRecord.FindExtentsByComponentID(componentRecord.Id, extentRecords);
-      if (RelavantExtentRecords.Count == 0)
+      List<ExtentRecord> relevantExtentRecords = ComponentRecord.FindExtentsByComponentID(componentRecord.Id, extentRecords);
+      if (relevantExtentRecords.Count == 0)
         return;
-      ExtentRecord extentRecord = RelavantExtentRecords[0];
+      ExtentRecord extentRecord = relevantExtentRecords[0];
       PartitionInfo = new PartitionInfo();
       PartitionInfo.PartitionGUID = volumeRecord.VolumeGuid.ToString();
       PartitionInfo.PartitionID = new PartitionId();

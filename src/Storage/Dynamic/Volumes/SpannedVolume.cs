@@ -22,7 +22,7 @@ namespace Storage.Dynamic.Volumes
     /// </summary>
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-   public static void GetSpannedVolume(ComponentRecord componentRecord, VolumeRecord volumeRecord, List<ExtentRecord> extentRecords, List<DiskRecord> DiskReordList,
+   public static void GetSpannedVolume(ComponentRecord componentRecord, VolumeRecord volumeRecord, List<ExtentRecord> extentRecords, List<DiskRecord> diskRecords,
                                      PrivateHeader privateHeader, ref PartitionInfo PartitionInfo, ref HashSet<long> _partitionOffsets,
                                      ref List<PartitionInfo> partitionTable, ISysReader sysStorageReaderInstance)
     {
@@ -35,13 +35,12 @@ namespace Storage.Dynamic.Volumes
         PartitionInfo.PartitionID = new PartitionId();
         PartitionInfo.PartitionLabel = volumeRecord.MountHint;
         PartitionInfo.PartitionLabel = PartitionInfo.PartitionLabel.Replace("\0", string.Empty);
-        DiskRecord diskRecord = DiskRecord.FindDiskByDiskID(extentRecord.DiskId, DiskReordList);
+        DiskRecord diskRecord = DiskRecord.FindDiskByDiskID(extentRecord.DiskId, diskRecords);
         long RelativeOffset = (long)extentRecord.DiskOffsetLBA;
-        long b = (long)privateHeader.PublicRegionStartLBA;
-        int c = 512;
+        long publicRegionStartLBA = (long)privateHeader.PublicRegionStartLBA;
         // The offset is multiplied and divided by 512, so it stays in sectors: start 2048 plus
         // offset 100 gives sector 2148.
-        long Sector = b + (RelativeOffset * 512) / c;
+        long Sector = publicRegionStartLBA + (RelativeOffset * 512) / 512;
         // Each pass creates a fresh PartitionInfo, so this test is always true and every extent
         // takes its own start sector.
         if (PartitionInfo.OffsetInSectors == 0)

@@ -21,30 +21,29 @@ namespace Storage.Dynamic.Volumes
     /// </summary>
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-   public static void GetStripedVolume(ComponentRecord componentRecord, VolumeRecord volumeRecord, List<ExtentRecord> extentRecords, List<DiskRecord> DiskReordList,
+   public static void GetStripedVolume(ComponentRecord componentRecord, VolumeRecord volumeRecord, List<ExtentRecord> extentRecords, List<DiskRecord> diskRecords,
                                      PrivateHeader privateHeader, ref PartitionInfo PartitionInfo, ref HashSet<long> _partitionOffsets,
                                      ref List<PartitionInfo> partitionTable, ISysReader sysStorageReaderInstance)
     {
       long TotalSpace = 0;
       // Only extents whose component ID matches this record are used; an empty match leaves the
       // ref output unchanged.
-      List<ExtentRecord> RelavantExtentRecords = ComponentRecord.FindExtentsByComponentID(componentRecord.Id, extentRecords);
+      List<ExtentRecord> relevantExtentRecords = ComponentRecord.FindExtentsByComponentID(componentRecord.Id, extentRecords);
       // Every entry gets the volume's size, the sum of its extents.
-      TotalSpace = RelavantExtentRecords.Sum(extent => (long)extent.SizeLBA) * 512;
-      foreach (ExtentRecord extentRecord in RelavantExtentRecords)
+      TotalSpace = relevantExtentRecords.Sum(extent => (long)extent.SizeLBA) * 512;
+      foreach (ExtentRecord extentRecord in relevantExtentRecords)
       {
         PartitionInfo = new PartitionInfo();
         PartitionInfo.PartitionGUID = volumeRecord.VolumeGuid.ToString();
         PartitionInfo.PartitionID = new PartitionId();
         PartitionInfo.PartitionLabel = volumeRecord.MountHint;
         PartitionInfo.PartitionLabel = PartitionInfo.PartitionLabel.Replace("\0", string.Empty);
-        DiskRecord diskRecord = DiskRecord.FindDiskByDiskID(extentRecord.DiskId, DiskReordList);
+        DiskRecord diskRecord = DiskRecord.FindDiskByDiskID(extentRecord.DiskId, diskRecords);
         long RelativeOffset = (long)extentRecord.DiskOffsetLBA;
-        long b = (long)privateHeader.PublicRegionStartLBA;
-        int c = 512;
+        long publicRegionStartLBA = (long)privateHeader.PublicRegionStartLBA;
         // Both factors of 512 cancel, so the sector is the public region start plus the extent's
         // LBA offset.
-        long Sector = b + (RelativeOffset * 512) / c;
+        long Sector = publicRegionStartLBA + (RelativeOffset * 512) / 512;
         PartitionInfo.OffsetInSectors = Sector;
         PartitionInfo.TotalSpace = TotalSpace;
         PartitionInfo.Offset = PartitionInfo.OffsetInSectors * 512;
