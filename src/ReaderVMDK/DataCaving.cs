@@ -23,12 +23,12 @@ namespace ReaderVMDK
         private IStorageReader _storageReaderInstance;
         private PartitionInfo _currentPartitionInfo;
         private ISysReader _sysStorageReaderInstance;
-        private HashSet<long> m_VHDInternalData;
+        private HashSet<long> m_AllProcessedDiskOffsets;
         private bool m_boolIsRawFilesNodeCreated;
         private volatile bool _isStopScan;
         private List<string> RegisteredPath;
         private long _nodeIterator;
-        private long _mftNodeNumber;
+        private long _nextNodeNumber;
         private HashSet<long> _allFiles;
         private Dictionary<long, Dictionary<long, object>> _allFolders;
         private Dictionary<long, SysFile> _allPendingFiles;
@@ -144,14 +144,14 @@ namespace ReaderVMDK
             _storageReaderInstance = null;
             _currentPartitionInfo = null;
             _sysStorageReaderInstance = null;
-            m_VHDInternalData = null;
+            m_AllProcessedDiskOffsets = null;
             m_boolIsRawFilesNodeCreated = false;
             _isStopScan = false;
             RegisteredPath = null;
             _nodeIterator = 1;
             // Renumbered node numbers start at uint.MaxValue so they stay clear of the small
             // numbers used for reserved folders and iterator-assigned files.
-            _mftNodeNumber = uint.MaxValue;
+            _nextNodeNumber = uint.MaxValue;
             _allFiles = null;
             _allFolders = null;
             _allPendingFiles = null;
@@ -195,7 +195,6 @@ namespace ReaderVMDK
         public bool GetPartitionInformation(ref PartitionInfo currentPartitionInfo)
         {
             bool isRetStructGenerated = false;
-            int count = 0;
             // Raw scanning assumes 512-byte sectors and 8 sectors per cluster, so BytesPerCluster
             // is 4096. This value is passed to file generation as the cluster size.
             currentPartitionInfo.BootSector = new byte[512];
@@ -247,7 +246,7 @@ namespace ReaderVMDK
             // the reports before calling Reset.
             _count = 0;
             _currentBytesRead = 0;
-            _mftNodeNumber = uint.MaxValue;
+            _nextNodeNumber = uint.MaxValue;
             // The folders are gone, so the next scan raises its Raw Files folder again.
             m_boolIsRawFilesNodeCreated = false;
         }
@@ -508,8 +507,7 @@ namespace ReaderVMDK
                 // step still get a unique key.
                 while (allFolders.ContainsKey(folder.FolderID.FolderNodeNumber))
                 {
-                    FolderID objFolderID = folder.FolderID;
-                    objFolderID.FolderNodeNumber = _mftNodeNumber++;
+                    folder.FolderID.FolderNodeNumber = _nextNodeNumber++;
                 }
                 if (!allFolders.ContainsKey(folder.FolderID.FolderNodeNumber))
                     allFolders.Add(folder.FolderID.FolderNodeNumber, null);
@@ -530,9 +528,7 @@ namespace ReaderVMDK
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool Logging(object sysObject)
         {
-            bool blnRetVal = false;
-            bool blnIsCaseSensitive = true;
-            return blnRetVal;
+            return false;
         }
 
 
@@ -553,13 +549,12 @@ namespace ReaderVMDK
                     if (_allFolders == null)
                         _allFolders = new Dictionary<long, Dictionary<long, object>>();
                     // If the node number is already taken, the folder is renumbered from
-                    // _mftNodeNumber, which starts at uint.MaxValue, and this repeats until the
+                    // _nextNodeNumber, which starts at uint.MaxValue, and this repeats until the
                     // number is free. Numbers handed out this way sit above the range of file-type
                     // and iterator numbers.
                     while (_allFolders.ContainsKey(folder.FolderID.FolderNodeNumber))
                     {
-                        FolderID objFolderID = folder.FolderID;
-                        objFolderID.FolderNodeNumber = _mftNodeNumber++;
+                        folder.FolderID.FolderNodeNumber = _nextNodeNumber++;
                     }
                     // A folder is accepted only if it is the root (5), sits directly under the
                     // root, or has a parent already registered. Any other folder goes to the
@@ -651,8 +646,7 @@ namespace ReaderVMDK
 
                 while (allFiles.Contains(file.FileID.FileNodeNumber))
                 {
-                    FileID objFileID = file.FileID;
-                    objFileID.FileNodeNumber = _mftNodeNumber++;
+                    file.FileID.FileNodeNumber = _nextNodeNumber++;
                 }
 
                 // The file is stored inside its parent folder's inner dictionary, keyed by the
@@ -688,11 +682,10 @@ namespace ReaderVMDK
                 if (_allFiles == null)
                     _allFiles = new HashSet<long>();
                 // Same renumbering as for folders. File and folder numbers come from the same
-                // _mftNodeNumber counter, so the two never get the same renumbered value.
+                // _nextNodeNumber counter, so the two never get the same renumbered value.
                 while (_allFiles.Contains(file.FileID.FileNodeNumber))
                 {
-                    FileID objFileID = file.FileID;
-                    objFileID.FileNodeNumber = _mftNodeNumber++;
+                    file.FileID.FileNodeNumber = _nextNodeNumber++;
                 }
                 // A file is accepted only if its parent is the root or a folder already
                 // registered. Otherwise it is only kept in the pending map.
@@ -771,18 +764,18 @@ namespace ReaderVMDK
             bool IsRetVal = false;
             try
             {
-                SysFolder objExIndNodeFolder = new SysFolder();
-                objExIndNodeFolder.Deleted = true;
-                objExIndNodeFolder.Name = p_strFileName.Substring(p_strFileName.LastIndexOf(".") + 1).ToUpper();
-                objExIndNodeFolder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + objExIndNodeFolder.Name;
-                objExIndNodeFolder.FolderType = SysFolderType.DEFAULT;
-                FolderID objFolderNode = new FolderID(ReaderID, _currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), (RawDataReader.InverseID(f_intFileTypeID)).ToString());
-                objFolderNode.FolderNodeNumber = RawDataReader.InverseID(f_intFileTypeID);
-                objExIndNodeFolder.FolderID = objFolderNode;
+                SysFolder objExtensionFolder = new SysFolder();
+                objExtensionFolder.Deleted = true;
+                objExtensionFolder.Name = p_strFileName.Substring(p_strFileName.LastIndexOf(".") + 1).ToUpper();
+                objExtensionFolder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + objExtensionFolder.Name;
+                objExtensionFolder.FolderType = SysFolderType.DEFAULT;
+                FolderID objExtensionFolderID = new FolderID(ReaderID, _currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), (RawDataReader.InverseID(f_intFileTypeID)).ToString());
+                objExtensionFolderID.FolderNodeNumber = RawDataReader.InverseID(f_intFileTypeID);
+                objExtensionFolder.FolderID = objExtensionFolderID;
                 // Type folders sit under "Raw Files". Because of the order check in
                 // RaiseFolderFoundEvent, CreateRawFilesDirectory has to run first.
-                objExIndNodeFolder.ParentFolderID = -2;
-                RaiseFolderFoundEvent(objExIndNodeFolder);
+                objExtensionFolder.ParentFolderID = -2;
+                RaiseFolderFoundEvent(objExtensionFolder);
                 IsRetVal = true;
             }
             catch (System.Exception ex)
@@ -871,14 +864,13 @@ namespace ReaderVMDK
                         {
                             break;
                         }
-                        byte[] boot_sector = new byte[512];
                         fileTypeID = 0;
-                        byte[] clustor_boot_1024 = new byte[1024];
-                        Array.Copy(b_btBuffer, index, clustor_boot_1024, 0, 1024);
+                        byte[] window = new byte[1024];
+                        Array.Copy(b_btBuffer, index, window, 0, 1024);
                         // Signatures are checked only at 1024-byte boundaries relative to the
                         // partition offset. CheckDuplication is given the absolute offset, so one
                         // start position is not turned into two files.
-                        if (FileTypeSignatures.IsRawDataFound(ref clustor_boot_1024, out fileTypeID) &&
+                        if (FileTypeSignatures.IsRawDataFound(ref window, out fileTypeID) &&
                             RawDataReader.CheckDuplication(startReadingPoint + index))
                         {
                             SysFile file_from_raw = null;
@@ -886,7 +878,7 @@ namespace ReaderVMDK
                                 RawDataReader.GenerateFileFromRawData(_sysStorageReaderInstance,
                                                                       CurrentPartitionInfo.BytesPerCluster,
                                                                       (startReadingPoint + index), out file_from_raw,
-                                                                      ref fileTypeID, ref m_VHDInternalData);
+                                                                      ref fileTypeID, ref m_AllProcessedDiskOffsets);
                             // The "Raw Files" folder is created lazily, on the first recovered
                             // file only. A partition with no hits never gets one.
                             if (retVal)
@@ -935,8 +927,7 @@ namespace ReaderVMDK
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ProcessRawFiles()
         {
-            bool IsRetVal = false;
-            return IsRetVal;
+            return false;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

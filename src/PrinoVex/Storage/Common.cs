@@ -15,7 +15,7 @@ namespace PrinoVex.Storage
         // element and PartName attribute, and the folders that tell a workbook, a presentation
         // and a document apart.
         public const string OOXMLContentTypeName = "[Content_Types].xml";
-        public const string OOXMLOverrideAttributeName = "Override";
+        public const string OOXMLOverrideElementName = "Override";
         public const string OOXMLPartNameAttribute = "PartName";
         public const string XLSXIdentifierInOOXML = "/xl/";
         public const string PPTXIdentifierInOOXML = "/ppt/";

@@ -241,11 +241,11 @@ namespace PrinoVex.Storage {
         /// </summary>
         /// <param name="p_objSysStorageReader"></param>
         /// <param name="p_longOffset"></param>
-        /// <param name="p_longClusteSize"></param>
+        /// <param name="p_longClusterSize"></param>
         /// <param name="p_longEndOffset"></param>
         /// <returns></returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool SaveOOXmlAsZip(ISysReader p_objSysStorageReader, long p_longOffset, long p_longClusteSize, long p_longEndOffset) {
+        internal static bool SaveOOXmlAsZip(ISysReader p_objSysStorageReader, long p_longOffset, long p_longClusterSize, long p_longEndOffset) {
             bool l_boolSaveOOXMLAsZip = false;
             byte[] l_byteBuffer = null;
             try {
@@ -278,7 +278,7 @@ namespace PrinoVex.Storage {
                     XNamespace _NameSpace = _XmlDocument.Root.GetDefaultNamespace();
                     // Descendants needs the namespace-qualified name, so the default namespace is
                     // put in braces in front of the element name.
-                    var overrideElement = "{" + _NameSpace.ToString() + "}" + Common.OOXMLOverrideAttributeName;
+                    var overrideElement = "{" + _NameSpace.ToString() + "}" + Common.OOXMLOverrideElementName;
                     var PartNames = _XmlDocument.Root.Descendants(overrideElement).Select(DescendantNodes => (String)DescendantNodes.Attribute(Common.OOXMLPartNameAttribute));
 
                     // There is no break, so the last part name that matches decides the type.
@@ -308,7 +308,6 @@ namespace PrinoVex.Storage {
             // temp location.
             string l_strTempPath = Environment.CurrentDirectory + Path.DirectorySeparatorChar + "Temp";
             string l_strArchiveName = "Temp.zip";
-            string l_strPath = l_strTempPath + "\\" + l_strArchiveName;
             if (!Directory.Exists(l_strTempPath)) {
                 Directory.CreateDirectory(l_strTempPath);
             }
@@ -323,7 +322,6 @@ namespace PrinoVex.Storage {
         internal static string GetExtractFolderPath() {
             string l_strTempPath = Environment.CurrentDirectory + Path.DirectorySeparatorChar + "Temp";
             string l_strFolderRawDataRecovery = "Temp";
-            String l_strPath = l_strTempPath + "\\" + l_strFolderRawDataRecovery;
             // Extraction goes into a Temp folder nested inside the Temp folder that holds the
             // archive. Deleting the outer folder removes both.
             return l_strTempPath + Path.DirectorySeparatorChar + l_strFolderRawDataRecovery;
@@ -384,19 +382,19 @@ namespace PrinoVex.Storage {
         internal static bool ReadMP3File(ISysReader p_sysStorageInstance, long p_longOffset, long p_longClusterSize, int p_intFileTypeID, out long p_RawDataEndOffset, ref HashSet<long> p_hashAllProcessedDiskOffsets) {
             p_RawDataEndOffset = -1;
             bool l_boolDerivedMP3FileSize = true;
-            byte[] l_longDataBuffer = null;
+            byte[] l_byteDataBuffer = null;
             bool l_boolReadNextCluster = false;
             int l_intSignatureOffset = 0;
             int l_intOffsetInNextFrame = 0;
             int l_intTagSize = 0;
 
-            l_boolDerivedMP3FileSize = p_sysStorageInstance.Read(out l_longDataBuffer, p_longOffset, (int)p_longClusterSize);
+            l_boolDerivedMP3FileSize = p_sysStorageInstance.Read(out l_byteDataBuffer, p_longOffset, (int)p_longClusterSize);
 
             if (l_boolDerivedMP3FileSize) {
                 // An ID3v2 tag at the start (ID3v2.4 3.1) moves the first frame search past the
                 // whole tag: its 10-byte header, its sync-safe size and a footer if flagged.
-                if (l_longDataBuffer[0] == 'I' && l_longDataBuffer[1] == 'D' && l_longDataBuffer[2] == '3') { // Indicates presence of ID3V2 Header
-                    l_intTagSize = 10 + ((l_longDataBuffer[6] << 21) | (l_longDataBuffer[7] << 14) | (l_longDataBuffer[8] << 7) | l_longDataBuffer[9]) + ((l_longDataBuffer[5] & 0x10) != 0 ? 10 : 0);
+                if (l_byteDataBuffer[0] == 'I' && l_byteDataBuffer[1] == 'D' && l_byteDataBuffer[2] == '3') { // Indicates presence of ID3V2 Header
+                    l_intTagSize = 10 + ((l_byteDataBuffer[6] << 21) | (l_byteDataBuffer[7] << 14) | (l_byteDataBuffer[8] << 7) | l_byteDataBuffer[9]) + ((l_byteDataBuffer[5] & 0x10) != 0 ? 10 : 0);
                     l_intSignatureOffset = l_intTagSize;
                 }
 
@@ -413,7 +411,7 @@ namespace PrinoVex.Storage {
                     // Each following cluster is recorded in the caller's processed set so it is
                     // not scanned again as a new file start.
                     p_longOffset = p_longOffset + p_longClusterSize;
-                    l_boolDerivedMP3FileSize = p_sysStorageInstance.Read(out l_longDataBuffer, p_longOffset, (int)p_longClusterSize);
+                    l_boolDerivedMP3FileSize = p_sysStorageInstance.Read(out l_byteDataBuffer, p_longOffset, (int)p_longClusterSize);
                     // Set again below from the cluster just read; a failed read (past the disk's
                     // end) leaves it cleared and ends the loop.
                     l_boolReadNextCluster = false;
@@ -422,7 +420,7 @@ namespace PrinoVex.Storage {
                     if (!p_hashAllProcessedDiskOffsets.Contains(p_longOffset))
                         p_hashAllProcessedDiskOffsets.Add(p_longOffset);
                 }
-                if (l_boolDerivedMP3FileSize && l_intSignatureOffset > 0 && l_intSignatureOffset >= l_longDataBuffer.Length - 2) {
+                if (l_boolDerivedMP3FileSize && l_intSignatureOffset > 0 && l_intSignatureOffset >= l_byteDataBuffer.Length - 2) {
                     // A frame header cut by the buffer's end, or a tag that ends past it, is read
                     // from the next buffer, which then starts where it does.
                     p_longOffset += l_intSignatureOffset - p_longClusterSize;
@@ -430,7 +428,7 @@ namespace PrinoVex.Storage {
                     l_boolReadNextCluster = true;
                 }
                 else if (l_boolDerivedMP3FileSize) {
-                    l_boolDerivedMP3FileSize = ReadMP3Frames(ref l_longDataBuffer, out l_boolReadNextCluster, ref l_intSignatureOffset, ref l_intOffsetInNextFrame, ref p_RawDataEndOffset);
+                    l_boolDerivedMP3FileSize = ReadMP3Frames(ref l_byteDataBuffer, out l_boolReadNextCluster, ref l_intSignatureOffset, ref l_intOffsetInNextFrame, ref p_RawDataEndOffset);
                 }
             }
             // The tag counts into the size once a frame has been found after it.
@@ -465,29 +463,29 @@ namespace PrinoVex.Storage {
                     }
                     else {
                         // Get the third and fourth we have already started with 0xFFFB for MP3s
-                        byte bMPEAudioVersionID = (byte)(p_byteDataBuffer[p_intSignatureOffset + 1] & 0x0F);
-                        byte copyrightBit = (byte)((p_byteDataBuffer[p_intSignatureOffset + 1] & 0x08) >> 3);
+                        byte versionAndLayer = (byte)(p_byteDataBuffer[p_intSignatureOffset + 1] & 0x0F);
+                        byte versionBit = (byte)((p_byteDataBuffer[p_intSignatureOffset + 1] & 0x08) >> 3);
                         // These are the bits we need
-                        byte lSampeFrequencyBits = (byte)((bMPEAudioVersionID & 0x06) >> 1);
+                        byte layerBits = (byte)((versionAndLayer & 0x06) >> 1);
 
                         byte bitRateBits = (byte)((p_byteDataBuffer[p_intSignatureOffset + 2] & 0xF0) >> 4);
 
                         byte samplingRateFrequencyBits = (byte)((p_byteDataBuffer[p_intSignatureOffset + 2] & 0x0C) >> 2);
                         byte paddingBit = (byte)((p_byteDataBuffer[p_intSignatureOffset + 2] & 0x02) >> 1);
 
-                        int lColumnIndexForBitrates = MP3Encoding.ObtainColumnIndexForBitrates(copyrightBit, lSampeFrequencyBits);
-                        int bitRateIndex = MP3Encoding.BitrateEncoding[bitRateBits, lColumnIndexForBitrates];
-                        int samplingRateFrequencyIndex = MP3Encoding.FrequencyEncoding[samplingRateFrequencyBits, (int)copyrightBit];
+                        int lColumnIndexForBitrates = MP3Encoding.ObtainColumnIndexForBitrates(versionBit, layerBits);
+                        int bitRateKbps = MP3Encoding.BitrateEncoding[bitRateBits, lColumnIndexForBitrates];
+                        int samplingRate = MP3Encoding.FrequencyEncoding[samplingRateFrequencyBits, versionBit];
 
                         if (paddingBit == 0) {
                             //The length of the frame, including header, in bytes:  
                             //FrameLengthInBytes = 144 * BitRate / SampleRate + PaddingBit         
-                            //(72 for MPEG-2, whose frames hold half the samples; copyrightBit is the
-                            //version bit, 1 for MPEG-1)
-                            l_intFrameSize = (((copyrightBit == 1 ? 144 : 72) * (bitRateIndex * 1000)) / samplingRateFrequencyIndex);
+                            //(72 for MPEG-2, whose frames hold half the samples; versionBit is 1 for
+                            //MPEG-1)
+                            l_intFrameSize = (((versionBit == 1 ? 144 : 72) * (bitRateKbps * 1000)) / samplingRate);
                         }
                         else {
-                            l_intFrameSize = (((copyrightBit == 1 ? 144 : 72) * (bitRateIndex * 1000)) / samplingRateFrequencyIndex) + paddingBit;
+                            l_intFrameSize = (((versionBit == 1 ? 144 : 72) * (bitRateKbps * 1000)) / samplingRate) + paddingBit;
                         }
                         // A frame that reaches or passes the buffer end carries its remainder into
                         // the next cluster. The next search starts that many bytes into the new
@@ -540,10 +538,10 @@ namespace PrinoVex.Storage {
             try {
                 l_boolIsRIFFFileFound = p_sysStorageReaderInstance.Read(out l_byteDataBuffer, p_longOffset, (int)p_longClusterSize);
                 if (l_boolIsRIFFFileFound) {
-                    long l_longRawDataEndOffset = 0;
-                    l_boolIsRIFFFileFound = RawDataReader.ReadRIFFBasedFileSize(ref l_byteDataBuffer, out l_longRawDataEndOffset);
+                    long l_longFileSizeInBytes = 0;
+                    l_boolIsRIFFFileFound = RawDataReader.ReadRIFFBasedFileSize(ref l_byteDataBuffer, out l_longFileSizeInBytes);
                     if (l_boolIsRIFFFileFound) {
-                        l_boolIsRIFFFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longRawDataEndOffset, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
+                        l_boolIsRIFFFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longFileSizeInBytes, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
                     }
                 }
             }
@@ -591,10 +589,10 @@ namespace PrinoVex.Storage {
             try {
                 l_boolIsBMPFileFound = p_sysStorageReaderInstance.Read(out l_byteDataBuffer, p_longOffset, (int)p_longClusterSize);
                 if (l_boolIsBMPFileFound) {
-                    long l_longRawDataEndOffset = 0;
-                    l_boolIsBMPFileFound = RawDataReader.ReadBMPFileSize(ref l_byteDataBuffer, out l_longRawDataEndOffset);
+                    long l_longFileSizeInBytes = 0;
+                    l_boolIsBMPFileFound = RawDataReader.ReadBMPFileSize(ref l_byteDataBuffer, out l_longFileSizeInBytes);
                     if (l_boolIsBMPFileFound) {
-                        l_boolIsBMPFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longRawDataEndOffset, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
+                        l_boolIsBMPFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longFileSizeInBytes, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
                     }
                 }
             }
@@ -652,10 +650,10 @@ namespace PrinoVex.Storage {
             try {
                 l_boolIsPSTFileFound = p_sysStorageReaderInstance.Read(out l_byteDataBuffer, p_longOffset, (int)p_longClusterSize);
                 if (l_boolIsPSTFileFound) {
-                    long l_longRawDataEndOffset = 0;
-                    l_boolIsPSTFileFound = RawDataReader.ReadPSTFileSize(ref l_byteDataBuffer, out l_longRawDataEndOffset);
+                    long l_longFileSizeInBytes = 0;
+                    l_boolIsPSTFileFound = RawDataReader.ReadPSTFileSize(ref l_byteDataBuffer, out l_longFileSizeInBytes);
                     if (l_boolIsPSTFileFound) {
-                        l_boolIsPSTFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longRawDataEndOffset, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
+                        l_boolIsPSTFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longFileSizeInBytes, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
                     }
                 }
             }
@@ -705,10 +703,10 @@ namespace PrinoVex.Storage {
             try {
                 l_boolIsMRWFileFound = p_sysStorageReaderInstance.Read(out l_byteDataBuffer, p_longOffset, (int)p_longClusterSize);
                 if (l_boolIsMRWFileFound) {
-                    long l_longRawDataEndOffset = 0;
-                    l_boolIsMRWFileFound = RawDataReader.ReadMRWFileSize(ref l_byteDataBuffer, out l_longRawDataEndOffset);
+                    long l_longFileSizeInBytes = 0;
+                    l_boolIsMRWFileFound = RawDataReader.ReadMRWFileSize(ref l_byteDataBuffer, out l_longFileSizeInBytes);
                     if (l_boolIsMRWFileFound) {
-                        l_boolIsMRWFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longRawDataEndOffset, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
+                        l_boolIsMRWFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longFileSizeInBytes, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
                     }
                 }
             }
@@ -770,10 +768,10 @@ namespace PrinoVex.Storage {
             try {
                 l_boolIsANIFileFound = p_sysStorageReaderInstance.Read(out l_byteDataBuffer, p_longOffset, (int)p_longClusterSize);
                 if (l_boolIsANIFileFound) {
-                    long l_longRawDataEndOffset = 0;
-                    l_boolIsANIFileFound = RawDataReader.ReadANIFileSize(ref l_byteDataBuffer, out l_longRawDataEndOffset);
+                    long l_longFileSizeInBytes = 0;
+                    l_boolIsANIFileFound = RawDataReader.ReadANIFileSize(ref l_byteDataBuffer, out l_longFileSizeInBytes);
                     if (l_boolIsANIFileFound) {
-                        l_boolIsANIFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longRawDataEndOffset, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
+                        l_boolIsANIFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longFileSizeInBytes, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
                     }
                 }
             }
@@ -823,10 +821,10 @@ namespace PrinoVex.Storage {
             try {
                 l_boolIsAUFileFound = p_sysStorageReaderInstance.Read(out l_byteDataBuffer, p_longOffset, (int)p_longClusterSize);
                 if (l_boolIsAUFileFound) {
-                    long l_longRawDataEndOffset = 0;
-                    l_boolIsAUFileFound = RawDataReader.ReadAUFileSize(ref l_byteDataBuffer, out l_longRawDataEndOffset);
+                    long l_longFileSizeInBytes = 0;
+                    l_boolIsAUFileFound = RawDataReader.ReadAUFileSize(ref l_byteDataBuffer, out l_longFileSizeInBytes);
                     if (l_boolIsAUFileFound) {
-                        l_boolIsAUFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longRawDataEndOffset, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
+                        l_boolIsAUFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longFileSizeInBytes, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
                     }
                 }
             }
@@ -877,10 +875,10 @@ namespace PrinoVex.Storage {
             try {
                 l_boolIsSWFFileFound = p_sysStorageReaderInstance.Read(out l_byteDataBuffer, p_longOffset, (int)p_longClusterSize);
                 if (l_boolIsSWFFileFound) {
-                    long l_longRawDataEndOffset = 0;
-                    l_boolIsSWFFileFound = RawDataReader.ReadSWFFileSize(ref l_byteDataBuffer, out l_longRawDataEndOffset);
+                    long l_longFileSizeInBytes = 0;
+                    l_boolIsSWFFileFound = RawDataReader.ReadSWFFileSize(ref l_byteDataBuffer, out l_longFileSizeInBytes);
                     if (l_boolIsSWFFileFound) {
-                        l_boolIsSWFFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longRawDataEndOffset, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
+                        l_boolIsSWFFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longFileSizeInBytes, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
                     }
                 }
             }
@@ -927,10 +925,10 @@ namespace PrinoVex.Storage {
             byte[] l_byteDataBuffer = null;
             try {
                 l_boolIsAIFFFileFound = p_sysStorageReaderInstance.Read(out l_byteDataBuffer, p_longOffset, (int)p_longClusterSize);
-                long l_longRawDataEndOffset = 0;
-                l_boolIsAIFFFileFound = RawDataReader.ReadAIFFFileSize(ref l_byteDataBuffer, out l_longRawDataEndOffset);
+                long l_longFileSizeInBytes = 0;
+                l_boolIsAIFFFileFound = RawDataReader.ReadAIFFFileSize(ref l_byteDataBuffer, out l_longFileSizeInBytes);
                 if (l_boolIsAIFFFileFound) {
-                    l_boolIsAIFFFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longRawDataEndOffset, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
+                    l_boolIsAIFFFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longFileSizeInBytes, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
                 }
             }
             catch (Exception ex) {
@@ -976,10 +974,10 @@ namespace PrinoVex.Storage {
             try {
                 l_boolIsCDRFileFound = p_sysStorageReaderInstance.Read(out l_byteDataBuffer, p_longOffset, (int)p_longClusterSize);
                 if (l_boolIsCDRFileFound) {
-                    long l_longRawDataEndOffset = 0;
-                    l_boolIsCDRFileFound = RawDataReader.ReadCDRFileSize(ref l_byteDataBuffer, out l_longRawDataEndOffset);
+                    long l_longFileSizeInBytes = 0;
+                    l_boolIsCDRFileFound = RawDataReader.ReadCDRFileSize(ref l_byteDataBuffer, out l_longFileSizeInBytes);
                     if (l_boolIsCDRFileFound) {
-                        l_boolIsCDRFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longRawDataEndOffset, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
+                        l_boolIsCDRFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longFileSizeInBytes, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
                     }
                 }
             }
@@ -1026,10 +1024,10 @@ namespace PrinoVex.Storage {
             try {
                 l_boolIsVQFFileFound = p_sysStorageReaderInstance.Read(out l_byteDataBuffer, p_longOffset, (int)p_longClusterSize);
                 if (l_boolIsVQFFileFound) {
-                    long l_longRawDataEndOffset = 0;
-                    l_boolIsVQFFileFound = RawDataReader.ReadVQFFileSize(ref l_byteDataBuffer, out l_longRawDataEndOffset);
+                    long l_longFileSizeInBytes = 0;
+                    l_boolIsVQFFileFound = RawDataReader.ReadVQFFileSize(ref l_byteDataBuffer, out l_longFileSizeInBytes);
                     if (l_boolIsVQFFileFound) {
-                        l_boolIsVQFFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longRawDataEndOffset, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
+                        l_boolIsVQFFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longFileSizeInBytes, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
                     }
                 }
             }
@@ -1088,10 +1086,10 @@ namespace PrinoVex.Storage {
             try {
                 l_boolIsISOFileFound = p_sysStorageReaderInstance.Read(out l_byteDataBuffer, p_longOffset, (int)p_longClusterSize);
                 if (l_boolIsISOFileFound) {
-                    long l_longRawDataEndOffset = 0;
-                    l_boolIsISOFileFound = RawDataReader.ReadISOFileSize(ref l_byteDataBuffer, out l_longRawDataEndOffset);
+                    long l_longFileSizeInBytes = 0;
+                    l_boolIsISOFileFound = RawDataReader.ReadISOFileSize(ref l_byteDataBuffer, out l_longFileSizeInBytes);
                     if (l_boolIsISOFileFound) {
-                        l_boolIsISOFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longRawDataEndOffset, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
+                        l_boolIsISOFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longFileSizeInBytes, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
                     }
                 }
             }
@@ -1140,10 +1138,10 @@ namespace PrinoVex.Storage {
             try {
                 l_boolIsRAFileFound = p_sysStorageReaderInstance.Read(out l_byteDataBuffer, p_longOffset, (int)p_longClusterSize);
                 if (l_boolIsRAFileFound) {
-                    long l_longRawDataEndOffset = 0;
-                    l_boolIsRAFileFound = RawDataReader.ReadRAFileSize(ref l_byteDataBuffer, out l_longRawDataEndOffset);
+                    long l_longFileSizeInBytes = 0;
+                    l_boolIsRAFileFound = RawDataReader.ReadRAFileSize(ref l_byteDataBuffer, out l_longFileSizeInBytes);
                     if (l_boolIsRAFileFound) {
-                        l_boolIsRAFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longRawDataEndOffset, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
+                        l_boolIsRAFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longFileSizeInBytes, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
                     }
                 }
             }
@@ -1205,10 +1203,10 @@ namespace PrinoVex.Storage {
             try {
                 l_boolIsSevenZFileFound = p_sysStorageReaderInstance.Read(out l_byteDataBuffer, p_longOffset, (int)p_longClusterSize);
                 if (l_boolIsSevenZFileFound) {
-                    long l_longRawDataEndOffset = 0;
-                    l_boolIsSevenZFileFound = RawDataReader.Read7ZFileSizze(ref l_byteDataBuffer, out l_longRawDataEndOffset);
+                    long l_longFileSizeInBytes = 0;
+                    l_boolIsSevenZFileFound = RawDataReader.Read7ZFileSize(ref l_byteDataBuffer, out l_longFileSizeInBytes);
                     if (l_boolIsSevenZFileFound) {
-                        l_boolIsSevenZFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longRawDataEndOffset, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
+                        l_boolIsSevenZFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longFileSizeInBytes, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
                     }
                 }
             }
@@ -1219,7 +1217,7 @@ namespace PrinoVex.Storage {
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool Read7ZFileSizze(ref byte[] f_byteDataBuffer, out long f_longFileSizeInBytes) {
+        internal static bool Read7ZFileSize(ref byte[] f_byteDataBuffer, out long f_longFileSizeInBytes) {
             bool l_boolFileSizeFound = false;
             f_longFileSizeInBytes = 0;
             try {
@@ -1257,10 +1255,10 @@ namespace PrinoVex.Storage {
             try {
                 l_boolIsRPMFileFound = p_sysStorageReaderInstance.Read(out l_byteDataBuffer, p_longOffset, (int)p_longClusterSize);
                 if (l_boolIsRPMFileFound) {
-                    long l_longRawDataEndOffset = 0;
-                    l_boolIsRPMFileFound = RawDataReader.ReadRPMFileSize(ref l_byteDataBuffer, out l_longRawDataEndOffset);
+                    long l_longFileSizeInBytes = 0;
+                    l_boolIsRPMFileFound = RawDataReader.ReadRPMFileSize(ref l_byteDataBuffer, out l_longFileSizeInBytes);
                     if (l_boolIsRPMFileFound) {
-                        l_boolIsRPMFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longRawDataEndOffset, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
+                        l_boolIsRPMFileFound = ConvertRawDataClusterToDataRuns(p_intFileTypeID, p_objFileFromRaw, p_longOffset, l_longFileSizeInBytes, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
                     }
                 }
             }
@@ -1338,13 +1336,13 @@ namespace PrinoVex.Storage {
         /// <summary>
         /// Function to Read Properties (Author, Application Name) and the end of a Raw Office 97-2003 File
         /// </summary>
-        /// <param name="p_intOffset"></param>
+        /// <param name="p_longOffset"></param>
         /// <param name="p_longClusterSize"></param>
         /// <param name="p_strFileAuthor"></param>
         /// <param name="p_strOfficeApp"></param>
         /// <returns></returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static bool ReadRawOffice97_2003Files(ISysReader p_sysStorageReaderInstance, long p_intOffset, long p_longClusterSize, out long p_longRawDataEndOffset, out string p_strFileAuthor, out string p_strOfficeApp) {
+        private static bool ReadRawOffice97_2003Files(ISysReader p_sysStorageReaderInstance, long p_longOffset, long p_longClusterSize, out long p_longRawDataEndOffset, out string p_strFileAuthor, out string p_strOfficeApp) {
             p_longRawDataEndOffset = 0;
             p_strFileAuthor = string.Empty;
             p_strOfficeApp = string.Empty;
@@ -1352,24 +1350,24 @@ namespace PrinoVex.Storage {
             byte[] l_byteDataBuffer = null;
             int l_intIndex = 0;
             long l_longPropertyStreamLength = 0;
-            int l_intPropertyStreamOffset = 0;
+            int l_intPropertyStreamStartSector = 0;
 
             try {
-                l_boolIsOffice97_2003FileFound = p_sysStorageReaderInstance.Read(out l_byteDataBuffer, p_intOffset, (int)p_longClusterSize);
+                l_boolIsOffice97_2003FileFound = p_sysStorageReaderInstance.Read(out l_byteDataBuffer, p_longOffset, (int)p_longClusterSize);
                 if (l_boolIsOffice97_2003FileFound) {
                     l_intIndex = 48;
                     int SectorLocationOfDirectoryStream = BitConverter.ToInt32(l_byteDataBuffer, l_intIndex);
                     // Sector numbers count from the sector after the 512-byte header. For example,
                     // sector 3 starts 2048 bytes past the file start.
                     long DirectoryStreamOffset = ((SectorLocationOfDirectoryStream + 1) * 512);
-                    DirectoryStreamOffset += p_intOffset;    // Moving to the offset of the cluster being investigated
+                    DirectoryStreamOffset += p_longOffset;    // Moving to the offset of the cluster being investigated
 
                     // Only one cluster of directory entries is searched. A property stream listed
                     // later is not found, and offset 0 and length 0 are used instead.
-                    ParseCompoundFileDirectoryEntry(p_sysStorageReaderInstance, DirectoryStreamOffset, (int)p_longClusterSize, out l_intPropertyStreamOffset, out l_longPropertyStreamLength);
+                    ParseCompoundFileDirectoryEntry(p_sysStorageReaderInstance, DirectoryStreamOffset, (int)p_longClusterSize, out l_intPropertyStreamStartSector, out l_longPropertyStreamLength);
 
-                    long PropertySetStreamOffset = ((l_intPropertyStreamOffset + 1) * 512);
-                    PropertySetStreamOffset += p_intOffset;
+                    long PropertySetStreamOffset = ((l_intPropertyStreamStartSector + 1) * 512);
+                    PropertySetStreamOffset += p_longOffset;
 
                     ParsePropertySetStream(p_sysStorageReaderInstance, PropertySetStreamOffset, l_longPropertyStreamLength, out p_strFileAuthor, out p_strOfficeApp);
 
@@ -1383,14 +1381,14 @@ namespace PrinoVex.Storage {
                     byte[] l_byteSector = l_byteDataBuffer;
                     while (l_intEntry >= l_intEntriesEnd) {
                         l_intEntry -= l_intEntriesEnd;
-                        p_sysStorageReaderInstance.Read(out l_byteSector, p_intOffset + (BitConverter.ToUInt32(l_byteSector, l_intNextDIFAT) + 1L) * l_intSectorSize, l_intSectorSize);
+                        p_sysStorageReaderInstance.Read(out l_byteSector, p_longOffset + (BitConverter.ToUInt32(l_byteSector, l_intNextDIFAT) + 1L) * l_intSectorSize, l_intSectorSize);
                         l_intEntriesEnd = l_intNextDIFAT = l_intSectorSize - 4;
                     }
-                    p_sysStorageReaderInstance.Read(out l_byteSector, p_intOffset + (BitConverter.ToUInt32(l_byteSector, l_intEntry) + 1L) * l_intSectorSize, l_intSectorSize);
+                    p_sysStorageReaderInstance.Read(out l_byteSector, p_longOffset + (BitConverter.ToUInt32(l_byteSector, l_intEntry) + 1L) * l_intSectorSize, l_intSectorSize);
                     int l_intLastUsed = l_intSectorSize / 4 - 1;
                     while (l_intLastUsed > 0 && BitConverter.ToUInt32(l_byteSector, 4 * l_intLastUsed) == 0xFFFFFFFF)
                         l_intLastUsed--;
-                    p_longRawDataEndOffset = p_intOffset + ((long)l_intLastFATSector * (l_intSectorSize / 4) + l_intLastUsed + 2) * l_intSectorSize;
+                    p_longRawDataEndOffset = p_longOffset + ((long)l_intLastFATSector * (l_intSectorSize / 4) + l_intLastUsed + 2) * l_intSectorSize;
 
                     l_boolIsOffice97_2003FileFound = true;
                 }
@@ -1406,23 +1404,23 @@ namespace PrinoVex.Storage {
         /// </summary>
         /// <param name="p_sysStorageReaderInstance"></param>
         /// <param name="Offset"></param>
-        /// <param name="p_PropertyStreamOffset"></param>
-        /// <param name="p_PropertyStreamLenght"></param>
+        /// <param name="p_PropertyStreamStartSector"></param>
+        /// <param name="p_PropertyStreamLength"></param>
         /// <returns></returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static bool ParseCompoundFileDirectoryEntry(ISysReader p_sysStorageReaderInstance, long Offset, int p_longClusterSize, out int p_PropertyStreamOffset, out long p_PropertyStreamLenght) {
-            p_PropertyStreamLenght = 0;
-            p_PropertyStreamOffset = 0;
+        private static bool ParseCompoundFileDirectoryEntry(ISysReader p_sysStorageReaderInstance, long Offset, int p_intClusterSize, out int p_PropertyStreamStartSector, out long p_PropertyStreamLength) {
+            p_PropertyStreamLength = 0;
+            p_PropertyStreamStartSector = 0;
             bool l_boolParseCompoundFileDirectoryEntry = false;
             byte[] l_byteDataBuffer = null;
             int l_intIndex = 0;
             string l_strPropertySetStreamName = "SummaryInformation";
 
             try {
-                l_boolParseCompoundFileDirectoryEntry = p_sysStorageReaderInstance.Read(out l_byteDataBuffer, Offset, p_longClusterSize);
+                l_boolParseCompoundFileDirectoryEntry = p_sysStorageReaderInstance.Read(out l_byteDataBuffer, Offset, p_intClusterSize);
                 // Entries are 128 bytes each. The start sector sits at byte 116 of an entry and
                 // the 64-bit size at byte 120.
-                while (l_intIndex + 128 <= p_longClusterSize) {
+                while (l_intIndex + 128 <= p_intClusterSize) {
                     if (m_boolIsStopScan) {
                         break;
                     }
@@ -1434,9 +1432,9 @@ namespace PrinoVex.Storage {
                         // Current Entry is PropertySetStream
                         if (l_fileName.Equals(l_strPropertySetStreamName)) {
                             l_intIndex += 116;
-                            p_PropertyStreamOffset = BitConverter.ToInt32(l_byteDataBuffer, l_intIndex);
+                            p_PropertyStreamStartSector = BitConverter.ToInt32(l_byteDataBuffer, l_intIndex);
                             l_intIndex += 4;
-                            p_PropertyStreamLenght = BitConverter.ToInt64(l_byteDataBuffer, l_intIndex);
+                            p_PropertyStreamLength = BitConverter.ToInt64(l_byteDataBuffer, l_intIndex);
                             break;
                         }
                     }
@@ -1498,11 +1496,11 @@ namespace PrinoVex.Storage {
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static bool ReadPropertyValue(ref byte[] f_byteDataBuffer, int f_intOffset, int f_intPropertyOffset, out string Value) {
+        private static bool ReadPropertyValue(ref byte[] f_byteDataBuffer, int f_intPropertySectionOffset, int f_intPropertyValueOffset, out string Value) {
             Value = string.Empty;
             bool l_boolReadPropertyValue = false;
             // The value position is the property section start plus the per-property offset.
-            int l_intIndex = f_intOffset + f_intPropertyOffset;
+            int l_intIndex = f_intPropertySectionOffset + f_intPropertyValueOffset;
 
             try {
                 if (f_byteDataBuffer[l_intIndex] == 0x1e && f_byteDataBuffer[l_intIndex + 1] == 0x00 && f_byteDataBuffer[l_intIndex + 2] == 0x00 && f_byteDataBuffer[l_intIndex + 3] == 0x00) {
@@ -1527,30 +1525,30 @@ namespace PrinoVex.Storage {
         /// Function to ensure that buffer lenght did not cross the Max Raw Carving size limit.
         /// </summary>
         /// <param name="p_sysStorageReaderInstance"></param>
-        /// <param name="p_intOffset"></param>
-        /// <param name="p_intClusterSize"></param>
+        /// <param name="p_longOffset"></param>
+        /// <param name="p_longClusterSize"></param>
         /// <param name="p_intFileTypeID"></param>
         /// <param name="p_RawDataEndOffset"></param>
         /// <returns></returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool ValidateFileBounds(ISysReader p_sysStorageReaderInstance, long p_intOffset, long p_intClusterSize, int p_intFileTypeID, out long p_RawDataEndOffset, ref HashSet<long> p_hashAllProcessedDiskOffsets) {
+        internal static bool ValidateFileBounds(ISysReader p_sysStorageReaderInstance, long p_longOffset, long p_longClusterSize, int p_intFileTypeID, out long p_RawDataEndOffset, ref HashSet<long> p_hashAllProcessedDiskOffsets) {
             p_RawDataEndOffset = -1;
             bool l_boolValidateEndOfRawDataCluster = false;
             byte[] l_byteDataBuffer = null;
             int l_intSignatureOffset = 0;
-            int l_intFileCounter = 0;
-            long l_intOriginalOffset = p_intOffset;
+            int l_intClusterCounter = 0;
+            long l_longOriginalOffset = p_longOffset;
             try {
                 // Scanning stops once the bytes covered reach
                 // ConfigurationSettings.MaxSizeForCarving. If no trailer is found by then, or the
                 // stop flag is set, the method returns false and the end stays -1.
-                while ((l_intFileCounter * p_intClusterSize) < ConfigurationSettings.MaxSizeForCarving) {
+                while ((l_intClusterCounter * p_longClusterSize) < ConfigurationSettings.MaxSizeForCarving) {
                     if (m_boolIsStopScan) {
                         break;
                     }
                     // A failed read is not fatal; the loop moves on to the next cluster and keeps
                     // counting toward the size cap.
-                    l_boolValidateEndOfRawDataCluster = p_sysStorageReaderInstance.Read(out l_byteDataBuffer, p_intOffset, (int)p_intClusterSize);
+                    l_boolValidateEndOfRawDataCluster = p_sysStorageReaderInstance.Read(out l_byteDataBuffer, p_longOffset, (int)p_longClusterSize);
                     if (l_boolValidateEndOfRawDataCluster) {
                         l_boolValidateEndOfRawDataCluster = FileTypeSignatures.CheckTrailerSignature(p_intFileTypeID, ref l_byteDataBuffer, out l_intSignatureOffset);
                         if (l_boolValidateEndOfRawDataCluster) {
@@ -1558,14 +1556,14 @@ namespace PrinoVex.Storage {
                             // plus the trailer's position in the current one. For example, with
                             // 4096-byte clusters and a trailer found at byte 100 of the third read
                             // (counter 2), the end is start + 8292.
-                            p_RawDataEndOffset = l_intOriginalOffset + ((l_intFileCounter * p_intClusterSize) + l_intSignatureOffset);
+                            p_RawDataEndOffset = l_longOriginalOffset + ((l_intClusterCounter * p_longClusterSize) + l_intSignatureOffset);
                             // The first trailer found ends the file, so a trailer pattern inside
                             // the body truncates it.
                             break;
                         }
                     }
-                    l_intFileCounter++;
-                    p_intOffset = p_intOffset + p_intClusterSize;
+                    l_intClusterCounter++;
+                    p_longOffset = p_longOffset + p_longClusterSize;
                 }
             }
             catch (Exception ex) {
@@ -1591,18 +1589,17 @@ namespace PrinoVex.Storage {
             bool l_boolConvertDone = false;
             // In this overload the last argument is an absolute disk position. The length is its
             // distance from the start, e.g. start 8192 and end 20580 give 12388 bytes.
-            long l_intClusterLength = p_longRawDataEnd - p_longOffset;
             try {
                 List<DataRunAttribute> l_lstDataRuns = new List<DataRunAttribute>();
-                DataRunAttribute l_objRunOffset = new DataRunAttribute();
-                l_objRunOffset.VCNOffset = p_longOffset;
+                DataRunAttribute l_objDataRun = new DataRunAttribute();
+                l_objDataRun.VCNOffset = p_longOffset;
                 // One file becomes a single contiguous run from its start offset, so any
                 // fragmentation is not modelled.
-                l_objRunOffset.ClusterLength = p_longRawDataEnd - p_longOffset;
+                l_objDataRun.ClusterLength = p_longRawDataEnd - p_longOffset;
                 if (l_lstDataRuns == null)
                     l_lstDataRuns = new List<DataRunAttribute>();
                 if (l_lstDataRuns != null)
-                    l_lstDataRuns.Add(l_objRunOffset);
+                    l_lstDataRuns.Add(l_objDataRun);
                 p_objFileFromRaw.SizeOnDisk = p_objFileFromRaw.ActualSize = p_longRawDataEnd - p_longOffset;
                 p_objFileFromRaw.VMReaderStream = l_lstDataRuns;
                 l_boolConvertDone = true;
@@ -1619,102 +1616,87 @@ namespace PrinoVex.Storage {
         /// <param name="p_intFileTypeID"></param>
         /// <param name="p_objFileFromRaw"></param>
         /// <param name="p_longOffset"></param>
-        /// <param name="p_longRawDataEnd"></param>
+        /// <param name="p_longFileSize"></param>
         /// <param name="p_longDiskClusterSize"></param>
         /// <returns></returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static bool ConvertRawDataClusterToDataRuns(int p_intFileTypeID,
             SysFile p_objFileFromRaw,
             long p_longOffset,
-            long p_longRawDataEnd,
+            long p_longFileSize,
             long p_longDiskClusterSize,
             ref HashSet<long> p_hashAllProcessedDiskOffsets) {
             bool l_boolConvertDone = false;
-            long l_intClusterLength = 0;
-            long SizeOnDisk = 0;
+            long l_longClusterLength = 0;
 
             // Every listed type takes the passed value as the length. An unlisted type leaves the
             // length at 0, yet the file size below is still set from the passed value.
             switch (p_intFileTypeID) {
                 case (int)FileTypeIDEnum.FileType.MP3:
-                    l_intClusterLength = p_longRawDataEnd;
-                    SizeOnDisk = p_longRawDataEnd;
+                    l_longClusterLength = p_longFileSize;
                     break;
                 case (int)FileTypeIDEnum.FileType.WAV:
                 case (int)FileTypeIDEnum.FileType.JPEG:
                 case (int)FileTypeIDEnum.FileType.BMP:
-                    l_intClusterLength = p_longRawDataEnd;
-                    SizeOnDisk = p_longRawDataEnd;
+                    l_longClusterLength = p_longFileSize;
                     break;
                 case (int)FileTypeIDEnum.FileType.PST:
                 case (int)FileTypeIDEnum.FileType.OST:
-                    l_intClusterLength = p_longRawDataEnd;
-                    SizeOnDisk = p_longRawDataEnd;
+                    l_longClusterLength = p_longFileSize;
                     break;
                 case (int)FileTypeIDEnum.FileType.MRW:
-                    l_intClusterLength = p_longRawDataEnd;
-                    SizeOnDisk = p_longRawDataEnd;
+                    l_longClusterLength = p_longFileSize;
                     break;
                 case (int)FileTypeIDEnum.FileType.ANI:
-                    l_intClusterLength = p_longRawDataEnd;
-                    SizeOnDisk = p_longRawDataEnd;
+                    l_longClusterLength = p_longFileSize;
                     break;
                 case (int)FileTypeIDEnum.FileType.AU:
-                    l_intClusterLength = p_longRawDataEnd;
-                    SizeOnDisk = p_longRawDataEnd;
+                    l_longClusterLength = p_longFileSize;
                     break;
                 case (int)FileTypeIDEnum.FileType.SWF:
-                    l_intClusterLength = p_longRawDataEnd;
-                    SizeOnDisk = p_longRawDataEnd;
+                    l_longClusterLength = p_longFileSize;
                     break;
                 case (int)FileTypeIDEnum.FileType.AIFF:
-                    l_intClusterLength = p_longRawDataEnd;
-                    SizeOnDisk = p_longRawDataEnd;
+                    l_longClusterLength = p_longFileSize;
                     break;
                 case (int)FileTypeIDEnum.FileType.CDR:
-                    l_intClusterLength = p_longRawDataEnd;
-                    SizeOnDisk = p_longRawDataEnd;
+                    l_longClusterLength = p_longFileSize;
                     break;
                 case (int)FileTypeIDEnum.FileType.VQF:
-                    l_intClusterLength = p_longRawDataEnd;
-                    SizeOnDisk = p_longRawDataEnd;
+                    l_longClusterLength = p_longFileSize;
                     break;
                 case (int)FileTypeIDEnum.FileType.ISO:
-                    l_intClusterLength = p_longRawDataEnd;
-                    SizeOnDisk = p_longRawDataEnd;
+                    l_longClusterLength = p_longFileSize;
                     break;
                 case (int)FileTypeIDEnum.FileType.RA:
-                    l_intClusterLength = p_longRawDataEnd;
-                    SizeOnDisk = p_longRawDataEnd;
+                    l_longClusterLength = p_longFileSize;
                     break;
                 case (int)FileTypeIDEnum.FileType.SevenZ:
-                    l_intClusterLength = p_longRawDataEnd;
-                    SizeOnDisk = p_longRawDataEnd;
+                    l_longClusterLength = p_longFileSize;
                     break;
                 case (int)FileTypeIDEnum.FileType.RPM:
-                    l_intClusterLength = p_longRawDataEnd;
-                    SizeOnDisk = p_longRawDataEnd;
+                    l_longClusterLength = p_longFileSize;
                     break;
                 default:
                     break;
             }
             try {
                 List<DataRunAttribute> l_lstDataRuns = new List<DataRunAttribute>();
-                DataRunAttribute l_objRunOffset = new DataRunAttribute();
-                l_objRunOffset.VCNOffset = p_longOffset;
+                DataRunAttribute l_objDataRun = new DataRunAttribute();
+                l_objDataRun.VCNOffset = p_longOffset;
                 // In this overload the last argument holds a length, not an end position. Callers
                 // pass the size read from the header, and it is stored as-is as both the run
                 // length and the file size.
-                l_objRunOffset.ClusterLength = l_intClusterLength;
-                p_objFileFromRaw.SizeOnDisk = p_objFileFromRaw.ActualSize = p_longRawDataEnd;
+                l_objDataRun.ClusterLength = l_longClusterLength;
+                p_objFileFromRaw.SizeOnDisk = p_objFileFromRaw.ActualSize = p_longFileSize;
                 if (l_lstDataRuns == null)
                     l_lstDataRuns = new List<DataRunAttribute>();
                 if (l_lstDataRuns != null)
-                    l_lstDataRuns.Add(l_objRunOffset);
+                    l_lstDataRuns.Add(l_objDataRun);
                 p_objFileFromRaw.VMReaderStream = l_lstDataRuns;
                 // The cluster index computed here is not stored or returned, so it has no effect
                 // on the result.
-                int l_intTokenID = (int)(p_longOffset + p_longRawDataEnd) / (int)p_longDiskClusterSize;
+                int l_intTokenID = (int)(p_longOffset + p_longFileSize) / (int)p_longDiskClusterSize;
                 l_boolConvertDone = true;
             }
             catch (Exception ex) {
