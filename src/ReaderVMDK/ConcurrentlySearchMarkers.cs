@@ -24,22 +24,22 @@ namespace ReaderVMDK
 
         public void ReadPartitionMarker(CancellationTokenSource p_cancelToken)
         {
-            byte[] ntfsFileSystemMarker = { (byte)0xEB, (byte)0x52, (byte)0x90, (byte)0x4E, (byte)0x54, (byte)0x46, (byte)0x53, (byte)0x20 };
+            byte[] ntfsFileSystemMarker = { 0xEB, 0x52, 0x90, 0x4E, 0x54, 0x46, 0x53, 0x20 };
             // "  FAT16 " and "  FAT32 ": the end of the volume label and the file-system type,
             // 52 and 80 bytes into a FAT16 and a FAT32 boot sector.
             byte[] fat16MarkerBytes = { 0x20, 0x20, 0x46, 0x41, 0x54, 0x31, 0x36, 0x20 };
             byte[] fat32MarkerBytes = { 0x20, 0x20, 0x46, 0x41, 0x54, 0x33, 0x32, 0x20 };
 
-            byte[] signatureBytes = { (byte)0x55, (byte)0xAA };
+            byte[] signatureBytes = { 0x55, 0xAA };
 
-            int signatureSize = 512;
+            int sectorSize = 512;
             byte[] block = null;
 
             // Reads go in chunks of this size, or in one chunk as long as a shorter range.
-            // bytesToRead tracks where the current chunk ends in the file.
+            // chunkEnd tracks where the current chunk ends in the file.
             int blockSize = (int)Math.Min(1024 * 1024, m_EndOffset - m_StartOffset);
             Int64 currOffset = m_StartOffset;
-            Int64 bytesToRead = m_StartOffset + blockSize;
+            Int64 chunkEnd = m_StartOffset + blockSize;
 
             PrinoVex.IO.SysReader reader = new PrinoVex.IO.SysReader(m_FilePath);
             try
@@ -49,8 +49,8 @@ namespace ReaderVMDK
                 {
                     // One sector more than the chunk is read, so a sector starting in the chunk's
                     // last 512 bytes is whole; the next chunk starts at the chunk's end.
-                    reader.Read(out block, currOffset, blockSize + signatureSize);
-                    for (int idx = 0; idx < blockSize && idx + signatureSize <= block.Length; idx++)
+                    reader.Read(out block, currOffset, blockSize + sectorSize);
+                    for (int idx = 0; idx < blockSize && idx + sectorSize <= block.Length; idx++)
                     {
                         // The boot signature closes the 512-byte sector that starts at idx.
                         if (block[idx + 510] == signatureBytes[0] && block[idx + 511] == signatureBytes[1])
@@ -83,15 +83,14 @@ namespace ReaderVMDK
                         }
                     }
                     currOffset += blockSize;
-                    bytesToRead += blockSize;
+                    chunkEnd += blockSize;
                     // Shrinks the final read so it ends at m_EndOffset. With 1 MiB chunks starting
                     // at 0 and an end of 2.25 MiB, the third read takes 0.25 MiB at 2 MiB.
-                    if (bytesToRead > m_EndOffset)
+                    if (chunkEnd > m_EndOffset)
                     {
                         if (currOffset > m_EndOffset) break;
-                        var temp = m_EndOffset - currOffset;
-                        bytesToRead = m_EndOffset;
-                        blockSize = (int)temp;
+                        chunkEnd = m_EndOffset;
+                        blockSize = (int)(m_EndOffset - currOffset);
                     }
                 }
             }

@@ -45,7 +45,7 @@ namespace ReaderVMDK
                             // The offset is removed before the read, so if the read or parsing
                             // throws, that offset is dropped; it is not retried.
                             long f_partitionoffset = ConcurrentlySearchMarkers.m_NTFSOffset.Take();
-                            byte[] F32Bytes = null;
+                            byte[] NTFSBytes = null;
 
                             // Offsets already in the list are skipped, so an offset reported twice
                             // is read only once.
@@ -53,47 +53,47 @@ namespace ReaderVMDK
                             {
                                 // Reads one 512-byte sector at the found offset, taken here as the
                                 // boot sector.
-                                SysReaderInstance.Read(out F32Bytes, f_partitionoffset, 512);
+                                SysReaderInstance.Read(out NTFSBytes, f_partitionoffset, 512);
 
                                 // Offset 72 is where NTFS keeps the volume serial number. "X"
                                 // writes it in hex without leading zeros, e.g. 0x1A2B3C4D gives
                                 // "1A2B3C4D" and a zero serial gives "0".
-                                string partitionId = BitConverter.ToUInt32(F32Bytes, 72).ToString("X");
+                                string partitionId = BitConverter.ToUInt32(NTFSBytes, 72).ToString("X");
                                 PartitionInfo partitionInfo = new PartitionInfo();
                                 partitionInfo.Offset = f_partitionoffset;
                                 partitionInfo.FileSystemType = FileSystemType.NTFS;
-                                partitionInfo.TotalSpace = ObtainTotalSizeFromRecord(F32Bytes, partitionInfo.FileSystemType);
+                                partitionInfo.TotalSpace = ObtainTotalSizeFromRecord(NTFSBytes, partitionInfo.FileSystemType);
                                 // Each unit is the previous one divided by 1024, e.g.
                                 // 2,147,483,648 bytes gives 2,097,152 KB, 2048 MB and 2 GB.
                                 partitionInfo.TotalSpace_KB = (partitionInfo.TotalSpace / 1024);
                                 partitionInfo.TotalSpace_MB = partitionInfo.TotalSpace_KB / 1024;
                                 partitionInfo.TotalSpace_GB = partitionInfo.TotalSpace_MB / 1024;
-                                partitionInfo.BootSector = F32Bytes;
+                                partitionInfo.BootSector = NTFSBytes;
                                 partitionInfo.PartitionID = new PartitionId(partitionId, partitionInfo.Offset.ToString());
 
                                 // The PartitionInfo is built before this check, but it is kept
                                 // only if the signature test passes.
-                                if (IsBootSignatureFound(ref F32Bytes))
+                                if (IsBootSignatureFound(ref NTFSBytes))
                                 {
-                                    // isFound ends true unless an entry of the list has the same
+                                    // isNewPartition ends true unless an entry of the list has the same
                                     // ReaderId.
-                                    bool isFound = true;
+                                    bool isNewPartition = true;
                                     foreach (PartitionInfo obj in f_partitionTableList)
                                     {
                                         if (obj.PartitionID != null)
                                         {
                                             if (obj.PartitionID.ReaderId == partitionId)
                                             {
-                                                isFound = false;
+                                                isNewPartition = false;
                                                 break;
                                             }
                                             else
-                                                isFound = true;
+                                                isNewPartition = true;
                                         }
 
                                     }
 
-                                    if (isFound == true)
+                                    if (isNewPartition == true)
                                     {
                                         if (f_partitionTableList == null)
                                             f_partitionTableList = new List<PartitionInfo>();
@@ -134,23 +134,23 @@ namespace ReaderVMDK
 
                                 if (IsBootSignatureFound(ref F16Bytes))
                                 {
-                                    bool isFound = true;
+                                    bool isNewPartition = true;
                                     foreach (PartitionInfo obj in f_partitionTableList)
                                     {
                                         if (obj.PartitionID != null)
                                         {
                                             if (obj.PartitionID.ReaderId == partitionId)
                                             {
-                                                isFound = false;
+                                                isNewPartition = false;
                                                 break;
                                             }
                                             else
-                                                isFound = true;
+                                                isNewPartition = true;
                                         }
 
                                     }
 
-                                    if (isFound == true)
+                                    if (isNewPartition == true)
                                     {
 
                                         if (f_partitionTableList == null)
@@ -190,23 +190,23 @@ namespace ReaderVMDK
 
                                 if (IsBootSignatureFound(ref F32Bytes))
                                 {
-                                    bool isFound = true;
+                                    bool isNewPartition = true;
                                     foreach (PartitionInfo obj in f_partitionTableList)
                                     {
                                         if (obj.PartitionID != null)
                                         {
                                             if (obj.PartitionID.ReaderId == partitionId)
                                             {
-                                                isFound = false;
+                                                isNewPartition = false;
                                                 break;
                                             }
                                             else
-                                                isFound = true;
+                                                isNewPartition = true;
                                         }
 
                                     }
 
-                                    if (isFound == true)
+                                    if (isNewPartition == true)
                                     {
                                         if (f_partitionTableList == null)
                                             f_partitionTableList = new List<PartitionInfo>();
@@ -225,44 +225,44 @@ namespace ReaderVMDK
                         if (ConcurrentlySearchMarkers.m_exFATOffset.Count > 0)
                         {
                             long f_partitionoffset = ConcurrentlySearchMarkers.m_exFATOffset.Take();
-                            byte[] F32Bytes = null;
+                            byte[] exFATBytes = null;
 
                             if (f_partitionTableList.Any(item => item.Offset == f_partitionoffset) == false)
                             {
-                                SysReaderInstance.Read(out F32Bytes, f_partitionoffset, 512);
+                                SysReaderInstance.Read(out exFATBytes, f_partitionoffset, 512);
 
                                 // Offset 100 is where the exFAT boot sector keeps the volume
                                 // serial number.
-                                string partitionId = BitConverter.ToUInt32(F32Bytes, 100).ToString("X");
+                                string partitionId = BitConverter.ToUInt32(exFATBytes, 100).ToString("X");
                                 PartitionInfo partitionInfo = new PartitionInfo();
                                 partitionInfo.Offset = f_partitionoffset;
                                 partitionInfo.FileSystemType = FileSystemType.EXFAT;
-                                partitionInfo.TotalSpace = ObtainTotalSizeFromRecord(F32Bytes, partitionInfo.FileSystemType);
+                                partitionInfo.TotalSpace = ObtainTotalSizeFromRecord(exFATBytes, partitionInfo.FileSystemType);
                                 partitionInfo.TotalSpace_KB = (partitionInfo.TotalSpace / 1024);
                                 partitionInfo.TotalSpace_MB = partitionInfo.TotalSpace_KB / 1024;
                                 partitionInfo.TotalSpace_GB = partitionInfo.TotalSpace_MB / 1024;
-                                partitionInfo.BootSector = F32Bytes;
+                                partitionInfo.BootSector = exFATBytes;
                                 partitionInfo.PartitionID = new PartitionId(partitionId, partitionInfo.Offset.ToString());
 
-                                if (IsBootSignatureFound(ref F32Bytes))
+                                if (IsBootSignatureFound(ref exFATBytes))
                                 {
-                                    bool isFound = true;
+                                    bool isNewPartition = true;
                                     foreach (PartitionInfo obj in f_partitionTableList)
                                     {
                                         if (obj.PartitionID != null)
                                         {
                                             if (obj.PartitionID.ReaderId == partitionId)
                                             {
-                                                isFound = false;
+                                                isNewPartition = false;
                                                 break;
                                             }
                                             else
-                                                isFound = true;
+                                                isNewPartition = true;
                                         }
 
                                     }
 
-                                    if (isFound == true)
+                                    if (isNewPartition == true)
                                     {
                                         if (f_partitionTableList == null)
                                             f_partitionTableList = new List<PartitionInfo>();
@@ -290,20 +290,20 @@ namespace ReaderVMDK
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void concurentlyReadingMarkers()
         {
-            // One scan task is started per unit of ItemConcurency, and the image is split into
+            // One scan task is started per unit of ItemConcurrency, and the image is split into
             // that many ranges.
-            int treadCount = PrinoVex.Storage.Common.ItemConcurency;
-            Task[] allTasks = new Task[treadCount];
+            int threadCount = PrinoVex.Storage.Common.ItemConcurrency;
+            Task[] allTasks = new Task[threadCount];
             var end = SysReaderInstance.Size;
-            var start = (long)0;
+            long start = 0;
             // Example: with Size 1000 and 4 tasks, each range is 250 bytes. A scanner reads from
             // its start up to its end, not the end itself: the ranges are 0–250, 250–500, 500–750
             // and 750–1000.
-            var eachThreadGetBytes = end / treadCount;
+            var eachThreadGetBytes = end / threadCount;
             var eachThreadEnd = eachThreadGetBytes;
             try
             {
-                for (int i = 0; i < treadCount; i++)
+                for (int i = 0; i < threadCount; i++)
                 {
                     // This is declared inside the loop, so each lambda captures its own scanner
                     // and range, not the last one.
@@ -311,8 +311,8 @@ namespace ReaderVMDK
                     f_concurrentlyScan.m_EndOffset = eachThreadEnd;
                     f_concurrentlyScan.m_StartOffset = start;
                     f_concurrentlyScan.m_FilePath = SysReaderInstance.GetFileName();
-                    CancellationTokenSource f_cancleToken = new CancellationTokenSource();
-                    Task objTask = new Task(() => f_concurrentlyScan.ReadPartitionMarker(f_cancleToken));
+                    CancellationTokenSource f_cancelToken = new CancellationTokenSource();
+                    Task objTask = new Task(() => f_concurrentlyScan.ReadPartitionMarker(f_cancelToken));
                     allTasks[i] = objTask;
                     objTask.Start();
                     // The next range starts where this range ends.
@@ -369,8 +369,8 @@ namespace ReaderVMDK
 
                 // The token is passed only to Task.Run, so it can only stop the task before it
                 // starts.
-                CancellationTokenSource cancleToken = new CancellationTokenSource();
-                Task taskProcessResult = Task.Run(() => concurentlyProcessMarkers(ref f_partitionTableList), cancleToken.Token);
+                CancellationTokenSource cancelToken = new CancellationTokenSource();
+                Task taskProcessResult = Task.Run(() => concurentlyProcessMarkers(ref f_partitionTableList), cancelToken.Token);
 
                 #endregion
 
@@ -385,8 +385,8 @@ namespace ReaderVMDK
 
                 // An array copy of the partitions this search added is passed on, while
                 // _partitionTable is built again from the whole list afterwards.
-                PartitionInfo[] arrTotalPartition = f_partitionTableList.Skip(f_knownPartitions).ToArray();
-                ReadPartitionPartialInformation(SysReaderInstance, ref arrTotalPartition, ref f_fileSystemReaders);
+                PartitionInfo[] arrNewPartitions = f_partitionTableList.Skip(f_knownPartitions).ToArray();
+                ReadPartitionPartialInformation(SysReaderInstance, ref arrNewPartitions, ref f_fileSystemReaders);
                 #endregion
 
                 _partitionTable = f_partitionTableList.ToArray();

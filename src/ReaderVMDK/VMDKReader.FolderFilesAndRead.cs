@@ -210,24 +210,24 @@ namespace ReaderVMDK
                     if (ret)
                     {
                         NTFSReader ntfsReader = new NTFSReader(storageReader, PartInfo, objReader);
-                        string ReaderID = ntfsReader.ReaderID;
+                        string originalReaderID = ntfsReader.ReaderID;
                         char[] charArray = ntfsReader.ReaderID.ToCharArray();
                         Array.Reverse(charArray);
-                        string readerid = new string(charArray);
+                        string reversedReaderID = new string(charArray);
                         // The ID is reversed so the stray-file NTFS reader gets a dictionary key
                         // of its own, and it carries that reversed ID while it scans. The original
                         // ID is put back after the loop and in the scan's catch, but the
                         // dictionary key stays reversed. An entry already under that key is
                         // replaced.
-                        ntfsReader.ReaderID = readerid;
-                        if (!_fileSystemReaders.ContainsKey(readerid))
+                        ntfsReader.ReaderID = reversedReaderID;
+                        if (!_fileSystemReaders.ContainsKey(reversedReaderID))
                         {
-                            _fileSystemReaders.Add(readerid, ntfsReader);
+                            _fileSystemReaders.Add(reversedReaderID, ntfsReader);
                         }
                         else
                         {
-                            _fileSystemReaders.Remove(readerid);
-                            _fileSystemReaders.Add(readerid, ntfsReader);
+                            _fileSystemReaders.Remove(reversedReaderID);
+                            _fileSystemReaders.Add(reversedReaderID, ntfsReader);
                         }
                         // Handlers are removed before they are added, so each one is attached
                         // exactly once even if this reader instance already had them.
@@ -248,12 +248,12 @@ namespace ReaderVMDK
                         {
                             try
                             {
-                                object fFile = null;
-                                ret = ntfsReader.ProcessStrayFiles(strayFileOffset, out fFile);
-                                if (ret && fFile != null)
+                                object strayItem = null;
+                                ret = ntfsReader.ProcessStrayFiles(strayFileOffset, out strayItem);
+                                if (ret && strayItem != null)
                                 {
                                     // A folder, or a file without a name, is no $MFT record.
-                                    ret = ((fFile as SysFile)?.Name != null || (fFile as SysFolder)?.Name != null) && ntfsReader.CheckForMFTOffset(fFile);
+                                    ret = ((strayItem as SysFile)?.Name != null || (strayItem as SysFolder)?.Name != null) && ntfsReader.CheckForMFTOffset(strayItem);
                                 }
                                 else
                                     ret = false;
@@ -265,12 +265,12 @@ namespace ReaderVMDK
                                         // not a number. That throw is caught by the catch just
                                         // below, so the scan is not run, the ID is restored and
                                         // the loop still stops.
-                                        ntfsReader.CurrentPartitionInfo.BytesPerCluster = long.Parse(ConfigurationManager.AppSettings["DefaultAllocationSize"]); ;
+                                        ntfsReader.CurrentPartitionInfo.BytesPerCluster = long.Parse(ConfigurationManager.AppSettings["DefaultAllocationSize"]);
                                         ntfsReader.StartScan(strayFileOffset);
                                     }
                                     catch (Exception _ex)
                                     {
-                                        ntfsReader.ReaderID = ReaderID;
+                                        ntfsReader.ReaderID = originalReaderID;
                                         LoggerInstance.Error("Test-5Excep : " + _ex.StackTrace);
                                     }
                                     break;
@@ -280,7 +280,7 @@ namespace ReaderVMDK
                             {
                             }
                         }
-                        ntfsReader.ReaderID = ReaderID;
+                        ntfsReader.ReaderID = originalReaderID;
                     }
                 }
                 catch (Exception _ex)
@@ -345,13 +345,13 @@ namespace ReaderVMDK
             ret = true;
             return ret;
         }
-        private SysReader da;
+        private SysReader _sysReaderInstance;
         public SysReader SysReaderInstance
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get { return da; }
+            get { return _sysReaderInstance; }
             [MethodImpl(MethodImplOptions.NoInlining)]
-            private set { da = value; }
+            private set { _sysReaderInstance = value; }
         }
 
 
@@ -387,7 +387,7 @@ namespace ReaderVMDK
                             {
                                 break;
                             }
-                            DataSet Ds1 = null;
+                            DataSet dsDataRunAttri = null;
                             SysFile sysFile = new SysFile();
 
                             sysFile.ActualSize = (long)r[0];
@@ -414,8 +414,8 @@ namespace ReaderVMDK
 
                             if (!sysFile.IsDataResident)
                             {
-                                Ds1 = _DALInstance.getDataRunAttributesFromDataBase((string)r[17]);
-                                List<DataRunAttribute> lstDataRunAttr = getAllDataRunsAttributes(Ds1);
+                                dsDataRunAttri = _DALInstance.getDataRunAttributesFromDataBase((string)r[17]);
+                                List<DataRunAttribute> lstDataRunAttr = getAllDataRunsAttributes(dsDataRunAttri);
                                 sysFile.VMReaderStream = lstDataRunAttr;
                             }
 
@@ -473,7 +473,7 @@ namespace ReaderVMDK
                 }
                 else if (objFileSystemReader is DataCaving)
                 {
-                    ret = ReadFromexDataCaving(objFileSystemReader, p_objFileID, out p_btBuffer, p_intSize, FilePath);
+                    ret = ReadFromDataCaving(objFileSystemReader, p_objFileID, out p_btBuffer, p_intSize, FilePath);
                 }
 
             }
@@ -507,7 +507,7 @@ namespace ReaderVMDK
 
                     long datalen = objFileMonitor.CurrentSysFile.ActualSize;
                     // Resident data sits inside a 1024-byte record read at ReaderStream. The
-                    // record goes through IsRemoveSequenceNumber before the copy, and then
+                    // record goes through RemoveSequenceNumber before the copy, and then
                     // ActualSize bytes are taken from offset VMReaderStream. For example,
                     // VMReaderStream 24 and ActualSize 100 return bytes 24 to 123. If offset plus
                     // size passes the buffer end, Array.Copy throws, the catch logs it, and -1 is
@@ -515,7 +515,7 @@ namespace ReaderVMDK
                     long fileNodenumber = objFileMonitor.CurrentSysFile.FileID.FileNodeNumber;
                     long readerstream = (long)objFileMonitor.CurrentSysFile.ReaderStream;
                     ret = ntfsReader.CurrentSysStorageReaderInstance.Read(out p_btBuffer, readerstream, 1024);
-                    IsRemoveSequenceNumber(ref p_btBuffer);
+                    RemoveSequenceNumber(ref p_btBuffer);
                     byte[] responseBytes = new byte[datalen];
                     Array.Copy(p_btBuffer, (long)objFileMonitor.CurrentSysFile.VMReaderStream, responseBytes, 0L, datalen);
                     p_btBuffer = responseBytes;
@@ -523,16 +523,16 @@ namespace ReaderVMDK
                 }
                 else
                 {
-                    // NumberOfClustersRead is passed by ref so that successive calls for one file
+                    // NumberOfBytesRead is passed by ref so that successive calls for one file
                     // continue where the previous call stopped. It is reset only when the tracked
                     // file changes to a different node number.
                     if (m_objActiveTransferFile != null)
                         if (m_objActiveTransferFile.FileID == null || m_objActiveTransferFile.FileID.FileNodeNumber != objFileMonitor.CurrentSysFile.FileID.FileNodeNumber)
                         {
                             m_objActiveTransferFile = objFileMonitor.CurrentSysFile;
-                            NumberOfClustersRead = 0;
+                            NumberOfBytesRead = 0;
                         }
-                    ret = objFileMonitor.GetDataBufferFromNonResidentData(ntfsReader.CurrentSysStorageReaderInstance, objFileMonitor.CurrentSysFile, out p_btBuffer, ref NumberOfClustersRead);
+                    ret = objFileMonitor.GetDataBufferFromNonResidentData(ntfsReader.CurrentSysStorageReaderInstance, objFileMonitor.CurrentSysFile, out p_btBuffer, ref NumberOfBytesRead);
                     if (ret)
                         currentOffset = p_btBuffer.Length;
                 }
@@ -566,7 +566,7 @@ namespace ReaderVMDK
                     long fileNodenumber = objFileMonitor.CurrentSysFile.FileID.FileNodeNumber;
                     long readerstream = (long)objFileMonitor.CurrentSysFile.ReaderStream;
                     ret = ntfsReader.CurrentSysStorageReaderInstance.Read(out p_btBuffer, readerstream, 1024);
-                    IsRemoveSequenceNumber(ref p_btBuffer);
+                    RemoveSequenceNumber(ref p_btBuffer);
                     byte[] responseBytes = new byte[datalen];
                     Array.Copy(p_btBuffer, (long)objFileMonitor.CurrentSysFile.VMReaderStream, responseBytes, 0L, datalen);
                     p_btBuffer = responseBytes;
@@ -578,9 +578,9 @@ namespace ReaderVMDK
                         if (m_objActiveTransferFile.FileID == null || m_objActiveTransferFile.FileID.FileNodeNumber != objFileMonitor.CurrentSysFile.FileID.FileNodeNumber)
                         {
                             m_objActiveTransferFile = objFileMonitor.CurrentSysFile;
-                            NumberOfClustersRead = 0;
+                            NumberOfBytesRead = 0;
                         }
-                    ret = objFileMonitor.GetDataBufferFromNonResidentData(ntfsReader.CurrentSysStorageReaderInstance, objFileMonitor.CurrentSysFile, out p_btBuffer, ref NumberOfClustersRead);
+                    ret = objFileMonitor.GetDataBufferFromNonResidentData(ntfsReader.CurrentSysStorageReaderInstance, objFileMonitor.CurrentSysFile, out p_btBuffer, ref NumberOfBytesRead);
                     if (ret)
                         currentOffset = p_btBuffer.Length;
                 }
@@ -595,7 +595,7 @@ namespace ReaderVMDK
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private int ReadFromexDataCaving(IFileSystemReader currentFileSystemReader, FileID p_objFileID, out byte[] p_btBuffer, int p_intSize, string FilePath)
+        private int ReadFromDataCaving(IFileSystemReader currentFileSystemReader, FileID p_objFileID, out byte[] p_btBuffer, int p_intSize, string FilePath)
         {
             bool ret = true;
             int currentOffset = -1;
@@ -605,7 +605,7 @@ namespace ReaderVMDK
             {
                 // Resident handling matches the NTFS path: a 1024-byte record at ReaderStream,
                 // then ActualSize bytes from offset VMReaderStream.
-                DataCaving exfatReader = currentFileSystemReader as DataCaving;
+                DataCaving dataCavingReader = currentFileSystemReader as DataCaving;
                 SysFileIOMonitor objFileMonitor = SysFileIOMonitor.Instance();
                 objFileMonitor.CurrentSysFile = GetFile(p_objFileID, FilePath);
                 objFileMonitor.StorageReaderInstance = this;
@@ -616,8 +616,8 @@ namespace ReaderVMDK
                     long datalen = objFileMonitor.CurrentSysFile.ActualSize;
                     long fileNodenumber = objFileMonitor.CurrentSysFile.FileID.FileNodeNumber;
                     long readerstream = (long)objFileMonitor.CurrentSysFile.ReaderStream;
-                    ret = exfatReader.CurrentSysStorageReaderInstance.Read(out p_btBuffer, readerstream, 1024);
-                    IsRemoveSequenceNumber(ref p_btBuffer);
+                    ret = dataCavingReader.CurrentSysStorageReaderInstance.Read(out p_btBuffer, readerstream, 1024);
+                    RemoveSequenceNumber(ref p_btBuffer);
                     byte[] responseBytes = new byte[datalen];
                     Array.Copy(p_btBuffer, (long)objFileMonitor.CurrentSysFile.VMReaderStream, responseBytes, 0L, datalen);
                     p_btBuffer = responseBytes;
@@ -629,9 +629,9 @@ namespace ReaderVMDK
                         if (m_objActiveTransferFile.FileID == null || m_objActiveTransferFile.FileID.FileNodeNumber != objFileMonitor.CurrentSysFile.FileID.FileNodeNumber)
                         {
                             m_objActiveTransferFile = objFileMonitor.CurrentSysFile;
-                            NumberOfClustersRead = 0;
+                            NumberOfBytesRead = 0;
                         }
-                    ret = objFileMonitor.GetDataBufferFromNonResidentData(exfatReader.CurrentSysStorageReaderInstance, objFileMonitor.CurrentSysFile, out p_btBuffer, ref NumberOfClustersRead);
+                    ret = objFileMonitor.GetDataBufferFromNonResidentData(dataCavingReader.CurrentSysStorageReaderInstance, objFileMonitor.CurrentSysFile, out p_btBuffer, ref NumberOfBytesRead);
                     if (ret)
                         currentOffset = p_btBuffer.Length;
                 }
@@ -663,9 +663,9 @@ namespace ReaderVMDK
                     if (m_objActiveTransferFile.FileID == null || m_objActiveTransferFile.FileID.FileNodeNumber != objFileMonitor.CurrentSysFile.FileID.FileNodeNumber)
                     {
                         m_objActiveTransferFile = objFileMonitor.CurrentSysFile;
-                        NumberOfClustersRead = 0;
+                        NumberOfBytesRead = 0;
                     }
-                ret = objFileMonitor.GetDataBufferFromNonResidentData(Fat32Reader.CurrentSysStorageReaderInstance, objFileMonitor.CurrentSysFile, out p_btBuffer, ref NumberOfClustersRead);
+                ret = objFileMonitor.GetDataBufferFromNonResidentData(Fat32Reader.CurrentSysStorageReaderInstance, objFileMonitor.CurrentSysFile, out p_btBuffer, ref NumberOfBytesRead);
                 if (ret)
                     currentOffset = p_btBuffer.Length;
             }
@@ -688,9 +688,9 @@ namespace ReaderVMDK
                     if (m_objActiveTransferFile.FileID == null || m_objActiveTransferFile.FileID.FileNodeNumber != objFileMonitor.CurrentSysFile.FileID.FileNodeNumber)
                     {
                         m_objActiveTransferFile = objFileMonitor.CurrentSysFile;
-                        NumberOfClustersRead = 0;
+                        NumberOfBytesRead = 0;
                     }
-                ret = objFileMonitor.GetDataBufferFromNonResidentData(Fat32Reader.CurrentSysStorageReaderInstance, objFileMonitor.CurrentSysFile, out p_btBuffer, ref NumberOfClustersRead);
+                ret = objFileMonitor.GetDataBufferFromNonResidentData(Fat32Reader.CurrentSysStorageReaderInstance, objFileMonitor.CurrentSysFile, out p_btBuffer, ref NumberOfBytesRead);
                 if (ret)
                     currentOffset = p_btBuffer.Length;
             }
@@ -713,9 +713,9 @@ namespace ReaderVMDK
                     if (m_objActiveTransferFile.FileID == null || m_objActiveTransferFile.FileID.FileNodeNumber != objFileMonitor.CurrentSysFile.FileID.FileNodeNumber)
                     {
                         m_objActiveTransferFile = objFileMonitor.CurrentSysFile;
-                        NumberOfClustersRead = 0;
+                        NumberOfBytesRead = 0;
                     }
-                ret = objFileMonitor.GetDataBufferFromNonResidentData(exFatReader.CurrentSysStorageReaderInstance, objFileMonitor.CurrentSysFile, out p_btBuffer, ref NumberOfClustersRead);
+                ret = objFileMonitor.GetDataBufferFromNonResidentData(exFatReader.CurrentSysStorageReaderInstance, objFileMonitor.CurrentSysFile, out p_btBuffer, ref NumberOfBytesRead);
                 if (ret)
                     currentOffset = p_btBuffer.Length;
             }
@@ -738,9 +738,9 @@ namespace ReaderVMDK
                     if (m_objActiveTransferFile.FileID == null || m_objActiveTransferFile.FileID.FileNodeNumber != objFileMonitor.CurrentSysFile.FileID.FileNodeNumber)
                     {
                         m_objActiveTransferFile = objFileMonitor.CurrentSysFile;
-                        NumberOfClustersRead = 0;
+                        NumberOfBytesRead = 0;
                     }
-                ret = objFileMonitor.GetDataBufferFromNonResidentData(exFatReader.CurrentSysStorageReaderInstance, objFileMonitor.CurrentSysFile, out p_btBuffer, ref NumberOfClustersRead);
+                ret = objFileMonitor.GetDataBufferFromNonResidentData(exFatReader.CurrentSysStorageReaderInstance, objFileMonitor.CurrentSysFile, out p_btBuffer, ref NumberOfBytesRead);
                 if (ret)
                     currentOffset = p_btBuffer.Length;
             }
@@ -764,9 +764,9 @@ namespace ReaderVMDK
                     if (m_objActiveTransferFile.FileID == null || m_objActiveTransferFile.FileID.FileNodeNumber != objFileMonitor.CurrentSysFile.FileID.FileNodeNumber)
                     {
                         m_objActiveTransferFile = objFileMonitor.CurrentSysFile;
-                        NumberOfClustersRead = 0;
+                        NumberOfBytesRead = 0;
                     }
-                ret = objFileMonitor.GetDataBufferFromNonResidentData(Fat16Reader.CurrentSysStorageReaderInstance, objFileMonitor.CurrentSysFile, out p_btBuffer, ref NumberOfClustersRead);
+                ret = objFileMonitor.GetDataBufferFromNonResidentData(Fat16Reader.CurrentSysStorageReaderInstance, objFileMonitor.CurrentSysFile, out p_btBuffer, ref NumberOfBytesRead);
                 if (ret)
                     currentOffset = p_btBuffer.Length;
             }

@@ -27,8 +27,7 @@ namespace ReaderVMDK
             string[] listofInternalFolders = null;
             listofInternalFolders = Directory.GetDirectories(p_folderPath);
             DiskCreateType diskType = DiskCreateType.None;
-            PartitionInfo[] innerPartInfo = null;
-            List<PartitionInfo> sbParts = new List<PartitionInfo>();
+            List<PartitionInfo> lstPartitions = new List<PartitionInfo>();
             var dict = new Dictionary<string, IFileSystemReader>();
             FolderPath = p_folderPath;
             try
@@ -98,7 +97,7 @@ namespace ReaderVMDK
                                     // InsertRange at Count appends. With 3 partitions already
                                     // collected and 2 new ones, the new ones land at indices 3 and
                                     // 4.
-                                    sbParts.InsertRange(sbParts.Count, _partitionTable);
+                                    lstPartitions.InsertRange(lstPartitions.Count, _partitionTable);
                                     // A key already taken keeps the reader first registered
                                     // under it, and this file's other readers are still added.
                                     foreach (var item in _fileSystemReaders)
@@ -120,7 +119,7 @@ namespace ReaderVMDK
                             m_Extents.Clear();
                             // These are rebuilt after every file, so they always reflect
                             // everything collected in this folder so far.
-                            _partitionTable = innerPartInfo = sbParts.ToArray();
+                            _partitionTable = lstPartitions.ToArray();
                             _fileSystemReaders = dict;
                             foreach (var item in dict)
                             {
@@ -163,8 +162,8 @@ namespace ReaderVMDK
                                         LoggerInstance.Error("Boot Sector at offset " + bootSector + " For File: " + FilePath);
                                     }
                                     m_grainTableStartSector = null;
-                                    GetPartitionFromTableTwoGBExtendedSparts(out _partitionTable, out _fileSystemReaders, header);
-                                    sbParts.InsertRange(sbParts.Count, _partitionTable);
+                                    GetPartitionFromTwoGbMaxExtentSparse(out _partitionTable, out _fileSystemReaders, header);
+                                    lstPartitions.InsertRange(lstPartitions.Count, _partitionTable);
                                     foreach (var item in _fileSystemReaders)
                                         dict.TryAdd(item.Key, item.Value);
                                 }
@@ -174,7 +173,7 @@ namespace ReaderVMDK
                                     LoggerInstance.Error(ex);
                                 }
                             }
-                            _partitionTable = innerPartInfo = sbParts.ToArray();
+                            _partitionTable = lstPartitions.ToArray();
                             _fileSystemReaders = dict;
                             foreach (var item in dict)
                             {
@@ -211,7 +210,7 @@ namespace ReaderVMDK
                                 // A disk without partitions gives no table and no readers.
                                 if (_partitionTable != null)
                                 {
-                                    sbParts.InsertRange(sbParts.Count, _partitionTable);
+                                    lstPartitions.InsertRange(lstPartitions.Count, _partitionTable);
                                     foreach (var item in _fileSystemReaders)
                                         dict.TryAdd(item.Key, item.Value);
                                 }
@@ -219,7 +218,7 @@ namespace ReaderVMDK
                             }
                             m_Extents.Clear();
 
-                            _partitionTable = innerPartInfo = sbParts.ToArray();
+                            _partitionTable = lstPartitions.ToArray();
                             _fileSystemReaders = dict;
                             foreach (var item in dict)
                             {
@@ -236,7 +235,7 @@ namespace ReaderVMDK
                 // Once they return, FolderPath points to the last subfolder.
                 m_VMDKFileinfoUnderFolder.Clear();
                 foreach (var listofInternalFolder in listofInternalFolders)
-                    sbParts.AddRange(GetPartitionsFromSubFolderVMDK(listofInternalFolder));
+                    lstPartitions.AddRange(GetPartitionsFromSubFolderVMDK(listofInternalFolder));
                 
                 // The null checks are needed because a nested call for a subfolder has already set
                 // both fields to null.
@@ -256,15 +255,14 @@ namespace ReaderVMDK
             // This runs on success and on failure alike. It hands out the readers gathered from
             // every folder scanned so far.
             _fileSystemReaders = fileSystemReaders;
-            return sbParts.ToArray();
+            return lstPartitions.ToArray();
         }
        
         [MethodImpl(MethodImplOptions.NoInlining)]
         public PartitionInfo[] GetPartitions(FSReaderScanParams p_objScanParams)
         {            
-            PartitionInfo[] innerPartitionTable = null;
             // This scans FolderPath and its subfolders; the scan parameters are not used.
-            return innerPartitionTable = GetPartitionsFromSubFolderVMDKAdvance(FolderPath);
+            return GetPartitionsFromSubFolderVMDKAdvance(FolderPath);
         }
 
         /// <summary>
@@ -276,9 +274,8 @@ namespace ReaderVMDK
         {
             string[] listofInternalFolders = null;
             listofInternalFolders = Directory.GetDirectories(p_folderPath);
-            PartitionInfo[] innerPartInfo = null;
             DiskCreateType diskType = DiskCreateType.None;
-            List<PartitionInfo> sbParts = new List<PartitionInfo>();
+            List<PartitionInfo> lstPartitions = new List<PartitionInfo>();
             var dict = new Dictionary<string, IFileSystemReader>();
             FolderPath = p_folderPath;
 
@@ -307,14 +304,14 @@ namespace ReaderVMDK
 
                 foreach (var VMDKFile in m_VMDKFileinfoUnderFolder)
                 {
-                    DiskCreateType VmdkFileDiskType = DiskCreateType.None;
-                    // The setting is read again for every file. VmdkFileDiskType only keeps the
+                    DiskCreateType previousDiskType = DiskCreateType.None;
+                    // The setting is read again for every file. previousDiskType only keeps the
                     // previous value for the log; the forced type becomes the file's own.
                     if (bool.Parse(System.Configuration.ConfigurationManager.AppSettings["SetDiskCreateType"]))
                     {
-                        VmdkFileDiskType = diskType;
+                        previousDiskType = diskType;
                         diskType = (DiskCreateType)long.Parse(System.Configuration.ConfigurationManager.AppSettings["DiskCreateType"]);
-                        LoggerInstance.Error("SetDiskCreateType from '" + VmdkFileDiskType.ToString() + "' To " + diskType.ToString());
+                        LoggerInstance.Error("SetDiskCreateType from '" + previousDiskType.ToString() + "' To " + diskType.ToString());
                         VMDKFile.Value.Type = diskType;
                     }
                     // The switch goes by each file's own Type.
@@ -348,8 +345,8 @@ namespace ReaderVMDK
                                     m_SysReaderObject.Add(FilePath, SysReaderInstance);
                                 try
                                 {
-                                    GetPartitionFormDataCaving(SysReaderInstance, out _partitionTable, out _fileSystemReaders, 0);
-                                    sbParts.InsertRange(sbParts.Count, _partitionTable);
+                                    GetPartitionFromDataCaving(SysReaderInstance, out _partitionTable, out _fileSystemReaders, 0);
+                                    lstPartitions.InsertRange(lstPartitions.Count, _partitionTable);
                                     dict = _fileSystemReaders.Union(dict).ToDictionary(k => k.Key, v => v.Value);
                                 }
                                 catch (Exception ex)
@@ -363,8 +360,7 @@ namespace ReaderVMDK
                                 LoggerInstance.Error(ex.StackTrace);
                                 LoggerInstance.Error(ex);
                             }
-                            _partitionTable = innerPartInfo = sbParts.ToArray();
-                            _fileSystemReaders = dict;
+                            _partitionTable = lstPartitions.ToArray();
                             _fileSystemReaders = dict;
                             foreach (var item in dict)
                             {
@@ -401,7 +397,7 @@ namespace ReaderVMDK
                                     m_Extents.Clear();
                                     m_Extents.AddRange(VMDKFile.Value.Extents);
                                     GetPartitionFromMonolithicSparse(header, out _partitionTable, out _fileSystemReaders, 0,true);
-                                    sbParts.InsertRange(sbParts.Count, _partitionTable);
+                                    lstPartitions.InsertRange(lstPartitions.Count, _partitionTable);
                                     foreach (var item in _fileSystemReaders)
                                         dict.TryAdd(item.Key, item.Value);
                                 }
@@ -417,8 +413,7 @@ namespace ReaderVMDK
                                  LoggerInstance.Error(ex);
                              }
                              m_Extents.Clear();
-                            _partitionTable = innerPartInfo = sbParts.ToArray();
-                            _fileSystemReaders = dict;
+                            _partitionTable = lstPartitions.ToArray();
                             _fileSystemReaders = dict;
                             foreach (var item in dict)
                             {
@@ -454,8 +449,8 @@ namespace ReaderVMDK
                                         LoggerInstance.Error("Boot Sector at offset " + bootSector + " For File: " + FilePath);
                                     }
                                     m_grainTableStartSector = null;
-                                    GetPartitionFromTableTwoGBExtendedSparts(out _partitionTable, out _fileSystemReaders, header);
-                                    sbParts.InsertRange(sbParts.Count, _partitionTable);
+                                    GetPartitionFromTwoGbMaxExtentSparse(out _partitionTable, out _fileSystemReaders, header);
+                                    lstPartitions.InsertRange(lstPartitions.Count, _partitionTable);
                                     foreach (var item in _fileSystemReaders)
                                         dict.TryAdd(item.Key, item.Value);
                                 }
@@ -466,7 +461,7 @@ namespace ReaderVMDK
                                 }
                             }
                             m_Extents.Clear();
-                            _partitionTable = innerPartInfo = sbParts.ToArray();
+                            _partitionTable = lstPartitions.ToArray();
                             _fileSystemReaders = dict;
                             foreach (var item in dict)
                             {
@@ -501,7 +496,7 @@ namespace ReaderVMDK
                                 GetPartitionFromMonolithicFlat(header, out _partitionTable, out _fileSystemReaders, i, true);
                                 if (_partitionTable != null)
                                 {
-                                    sbParts.InsertRange(sbParts.Count, _partitionTable);
+                                    lstPartitions.InsertRange(lstPartitions.Count, _partitionTable);
                                     foreach (var item in _fileSystemReaders)
                                         dict.TryAdd(item.Key, item.Value);
                                 }
@@ -509,8 +504,7 @@ namespace ReaderVMDK
                             }
                             m_Extents.Clear();
 
-                            _partitionTable = innerPartInfo = sbParts.ToArray();
-                            _fileSystemReaders = dict;
+                            _partitionTable = lstPartitions.ToArray();
                             _fileSystemReaders = dict;
                             foreach (var item in dict)
                             {
@@ -554,17 +548,17 @@ namespace ReaderVMDK
                                                 // The lists are passed by ref, so partitions and
                                                 // readers found here go straight into this folder's
                                                 // results.
-                                                ScanforDeletedPartition(ref sbParts, ref dict);
+                                                ScanforDeletedPartition(ref lstPartitions, ref dict);
                                             }
 
                                             // Carving runs only while nothing has been collected
                                             // for this folder in this call. That count includes
                                             // partitions from earlier files and from the
                                             // deleted-partition search.
-                                            if (sbParts.Count == 0)
+                                            if (lstPartitions.Count == 0)
                                             {
-                                                GetPartitionFormDataCaving(SysReaderInstance, out _partitionTable, out _fileSystemReaders, i);
-                                                sbParts.InsertRange(sbParts.Count, _partitionTable);
+                                                GetPartitionFromDataCaving(SysReaderInstance, out _partitionTable, out _fileSystemReaders, i);
+                                                lstPartitions.InsertRange(lstPartitions.Count, _partitionTable);
                                                 dict = _fileSystemReaders.Union(dict).ToDictionary(k => k.Key, v => v.Value);
                                             }
                                            
@@ -583,8 +577,7 @@ namespace ReaderVMDK
                                 }
                                 m_Extents.Clear();
 
-                                _partitionTable = innerPartInfo = sbParts.ToArray();
-                                _fileSystemReaders = dict;
+                                _partitionTable = lstPartitions.ToArray();
                                 _fileSystemReaders = dict;
                                foreach (var item in dict)
                                 {
@@ -600,7 +593,7 @@ namespace ReaderVMDK
                 }
                 m_VMDKFileinfoUnderFolder.Clear();
                 foreach (var listofInternalFolder in listofInternalFolders)
-                    sbParts.AddRange(GetPartitionsFromSubFolderVMDKAdvance(listofInternalFolder));
+                    lstPartitions.AddRange(GetPartitionsFromSubFolderVMDKAdvance(listofInternalFolder));
 
                 _partitionOffsets?.Clear();
                 _partitionExtendedOffsets?.Clear();
@@ -614,7 +607,7 @@ namespace ReaderVMDK
                 LoggerInstance.Error(ex);
             }
             _fileSystemReaders = fileSystemReaders;
-            return sbParts.ToArray();
+            return lstPartitions.ToArray();
         }
     }
 }

@@ -26,7 +26,7 @@ namespace ReaderVMDK
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool ReadPartitionsFromMonolithicSparse(PrinoVex.IO.SysReader SysReaderInstance, int index, ref byte[] dataBuffer, out List<PartitionInfo> partitionTable, PartitionInfo partitionInfo, long nextPartitionDiskOffsetFromExtended, 
-      ref int CurrentExtendNo, HostedSparseExtentHeader p_header)
+      ref int CurrentExtentNo, HostedSparseExtentHeader p_header)
     {
       bool status = true;
       long partitionDiscByteOffset = 0;
@@ -64,13 +64,13 @@ namespace ReaderVMDK
               if (dataBuffer[index] != 0)
               {
                 int end = index;
-                PartitionInfo temp = new PartitionInfo();
-                temp.Header = p_header;
-                temp.FileSystemType = (FileSystemType)dataBuffer[end];
-                temp.Heads = dataBuffer[end + 1];
-                temp.Sectors = dataBuffer[end + 2];
-                temp.Cylinders = dataBuffer[end + 3];
-                temp.PartitionLabel = "Partition(" + i.ToString() + ")";
+                PartitionInfo partition = new PartitionInfo();
+                partition.Header = p_header;
+                partition.FileSystemType = (FileSystemType)dataBuffer[end];
+                partition.Heads = dataBuffer[end + 1];
+                partition.Sectors = dataBuffer[end + 2];
+                partition.Cylinders = dataBuffer[end + 3];
+                partition.PartitionLabel = "Partition(" + i.ToString() + ")";
                 // Skipping the type byte and the three bytes read above puts end on the 32-bit
                 // little-endian start LBA at entry offset 8. The sector count follows at offset
                 // 12.
@@ -80,11 +80,11 @@ namespace ReaderVMDK
                 partitionDiskSectorOffset = BitConverter.ToUInt32(dataBuffer, end);
 
                 partitionDiskSectorOffset += (partitionInfo == null ? 0 : partitionInfo.OffsetInSectors);
-                MapSectors(SysReaderInstance, ref temp, (int)partitionDiskSectorOffset, i, p_header);
+                MapSectors(SysReaderInstance, ref partition, (int)partitionDiskSectorOffset, i, p_header);
 
-                // Built from temp.OffsetInSectors after MapSectors has taken temp by ref, not from
+                // Built from partition.OffsetInSectors after MapSectors has taken partition by ref, not from
                 // the raw table value, so any remapping there carries into the byte offset.
-                partitionDiscByteOffset = temp.OffsetInSectors * 512;
+                partitionDiscByteOffset = partition.OffsetInSectors * 512;
                 end += 4;
 
                 //For Total Number of Sectors
@@ -92,10 +92,10 @@ namespace ReaderVMDK
 
                 // Sizes come from the 32-bit sector count with whole-number division at each step.
                 // For example, 204800 sectors give 104857600 bytes, 102400 KB, 100 MB and 0 GB.
-                temp.TotalSpace = totalSectorCount * 512;
-                temp.TotalSpace_KB = temp.TotalSpace / 1024;
-                temp.TotalSpace_MB = temp.TotalSpace_KB / 1024;
-                temp.TotalSpace_GB = temp.TotalSpace_MB / 1024;
+                partition.TotalSpace = totalSectorCount * 512;
+                partition.TotalSpace_KB = partition.TotalSpace / 1024;
+                partition.TotalSpace_MB = partition.TotalSpace_KB / 1024;
+                partition.TotalSpace_GB = partition.TotalSpace_MB / 1024;
 
                 // This is the sector just past the partition; for example, start 2048 with 204800
                 // sectors gives 206848.
@@ -105,26 +105,26 @@ namespace ReaderVMDK
                 if (partitionTable == null)
                   partitionTable = new List<PartitionInfo>();
 
-                if (IsValidPartitionOffset(partitionDiscByteOffset, SysReaderInstance, temp))
+                if (IsValidPartitionOffset(partitionDiscByteOffset, SysReaderInstance, partition))
                 {
-                  temp.Offset = partitionDiscByteOffset;
-                  temp.OffsetInSectors = partitionDiskSectorOffset;
+                  partition.Offset = partitionDiscByteOffset;
+                  partition.OffsetInSectors = partitionDiskSectorOffset;
                 }
                 else
                 {
-                  if (status && temp.FileSystemType != FileSystemType.DynamicDisk)
+                  if (status && partition.FileSystemType != FileSystemType.DynamicDisk)
                   {
-                    temp.Offset = partitionDiscByteOffset;
-                    temp.OffsetInSectors = partitionDiskSectorOffset;
-                    temp.PartitionLabel = "RAW-Partition:";
+                    partition.Offset = partitionDiscByteOffset;
+                    partition.OffsetInSectors = partitionDiskSectorOffset;
+                    partition.PartitionLabel = "RAW-Partition:";
                   }
                 }
 
                 // An extended entry is added like the others; its start is the base of the link
                 // entries in its tables, which are read after the scan.
-                if (temp.FileSystemType == FileSystemType.Extended_LBA)
+                if (partition.FileSystemType == FileSystemType.Extended_LBA)
                 {
-                  Extended13HBlock_OffsetInSector = temp.OffsetInSectors;
+                  Extended13HBlock_OffsetInSector = partition.OffsetInSectors;
                 }
 
                 // A 0xEE type byte marks a GPT disk. The MBR results gathered so far are
@@ -138,30 +138,29 @@ namespace ReaderVMDK
 
                   return partitionTable != null && partitionTable.Count > 0;
                 }
-                else if (temp.FileSystemType == FileSystemType.DynamicDisk)
+                else if (partition.FileSystemType == FileSystemType.DynamicDisk)
                 {
                   LoggerInstance.Error("Partition Scheme : MBR Dynamic");
                   LoggerInstance.Error("Not Supported MBR Dynamic in MonolithicSparse");
                 }
 
-                if (!IsValidPartitionOffset(partitionDiscByteOffset, SysReaderInstance, temp))
+                if (!IsValidPartitionOffset(partitionDiscByteOffset, SysReaderInstance, partition))
                 {
-                  temp.Offset = partitionDiscByteOffset;
-                  temp.OffsetInSectors = partitionDiskSectorOffset;
-                  temp.PartitionLabel = temp.PartitionLabel;
+                  partition.Offset = partitionDiscByteOffset;
+                  partition.OffsetInSectors = partitionDiskSectorOffset;
                 }
 
 
-                partitionTable.Add(temp);
+                partitionTable.Add(partition);
                 status = true;
                 // Same value as above, since OffsetInSectors has been set to
                 // partitionDiskSectorOffset on every path.
-                nextPartitionDiskOffsetFromExtended = temp.OffsetInSectors + totalSectorCount;
+                nextPartitionDiskOffsetFromExtended = partition.OffsetInSectors + totalSectorCount;
                 if (m_ListNextPartitionOffset == null)
                   m_ListNextPartitionOffset = new List<long>();
                 // Each end sector is recorded only once in m_ListNextPartitionOffset.
                 if (!m_ListNextPartitionOffset.Contains(nextPartitionDiskOffsetFromExtended))
-                  m_ListNextPartitionOffset.Add((nextPartitionDiskOffsetFromExtended));
+                  m_ListNextPartitionOffset.Add(nextPartitionDiskOffsetFromExtended);
               }
             }
             catch (Exception e)
@@ -208,7 +207,7 @@ namespace ReaderVMDK
     {
 
       bool status = true;
-      long partitionDiscByteOffset = 0;
+      long nextPartitionOffsetInSector = 0;
       index += 450;
       partitionTable = null;
       // partitionInfo must not be null, because it is dereferenced here even though later lines
@@ -227,50 +226,50 @@ namespace ReaderVMDK
           }
           if (dataBuffer[index] != 0)
           {
-            long temp_1_OffsetInSector = 0;
-            long temp_1_LBA_Address = 0;
-            long temp_1_Num_SectorCount = 0;
+            long partitionDiscByteOffset = 0;
+            long partitionDiskSectorOffset = 0;
+            long totalSectorCount = 0;
             int end = index;
 
-            PartitionInfo temp_1 = new PartitionInfo();
-            temp_1.Header = partitionInfo.Header;
-            temp_1.FileSystemType = (FileSystemType)dataBuffer[end];
+            PartitionInfo partition = new PartitionInfo();
+            partition.Header = partitionInfo.Header;
+            partition.FileSystemType = (FileSystemType)dataBuffer[end];
             end += 4;
-            temp_1_LBA_Address = BitConverter.ToUInt32(dataBuffer, end);
+            partitionDiskSectorOffset = BitConverter.ToUInt32(dataBuffer, end);
             end += 4;
 
             // Extended_CHS start addresses are taken relative to the
             // Extended13HBlock_OffsetInSector field. All other types are relative to the parent
             // partition's OffsetInSectors.
-            if (temp_1.FileSystemType == FileSystemType.Extended_CHS)
-              temp_1_LBA_Address = temp_1_LBA_Address + Extended13HBlock_OffsetInSector;
+            if (partition.FileSystemType == FileSystemType.Extended_CHS)
+              partitionDiskSectorOffset = partitionDiskSectorOffset + Extended13HBlock_OffsetInSector;
             else
-              temp_1_LBA_Address = temp_1_LBA_Address + (partitionInfo == null ? 0 : partitionInfo.OffsetInSectors);
+              partitionDiskSectorOffset = partitionDiskSectorOffset + (partitionInfo == null ? 0 : partitionInfo.OffsetInSectors);
             // Mapped with index 4 and the primary entry's header, as primary entries are.
-            MapSectors(SysReaderInstance, ref temp_1, temp_1_LBA_Address, 4, (HostedSparseExtentHeader)partitionInfo.Header);
+            MapSectors(SysReaderInstance, ref partition, partitionDiskSectorOffset, 4, (HostedSparseExtentHeader)partitionInfo.Header);
 
-            // Despite its name this holds a byte offset, the mapped one in the file.
-            temp_1_OffsetInSector = temp_1.OffsetInSectors * 512;
-            temp_1_Num_SectorCount = BitConverter.ToUInt32(dataBuffer, end);
-            temp_1.TotalSpace = temp_1_Num_SectorCount * 512;
-            temp_1.TotalSpace_KB = temp_1.TotalSpace / 1024;
-            temp_1.TotalSpace_MB = temp_1.TotalSpace_KB / 1024;
-            temp_1.TotalSpace_GB = temp_1.TotalSpace_MB / 1024;
+            // The mapped byte offset in the file.
+            partitionDiscByteOffset = partition.OffsetInSectors * 512;
+            totalSectorCount = BitConverter.ToUInt32(dataBuffer, end);
+            partition.TotalSpace = totalSectorCount * 512;
+            partition.TotalSpace_KB = partition.TotalSpace / 1024;
+            partition.TotalSpace_MB = partition.TotalSpace_KB / 1024;
+            partition.TotalSpace_GB = partition.TotalSpace_MB / 1024;
             end += 4;
 
             if (partitionTable == null)
               partitionTable = new List<PartitionInfo>();
 
-            if (IsValidPartitionOffset(temp_1_OffsetInSector, SysReaderInstance, temp_1))
+            if (IsValidPartitionOffset(partitionDiscByteOffset, SysReaderInstance, partition))
             {
-              temp_1.Offset = temp_1_OffsetInSector;
-              temp_1.OffsetInSectors = temp_1_LBA_Address;
+              partition.Offset = partitionDiscByteOffset;
+              partition.OffsetInSectors = partitionDiskSectorOffset;
             }
             else
             {
-              temp_1.Offset = temp_1_OffsetInSector;
-              temp_1.OffsetInSectors = temp_1_LBA_Address;
-              temp_1.PartitionLabel = "RAW-Partition:";
+              partition.Offset = partitionDiscByteOffset;
+              partition.OffsetInSectors = partitionDiskSectorOffset;
+              partition.PartitionLabel = "RAW-Partition:";
             }
 
             // Only these types are kept, and FAT only when IsFAT16Supported. Other types are
@@ -286,20 +285,20 @@ namespace ReaderVMDK
 
               // A byte offset already recorded ends the scan, which stops chains of extended
               // tables from looping back to a table already read.
-              if (_partitionOffsets.Contains(temp_1.Offset))
+              if (_partitionOffsets.Contains(partition.Offset))
               {
                 break;
               }
-              _partitionOffsets.Add(temp_1.Offset);
-              partitionTable.Add(temp_1);
+              _partitionOffsets.Add(partition.Offset);
+              partitionTable.Add(partition);
             }
 
             status = true;
-            partitionDiscByteOffset = temp_1.OffsetInSectors + temp_1_Num_SectorCount;
+            nextPartitionOffsetInSector = partition.OffsetInSectors + totalSectorCount;
             if (m_ListNextPartitionOffset == null)
               m_ListNextPartitionOffset = new List<long>();
-            if (!m_ListNextPartitionOffset.Contains(partitionDiscByteOffset))
-              m_ListNextPartitionOffset.Add(partitionDiscByteOffset);
+            if (!m_ListNextPartitionOffset.Contains(nextPartitionOffsetInSector))
+              m_ListNextPartitionOffset.Add(nextPartitionOffsetInSector);
           }
           index += 16;
         }
@@ -321,7 +320,7 @@ namespace ReaderVMDK
     {
 
       bool status = true;
-      long partitionDiscByteOffset = 0;
+      long nextPartitionOffsetInSector = 0;
       index += 450;
       partitionTable = null;
       long totalSize = partitionInfo.TotalSpace;
@@ -338,43 +337,43 @@ namespace ReaderVMDK
           }
           if (dataBuffer[index] != 0)
           {
-            long temp_1_OffsetInSector = 0;
-            long temp_1_LBA_Address = 0;
-            long temp_1_Num_SectorCount = 0;
+            long partitionDiscByteOffset = 0;
+            long partitionDiskSectorOffset = 0;
+            long totalSectorCount = 0;
             int end = index;
 
-            PartitionInfo temp_1 = new PartitionInfo();
-            temp_1.FileSystemType = (FileSystemType)dataBuffer[end];
+            PartitionInfo partition = new PartitionInfo();
+            partition.FileSystemType = (FileSystemType)dataBuffer[end];
             end += 4;
-            temp_1_LBA_Address = BitConverter.ToUInt32(dataBuffer, end);
+            partitionDiskSectorOffset = BitConverter.ToUInt32(dataBuffer, end);
             end += 4;
 
-            if (temp_1.FileSystemType == FileSystemType.Extended_CHS)
-              temp_1_LBA_Address = temp_1_LBA_Address + Extended13HBlock_OffsetInSector;
+            if (partition.FileSystemType == FileSystemType.Extended_CHS)
+              partitionDiskSectorOffset = partitionDiskSectorOffset + Extended13HBlock_OffsetInSector;
             else
-              temp_1_LBA_Address = temp_1_LBA_Address + (partitionInfo == null ? 0 : partitionInfo.OffsetInSectors);
+              partitionDiskSectorOffset = partitionDiskSectorOffset + (partitionInfo == null ? 0 : partitionInfo.OffsetInSectors);
 
-            temp_1_OffsetInSector = temp_1_LBA_Address * 512;
-            temp_1_Num_SectorCount = BitConverter.ToUInt32(dataBuffer, end);
-            temp_1.TotalSpace = temp_1_Num_SectorCount * 512;
-            temp_1.TotalSpace_KB = temp_1.TotalSpace / 1024;
-            temp_1.TotalSpace_MB = temp_1.TotalSpace_KB / 1024;
-            temp_1.TotalSpace_GB = temp_1.TotalSpace_MB / 1024;
+            partitionDiscByteOffset = partitionDiskSectorOffset * 512;
+            totalSectorCount = BitConverter.ToUInt32(dataBuffer, end);
+            partition.TotalSpace = totalSectorCount * 512;
+            partition.TotalSpace_KB = partition.TotalSpace / 1024;
+            partition.TotalSpace_MB = partition.TotalSpace_KB / 1024;
+            partition.TotalSpace_GB = partition.TotalSpace_MB / 1024;
             end += 4;
 
             if (partitionTable == null)
               partitionTable = new List<PartitionInfo>();
 
-            if (IsValidPartitionOffset(temp_1_OffsetInSector, SysReaderInstance, temp_1))
+            if (IsValidPartitionOffset(partitionDiscByteOffset, SysReaderInstance, partition))
             {
-              temp_1.Offset = temp_1_OffsetInSector;
-              temp_1.OffsetInSectors = temp_1_LBA_Address;
+              partition.Offset = partitionDiscByteOffset;
+              partition.OffsetInSectors = partitionDiskSectorOffset;
             }
             else
             {
-              temp_1.Offset = temp_1_OffsetInSector;
-              temp_1.OffsetInSectors = temp_1_LBA_Address;
-              temp_1.PartitionLabel = "RAW-Partition:";
+              partition.Offset = partitionDiscByteOffset;
+              partition.OffsetInSectors = partitionDiskSectorOffset;
+              partition.PartitionLabel = "RAW-Partition:";
             }
 
             if (dataBuffer[index] == (byte)FileSystemType.NTFS ||
@@ -386,20 +385,20 @@ namespace ReaderVMDK
                 dataBuffer[index] == (byte)FileSystemType.Extended_CHS)
             {
 
-              if (_partitionOffsets.Contains(temp_1.Offset))
+              if (_partitionOffsets.Contains(partition.Offset))
               {
                 break;
               }
-              _partitionOffsets.Add(temp_1.Offset);
-              partitionTable.Add(temp_1);
+              _partitionOffsets.Add(partition.Offset);
+              partitionTable.Add(partition);
             }
 
             status = true;
-            partitionDiscByteOffset = temp_1.OffsetInSectors + temp_1_Num_SectorCount;
+            nextPartitionOffsetInSector = partition.OffsetInSectors + totalSectorCount;
             if (m_ListNextPartitionOffset == null)
               m_ListNextPartitionOffset = new List<long>();
-            if (!m_ListNextPartitionOffset.Contains(partitionDiscByteOffset))
-              m_ListNextPartitionOffset.Add(partitionDiscByteOffset);
+            if (!m_ListNextPartitionOffset.Contains(nextPartitionOffsetInSector))
+              m_ListNextPartitionOffset.Add(nextPartitionOffsetInSector);
           }
           index += 16;
         }
@@ -461,8 +460,7 @@ namespace ReaderVMDK
           {
             break;
           }
-          PartitionInfo temp_1 = listPartitions[listPartitions.Count - 1];
-          partitionTable.Add(temp_1);
+          partitionTable.Add(listPartitions[listPartitions.Count - 1]);
           listPartitions.RemoveAt(listPartitions.Count - 1);
         }
       }
@@ -513,8 +511,7 @@ namespace ReaderVMDK
           {
             break;
           }
-          PartitionInfo temp_1 = listPartitions[listPartitions.Count - 1];
-          partitionTable.Add(temp_1);
+          partitionTable.Add(listPartitions[listPartitions.Count - 1]);
           listPartitions.RemoveAt(listPartitions.Count - 1);
         }
       }
@@ -540,7 +537,7 @@ namespace ReaderVMDK
             int end = 512 * 2;
             int NumberOfPartitionEntries = 128;
             int partitionCount = 0;
-            int v = 0;
+            int sectorCount = 0;
             while (end < dataBuffer.Length && partitionCount < NumberOfPartitionEntries)
             {
               try
@@ -554,39 +551,39 @@ namespace ReaderVMDK
                 if (!IsValidGPTPartition(dataBuffer, end))
                   break;
 
-                PartitionInfo temp = new PartitionInfo();
-                temp.Header = p_header;
-                temp.PartitionGUID = getPartitionTypeGuid(dataBuffer, end).ToString();
+                PartitionInfo partition = new PartitionInfo();
+                partition.Header = p_header;
+                partition.PartitionGUID = getPartitionTypeGuid(dataBuffer, end).ToString();
                 end += 32;
-                temp.OffsetInSectors = BitConverter.ToInt64(dataBuffer, end);
-                MapSectors(SysReaderInstance, ref temp, (int)temp.OffsetInSectors, v, p_header);
+                partition.OffsetInSectors = BitConverter.ToInt64(dataBuffer, end);
+                MapSectors(SysReaderInstance, ref partition, (int)partition.OffsetInSectors, sectorCount, p_header);
                 // Offset is taken from OffsetInSectors as MapSectors left it. OffsetInSectors is
                 // then reset to the table's first LBA, so the two fields need not agree after
                 // mapping.
-                temp.Offset = temp.OffsetInSectors * 512;
-                temp.OffsetInSectors = BitConverter.ToInt64(dataBuffer, end);
-                temp.PartitionID = new PartitionId();
-                temp.PartitionID.ReaderId = this.ReaderID;
-                temp.PartitionID.PartitionIdOrOffset = temp.Offset;
+                partition.Offset = partition.OffsetInSectors * 512;
+                partition.OffsetInSectors = BitConverter.ToInt64(dataBuffer, end);
+                partition.PartitionID = new PartitionId();
+                partition.PartitionID.ReaderId = this.ReaderID;
+                partition.PartitionID.PartitionIdOrOffset = partition.Offset;
                 end += 8;
                 long endLBA_Add = BitConverter.ToInt64(dataBuffer, end);
-                long starLBA_Add = temp.OffsetInSectors;
+                long startLBA_Add = partition.OffsetInSectors;
                 // GPT gives the first and last LBA, both inclusive. For example, 2048 and 206847
                 // give 204800 sectors, or 104857600 bytes.
-                temp.TotalSpace = (endLBA_Add - starLBA_Add + 1) * 512;
-                temp.TotalSpace_KB = temp.TotalSpace / 1024;
-                temp.TotalSpace_MB = temp.TotalSpace_KB / 1024;
-                temp.TotalSpace_GB = temp.TotalSpace_MB / 1024;
+                partition.TotalSpace = (endLBA_Add - startLBA_Add + 1) * 512;
+                partition.TotalSpace_KB = partition.TotalSpace / 1024;
+                partition.TotalSpace_MB = partition.TotalSpace_KB / 1024;
+                partition.TotalSpace_GB = partition.TotalSpace_MB / 1024;
                 end += 8;
                 end += 8;
                 // The name field is 72 bytes of UTF-16, 36 code units. Trailing NUL padding is
                 // stripped.
                 byte[] partition_label = new byte[72];
                 Array.Copy(dataBuffer, end, partition_label, 0, 72);
-                temp.PartitionLabel = Encoding.Unicode.GetString(partition_label);
-                temp.PartitionLabel = temp.PartitionLabel.Replace("\0", String.Empty);
+                partition.PartitionLabel = Encoding.Unicode.GetString(partition_label);
+                partition.PartitionLabel = partition.PartitionLabel.Replace("\0", String.Empty);
 
-                gptEntries?.Add(temp);
+                gptEntries?.Add(partition);
               }
               catch (Exception e)
               {
@@ -632,7 +629,7 @@ namespace ReaderVMDK
               // On a static GPT, every supported volume except one labelled "Microsoft reserved
               // partition" gets a fresh random GUID in place of its type GUID, so this value
               // differs between runs.
-              if ((isStaticGPT && currentPartition.PartitionLabel != "Microsoft reserved partition"))
+              if (isStaticGPT && currentPartition.PartitionLabel != "Microsoft reserved partition")
               {
                 currentPartition.PartitionGUID = Guid.NewGuid().ToString();
               }
@@ -689,28 +686,28 @@ namespace ReaderVMDK
                 if (!IsValidGPTPartition(dataBuffer, end))
                   break;
 
-                PartitionInfo temp = new PartitionInfo();
-                temp.PartitionGUID = getPartitionTypeGuid(dataBuffer, end).ToString();
+                PartitionInfo partition = new PartitionInfo();
+                partition.PartitionGUID = getPartitionTypeGuid(dataBuffer, end).ToString();
                 end += 32;
-                temp.OffsetInSectors = BitConverter.ToInt64(dataBuffer, end);
-                temp.Offset = temp.OffsetInSectors * 512;
-                temp.PartitionID = new PartitionId();
-                temp.PartitionID.ReaderId = this.ReaderID;
-                temp.PartitionID.PartitionIdOrOffset = temp.Offset;
+                partition.OffsetInSectors = BitConverter.ToInt64(dataBuffer, end);
+                partition.Offset = partition.OffsetInSectors * 512;
+                partition.PartitionID = new PartitionId();
+                partition.PartitionID.ReaderId = this.ReaderID;
+                partition.PartitionID.PartitionIdOrOffset = partition.Offset;
                 end += 8;
                 long endLBA_Add = BitConverter.ToInt64(dataBuffer, end);
-                temp.TotalSpace = ((endLBA_Add + 1) * 512) - temp.Offset;
-                temp.TotalSpace_KB = temp.TotalSpace / 1024;
-                temp.TotalSpace_MB = temp.TotalSpace_KB / 1024;
-                temp.TotalSpace_GB = temp.TotalSpace_MB / 1024;
+                partition.TotalSpace = ((endLBA_Add + 1) * 512) - partition.Offset;
+                partition.TotalSpace_KB = partition.TotalSpace / 1024;
+                partition.TotalSpace_MB = partition.TotalSpace_KB / 1024;
+                partition.TotalSpace_GB = partition.TotalSpace_MB / 1024;
                 end += 8;
                 end += 8;
                 byte[] partition_label = new byte[72];
                 Array.Copy(dataBuffer, end, partition_label, 0, 72);
-                temp.PartitionLabel = Encoding.Unicode.GetString(partition_label);
-                temp.PartitionLabel = temp.PartitionLabel.Replace("\0", String.Empty);
+                partition.PartitionLabel = Encoding.Unicode.GetString(partition_label);
+                partition.PartitionLabel = partition.PartitionLabel.Replace("\0", String.Empty);
 
-                gptEntries?.Add(temp);
+                gptEntries?.Add(partition);
               }
               catch (Exception e)
               {
@@ -750,7 +747,7 @@ namespace ReaderVMDK
                 currentPartition.FileSystemType == FileSystemType.FAT)
             {
 
-              if ((isStaticGPT && currentPartition.PartitionLabel != "Microsoft reserved partition"))
+              if (isStaticGPT && currentPartition.PartitionLabel != "Microsoft reserved partition")
               {
                 currentPartition.PartitionGUID = Guid.NewGuid().ToString();
               }
@@ -820,10 +817,10 @@ namespace ReaderVMDK
                   // The table types this entry as NTFS, but its boot sector carries the exFAT
                   // signature, so it is retyped and read with the exFAT reader.
                   partitionTable[i].FileSystemType = FileSystemType.RecoveredNTFS_FAT;
-                  exFATReader exfFATReader = new exFATReader(this, partitionTable[i], SysReaderInstance);
-                  exfFATReader.GetPartitionInformation(ref partitionTable[i]);
+                  exFATReader exfatReader = new exFATReader(this, partitionTable[i], SysReaderInstance);
+                  exfatReader.GetPartitionInformation(ref partitionTable[i]);
                   if (!(fileSystemReaders.ContainsKey(partitionTable[i].PartitionID.ReaderId)))
-                    fileSystemReaders.Add(partitionTable[i].PartitionID.ReaderId, exfFATReader);
+                    fileSystemReaders.Add(partitionTable[i].PartitionID.ReaderId, exfatReader);
                   else
                     LoggerInstance.Error("ReaderID : " + partitionTable[i].PartitionID.ReaderId + "already added");
                 }
@@ -862,7 +859,6 @@ namespace ReaderVMDK
                 {
                   DataCaving dataCaving = new DataCaving(this, partitionTable[i], SysReaderInstance);
                   dataCaving.GetPartitionInformation(ref partitionTable[i]);
-                  partitionTable[i].PartitionID.ReaderId = partitionTable[i].PartitionID.ReaderId;
                   fileSystemReaders.Add(partitionTable[i].PartitionID.ReaderId, dataCaving);
                 }
               }

@@ -35,9 +35,9 @@ namespace ReaderVMDK
         {
             if (!m_grainTableStartSector.HasValue)
             {
-                byte[] headerBytes = null;
-                SysReaderInstance.Read(out headerBytes, p_header.GdOffset * 512, 512);
-                m_grainTableStartSector = LittleEndianConverter.ToUInt32(headerBytes, 0);
+                byte[] grainDirectoryBytes = null;
+                SysReaderInstance.Read(out grainDirectoryBytes, p_header.GdOffset * 512, 512);
+                m_grainTableStartSector = LittleEndianConverter.ToUInt32(grainDirectoryBytes, 0);
             }
 
             long grainIndex = sectorIndex / p_header.GrainSize;
@@ -54,11 +54,8 @@ namespace ReaderVMDK
             uint startSectorIndex = LittleEndianConverter.ToUInt32(grainTableSectorBytes, grainTableIndex * 4);
             startSectorIndex += (uint)sectionSectorOffset;
 
-            int count = sectorCount;
-            int numberOfSectorsToRead = (int)Math.Min(count, p_header.GrainSize - sectionSectorOffset);
+            int numberOfSectorsToRead = (int)Math.Min(sectorCount, p_header.GrainSize - sectionSectorOffset);
             result.Add(startSectorIndex, numberOfSectorsToRead);
-
-            count -= numberOfSectorsToRead;
 
             // Save the location of this partition
             currentPartitionInfo.OffsetInSectors = startSectorIndex;
@@ -71,7 +68,6 @@ namespace ReaderVMDK
 			bool result = true;
 			partitionTable = null;
 			fileSystemReaders = null;
-			int driveLetter = 0;
             int CurrentExtentNo = p_CurrentExtentNo;
             List<PartitionInfo> PartitionTable = null;
 
@@ -85,12 +81,12 @@ namespace ReaderVMDK
                     if (dataBuffer != null)
                     {
                         // Read Partitions from MBR
-                        List<PartitionInfo> PartitionTable1 = null;
-                        result = ReadPartitionsFromMonolithicSparse(SysReaderInstance, 0, ref dataBuffer, out PartitionTable1, null, 0, ref CurrentExtentNo, p_header);
-                        PartitionTable1 = RemoveAllExtendedPartitionsIfAny(PartitionTable1);
-                        if (result && PartitionTable1 != null && PartitionTable1.Count > 0)
+                        List<PartitionInfo> mbrPartitions = null;
+                        result = ReadPartitionsFromMonolithicSparse(SysReaderInstance, 0, ref dataBuffer, out mbrPartitions, null, 0, ref CurrentExtentNo, p_header);
+                        mbrPartitions = RemoveAllExtendedPartitionsIfAny(mbrPartitions);
+                        if (result && mbrPartitions != null && mbrPartitions.Count > 0)
                         {
-                            partitionTable = PartitionTable1.ToArray();
+                            partitionTable = mbrPartitions.ToArray();
 
                             result = ReadPartitionPartialInformation(SysReaderInstance, ref partitionTable, ref fileSystemReaders);
 
@@ -104,10 +100,10 @@ namespace ReaderVMDK
 								PartitionTable.InsertRange(0, partitionTable);
                             }
                         }
-                        if (PartitionTable1 != null && PartitionTable1.Count > 0)
+                        if (mbrPartitions != null && mbrPartitions.Count > 0)
                         {
                             LoggerInstance.Error("Partitions : ");
-                            Display(PartitionTable1.ToArray());
+                            Display(mbrPartitions.ToArray());
                         }
                     }
                 }
@@ -125,13 +121,12 @@ namespace ReaderVMDK
 		}
         
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private bool GetPartitionFromTableTwoGBExtendedSparts(out PartitionInfo[] partitionTable, out Dictionary<string, IFileSystemReader> fileSystemReaders, HostedSparseExtentHeader p_header)
+		private bool GetPartitionFromTwoGbMaxExtentSparse(out PartitionInfo[] partitionTable, out Dictionary<string, IFileSystemReader> fileSystemReaders, HostedSparseExtentHeader p_header)
 		{
 			bool result = true;
 			partitionTable = null;
 			fileSystemReaders = null;
-			int driveLetter = 0;
-            int CurrentExtentNode = 0;
+            int CurrentExtentNo = 0;
             List<PartitionInfo> PartitionTable = null;
 
             try
@@ -145,11 +140,11 @@ namespace ReaderVMDK
                     if (dataBuffer != null)
                     {
                         // Read Partitions from MBR
-                        List<PartitionInfo> PartitionTable1 = null;
-                        result = ReadPartitionsFromTableTwoGBExtendedSparts(SysReaderInstance, 0, ref dataBuffer, out PartitionTable1, null, 0, ref CurrentExtentNode, p_header);
-                        if (result && PartitionTable1 != null && PartitionTable1.Count > 0)
+                        List<PartitionInfo> mbrPartitions = null;
+                        result = ReadPartitionsFromTwoGbMaxExtentSparse(SysReaderInstance, 0, ref dataBuffer, out mbrPartitions, null, 0, ref CurrentExtentNo, p_header);
+                        if (result && mbrPartitions != null && mbrPartitions.Count > 0)
                         {
-                            partitionTable = PartitionTable1.ToArray();
+                            partitionTable = mbrPartitions.ToArray();
                             result = ReadPartitionPartialInformation(SysReaderInstance, ref partitionTable, ref fileSystemReaders);
 
                             result = true;
@@ -162,10 +157,10 @@ namespace ReaderVMDK
 								PartitionTable.InsertRange(0, partitionTable);
                             }
                         }
-                        if (PartitionTable1 != null && PartitionTable1.Count > 0)
+                        if (mbrPartitions != null && mbrPartitions.Count > 0)
                         {
                             LoggerInstance.Error("Partitions : ");
-                            Display(PartitionTable1.ToArray());
+                            Display(mbrPartitions.ToArray());
                         }
                     }
                 }
@@ -188,7 +183,7 @@ namespace ReaderVMDK
 		}
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool GetPartitionFormDataCaving(SysReader sysStorageReaderInstance, out PartitionInfo[] partitionTable, out Dictionary<string, IFileSystemReader> fileSystemReaders, int PartitionCount)
+        private bool GetPartitionFromDataCaving(SysReader sysStorageReaderInstance, out PartitionInfo[] partitionTable, out Dictionary<string, IFileSystemReader> fileSystemReaders, int PartitionCount)
         {
             bool result = true;
             partitionTable = null;
@@ -198,7 +193,7 @@ namespace ReaderVMDK
             {
                 // Read Partitions from MBR
                 List<PartitionInfo> PartitionTable = null;
-                ReadPartitionsFormDataCaving(sysStorageReaderInstance, PartitionCount, ref PartitionTable, null);
+                ReadPartitionsFromDataCaving(sysStorageReaderInstance, PartitionCount, ref PartitionTable, null);
 
                 partitionTable = PartitionTable.ToArray();
                 result = ReadPartitionPartialInformation(SysReaderInstance, ref partitionTable, ref fileSystemReaders);                
@@ -217,7 +212,6 @@ namespace ReaderVMDK
             bool result = true;
             partitionTable = null;
             fileSystemReaders = null;
-            int driveLetter = 0;
             int CurrentExtentNo = p_CurrentExtentNo;
 
             List<PartitionInfo> PartitionTable = null;
@@ -234,17 +228,17 @@ namespace ReaderVMDK
                     if (dataBuffer != null)
                     {
                         // Read Partitions from MBR
-                        List<PartitionInfo> PartitionTable1 = null;
-                        result = ReadPartitionsFromMonolithicFlat(SysReaderInstance, 0, ref dataBuffer, out PartitionTable1, null, 0);
+                        List<PartitionInfo> mbrPartitions = null;
+                        result = ReadPartitionsFromMonolithicFlat(SysReaderInstance, 0, ref dataBuffer, out mbrPartitions, null, 0);
 
-                        PartitionTable1 = RemoveAllExtendedPartitionsIfAny(PartitionTable1);
+                        mbrPartitions = RemoveAllExtendedPartitionsIfAny(mbrPartitions);
 
 						if (p_ReadDeletedPartition)
-                        	ReadDeletedPartitionFromMonolithic_flat(SysReaderInstance, ref PartitionTable1);
+                        	ReadDeletedPartitionFromMonolithicFlat(SysReaderInstance, ref mbrPartitions);
 
-                        if (result && PartitionTable1 != null && PartitionTable1.Count > 0)
+                        if (result && mbrPartitions != null && mbrPartitions.Count > 0)
                         {
-                            partitionTable = PartitionTable1.ToArray();
+                            partitionTable = mbrPartitions.ToArray();
                             result = ReadPartitionPartialInformation(SysReaderInstance, ref partitionTable, ref fileSystemReaders);
 
                             result = true;
@@ -257,10 +251,10 @@ namespace ReaderVMDK
 								PartitionTable.InsertRange(0, partitionTable);
 							}
 						}
-						if (PartitionTable1 != null && PartitionTable1.Count > 0)
+						if (mbrPartitions != null && mbrPartitions.Count > 0)
                         {
                             LoggerInstance.Error("Partitions : ");
-                            Display(PartitionTable1.ToArray());
+                            Display(mbrPartitions.ToArray());
                         }
                     }
                 }
@@ -283,7 +277,7 @@ namespace ReaderVMDK
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool ReadDeletedPartitionFromMonolithic_flat(ISysReader sysStorageReaderInstance, ref List<PartitionInfo> partitionTable)
+        private bool ReadDeletedPartitionFromMonolithicFlat(ISysReader sysStorageReaderInstance, ref List<PartitionInfo> partitionTable)
         {
             bool result = false;
             long nextProbablePartitionOffsetInSector = 0;
@@ -294,7 +288,7 @@ namespace ReaderVMDK
             }
             catch (Exception ex)
             {
-                nextProbablePartitionOffsetInSector = (long)2048;
+                nextProbablePartitionOffsetInSector = 2048;
                 LoggerInstance.Error("Parse Preliminary Sector" + nextProbablePartitionOffsetInSector + " : " + ex.Message);
             }
             if (_partitionOffsets == null)
@@ -315,7 +309,7 @@ namespace ReaderVMDK
             }
             catch (Exception ex)
             {
-                nextProbablePartitionOffsetInSector = (long)34;
+                nextProbablePartitionOffsetInSector = 34;
                 LoggerInstance.Error("Parse Preliminary Sector" + nextProbablePartitionOffsetInSector + " : " + ex.Message);
             }
             if (_partitionOffsets == null)
@@ -338,8 +332,7 @@ namespace ReaderVMDK
 
 			MapSectors(SysReaderInstance, ref lostPartition, (int)nextProbablePartitionOffsetInSector, (int)sectorIndex, p_header);
 
-			long bytes = lostPartition.OffsetInSectors * 512;
-			readOk = sysStorageReaderInstance.Read(out bootsector, bytes, 512);
+			readOk = sysStorageReaderInstance.Read(out bootsector, lostPartition.OffsetInSectors * 512, 512);
 
 			if (IsBootSignatureFound(ref bootsector))
 			{
@@ -392,8 +385,8 @@ namespace ReaderVMDK
 					{
 						partitionTableByteIndex += 4;
 
-						int lenthOfCurrentPartition = System.BitConverter.ToInt32(bootsector, partitionTableByteIndex);
-						nextProbablePartitionOffsetInSector += lenthOfCurrentPartition;
+						int lengthOfCurrentPartition = System.BitConverter.ToInt32(bootsector, partitionTableByteIndex);
+						nextProbablePartitionOffsetInSector += lengthOfCurrentPartition;
 					}
 					filesystemFound = true;
 				}
@@ -407,7 +400,7 @@ namespace ReaderVMDK
 				if (nextProbablePartitionOffsetInSector <= currentOffsetInSector)
 					return;
 
-				CheckForDeletedPartitions(sysStorageReaderInstance, nextProbablePartitionOffsetInSector, ref partitionTable, sectorIndex++, p_header);
+				CheckForDeletedPartitions(sysStorageReaderInstance, nextProbablePartitionOffsetInSector, ref partitionTable, sectorIndex, p_header);
 			}
 		}
 
@@ -469,8 +462,8 @@ namespace ReaderVMDK
 					{
 						partitionTableByteIndex += 4;
 
-						int lenthOfCurrentPartition = System.BitConverter.ToInt32(bootsector, partitionTableByteIndex);
-						nextProbablePartitionOffsetInSector += lenthOfCurrentPartition;
+						int lengthOfCurrentPartition = System.BitConverter.ToInt32(bootsector, partitionTableByteIndex);
+						nextProbablePartitionOffsetInSector += lengthOfCurrentPartition;
 					}
 					filesystemFound = true;
 				}
@@ -489,9 +482,9 @@ namespace ReaderVMDK
 			}
 		}
 
-        #region Form Data Caving
+        #region From Data Caving
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool ReadPartitionsFormDataCaving(SysReader sysStorageReaderInstance, int p_PartitionCount, ref List<PartitionInfo> partitionTable, PartitionInfo partitionInfo)
+        private bool ReadPartitionsFromDataCaving(SysReader sysStorageReaderInstance, int p_PartitionCount, ref List<PartitionInfo> partitionTable, PartitionInfo partitionInfo)
         {
             try
             {
@@ -520,13 +513,13 @@ namespace ReaderVMDK
         }
         #endregion
 
-        #region ReadPartitionsFromTableTwoGBExtendedSparts
+        #region ReadPartitionsFromTwoGbMaxExtentSparse
 
         /// <summary>
         /// This function returns the partitions listed in the MBR of a sparse extent, mapping their offsets through the grain table.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool ReadPartitionsFromTableTwoGBExtendedSparts(SysReader SysReaderInstance, int index, ref byte[] dataBuffer, out List<PartitionInfo> partitionTable, PartitionInfo partitionInfo, long nextPartitionDiskOffsetFromExtended, ref int CurrentExtendNo, HostedSparseExtentHeader p_header)
+        private bool ReadPartitionsFromTwoGbMaxExtentSparse(SysReader SysReaderInstance, int index, ref byte[] dataBuffer, out List<PartitionInfo> partitionTable, PartitionInfo partitionInfo, long nextPartitionDiskOffsetFromExtended, ref int CurrentExtentNo, HostedSparseExtentHeader p_header)
         {
             bool result = true;
             long currentPartitionDiskOffset = 0;
@@ -563,10 +556,10 @@ namespace ReaderVMDK
                                     //check for partition as per the in the partition table.
 
                                     PartitionInfo partition = new PartitionInfo();
-                                    partition.FileSystemType = (FileSystemType)(int)dataBuffer[indexer];
+                                    partition.FileSystemType = (FileSystemType)dataBuffer[indexer];
                                     indexer += 4;
 
-                                    currentPartitionDiskOffsetInSector = (long)LittleEndianConverter.ToUInt32(dataBuffer, indexer);
+                                    currentPartitionDiskOffsetInSector = LittleEndianConverter.ToUInt32(dataBuffer, indexer);
 
                                     MapSectors(SysReaderInstance, ref partition, currentPartitionDiskOffsetInSector, numberOfPartitions, p_header);
 
@@ -576,7 +569,7 @@ namespace ReaderVMDK
 
                                     indexer += 4;
 
-                                    currentPartitionLength = (long)LittleEndianConverter.ToUInt32(dataBuffer, indexer);
+                                    currentPartitionLength = LittleEndianConverter.ToUInt32(dataBuffer, indexer);
                                     partition.TotalSpace = currentPartitionLength * 512;
 
                                     partition.TotalSpace_KB = (partition.TotalSpace / 1024);
@@ -676,17 +669,17 @@ namespace ReaderVMDK
                                     PartitionInfo partition = new PartitionInfo();
 
                                     int indexer = index;
-                                    partition.FileSystemType = (FileSystemType)(int)dataBuffer[indexer];
+                                    partition.FileSystemType = (FileSystemType)dataBuffer[indexer];
                                     indexer += 4;
 
-                                    currentPartitionDiskOffsetInSector = (long)LittleEndianConverter.ToUInt32(dataBuffer, indexer);
-                                    currentPartitionDiskOffsetInSector += partitionInfo == null ? (long)0 : (long)partitionInfo.OffsetInSectors;
+                                    currentPartitionDiskOffsetInSector = LittleEndianConverter.ToUInt32(dataBuffer, indexer);
+                                    currentPartitionDiskOffsetInSector += partitionInfo == null ? 0 : partitionInfo.OffsetInSectors;
 
                                     currentPartitionDiskOffset = currentPartitionDiskOffsetInSector * 512;
 
                                     indexer += 4;
 
-                                    currentPartitionLength = (long)LittleEndianConverter.ToUInt32(dataBuffer, indexer);
+                                    currentPartitionLength = LittleEndianConverter.ToUInt32(dataBuffer, indexer);
                                     partition.TotalSpace = currentPartitionLength * 512;
 
                                     partition.TotalSpace_KB = (partition.TotalSpace / 1024);
@@ -754,13 +747,13 @@ namespace ReaderVMDK
                                     }
 
                                     if (dataBuffer[index] == (byte)FileSystemType.FAT16 ||
-                                        dataBuffer[index] == 0x04 ||
-                                        dataBuffer[index] == 0x0E ||
+                                        dataBuffer[index] == (byte)FileSystemType.FAT ||
+                                        dataBuffer[index] == (byte)FileSystemType.FAT16_2 ||
                                         dataBuffer[index] == (byte)FileSystemType.NTFS ||
                                         dataBuffer[index] == (byte)FileSystemType.SCSIExtended ||
                                         dataBuffer[index] == (byte)FileSystemType.Extended ||
                                         dataBuffer[index] == (byte)FileSystemType.FAT32 ||
-                                        dataBuffer[index] == 0x0C)
+                                        dataBuffer[index] == (byte)FileSystemType.ExtendFAT)
                                     {
                                         if (_partitionOffsets.Contains(partition.Offset))
                                         {

@@ -26,7 +26,7 @@ namespace ReaderVMDK
         /// matches.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void LableReading(TORTEZA.FileSystemItems.PartitionInfo currentPartitionInfo)
+        private void LabelReading(TORTEZA.FileSystemItems.PartitionInfo currentPartitionInfo)
         {
             // Twelve bytes, laid out like the 12-byte values compared below: a 4-byte
             // little-endian disk signature at 0 and an 8-byte little-endian byte offset at 4.
@@ -46,9 +46,7 @@ namespace ReaderVMDK
             foreach (string strValueName in key.GetValueNames())
             {
                 // get lables of a partition 
-                Object ob = key.GetValue(strValueName);
-
-                byte[] dataBuffer = ob as byte[];
+                byte[] dataBuffer = key.GetValue(strValueName) as byte[];
                 // Values of any other length or type are passed over; only 12-byte binary values
                 // can equal diskOffset.
                 if (dataBuffer != null && dataBuffer.Length == 12)
@@ -71,10 +69,10 @@ namespace ReaderVMDK
                             string pathNames = new string('\0', 260);
 
                             uint size = 0;
-                            bool bIsRetriveDriveLetterSuccessful = DLLImportClass.GetVolumePathNamesForVolumeNameW(volumeName, pathNames, (uint)pathNames.Length, ref size);
+                            bool bIsRetrieveDriveLetterSuccessful = DLLImportClass.GetVolumePathNamesForVolumeNameW(volumeName, pathNames, (uint)pathNames.Length, ref size);
 
                             //If Get volume paths failed, then may be the size is not sufficient!
-                            if (bIsRetriveDriveLetterSuccessful)
+                            if (bIsRetrieveDriveLetterSuccessful)
                             {
                                 pathNames = pathNames.Substring(0, (int)size);
                                 // Appends rather than replaces, so whatever PartitionLabel held
@@ -83,15 +81,15 @@ namespace ReaderVMDK
                             }
                             else
                             {
-                                UInt16 NO_ERROR = 234;
+                                UInt16 ERROR_MORE_DATA = 234;
                                 // When the first call fails with last error 234, it is repeated
                                 // once with a buffer of the size the first call reported, and its
                                 // paths are appended as above.
-                                if (System.Runtime.InteropServices.Marshal.GetLastWin32Error() == NO_ERROR)
+                                if (System.Runtime.InteropServices.Marshal.GetLastWin32Error() == ERROR_MORE_DATA)
                                 {
                                     pathNames = new string('\0', (int)size);
-                                    bIsRetriveDriveLetterSuccessful = DLLImportClass.GetVolumePathNamesForVolumeNameW(volumeName, pathNames, (uint)pathNames.Length, ref size);
-                                    if (bIsRetriveDriveLetterSuccessful)
+                                    bIsRetrieveDriveLetterSuccessful = DLLImportClass.GetVolumePathNamesForVolumeNameW(volumeName, pathNames, (uint)pathNames.Length, ref size);
+                                    if (bIsRetrieveDriveLetterSuccessful)
                                         currentPartitionInfo.PartitionLabel += "(" + pathNames.Substring(0, (int)size) + ")";
                                 }
                             }
@@ -164,11 +162,11 @@ namespace ReaderVMDK
             // it is required for us to show its partition info!
             if (IsNTFSSignatureFound(p_byteDataBuffer) ||
                             IsexFATSignatureFound(p_byteDataBuffer))
-                iSystemType = 7;
+                iSystemType = (int)FileSystemType.NTFS;
             else if (IsFAT16SignatureFound(p_byteDataBuffer))
-                iSystemType = 4;
+                iSystemType = (int)FileSystemType.FAT16;
             else if (IsFAT32SignatureFound(p_byteDataBuffer))
-                iSystemType = 11;
+                iSystemType = (int)FileSystemType.FAT32;
             return iSystemType;
         }
 
@@ -236,7 +234,7 @@ namespace ReaderVMDK
             long result = 0;
             try
             {
-                long overHead = header.GdOffset;
+                long tableSector = header.GdOffset;
                 byte[] dataBuffer = null;
                 bool isRead = false;
 
@@ -244,10 +242,10 @@ namespace ReaderVMDK
                 // sector number, and the first 4-byte entry there is read in turn. Example:
                 // GdOffset 21 reads at byte 10752 and gets 22, then reads at 11264 and gets 128,
                 // and the method returns 65536. An entry of 0 returns 0.
-                isRead = SysReaderInstance.Read(out dataBuffer, overHead * 512, 4);
-                overHead = BitConverter.ToUInt32(dataBuffer, 0);
+                isRead = SysReaderInstance.Read(out dataBuffer, tableSector * 512, 4);
+                tableSector = BitConverter.ToUInt32(dataBuffer, 0);
 
-                isRead = SysReaderInstance.Read(out dataBuffer, overHead * 512, 4);
+                isRead = SysReaderInstance.Read(out dataBuffer, tableSector * 512, 4);
                 result = BitConverter.ToUInt32(dataBuffer, 0);
             }
             catch (System.Exception ex)
@@ -393,7 +391,7 @@ namespace ReaderVMDK
 
         // the vmdk file is working with the 32 signature format, so we are using the 32 signature, According to the hex editor
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public bool IsVMDKFileSiganureFound(ref byte[] dataBuffer)
+        public bool IsVMDKFileSignatureFound(ref byte[] dataBuffer)
         {
             bool result = false;
             // At least 512 bytes are required, though only the first four are compared.
@@ -680,7 +678,7 @@ namespace ReaderVMDK
                         SysFile fileIEntry = _allRecycleBinFiles[iNodeNumber];
                         // isStatus is overwritten at each step, so the value returned comes from
                         // the last processing call.
-                        isStatus = GetOrignalFileNameFromIFileEntryFromDeletedFile(fileIEntry);
+                        isStatus = GetOriginalFileNameFromIFileEntryFromDeletedFile(fileIEntry);
 
                         if (isStatus && string.IsNullOrEmpty(fileIEntry.SavedFilePath) == false)
                         {
@@ -1011,7 +1009,7 @@ namespace ReaderVMDK
         /// </summary>
         /// <param name="currentIFile"></param>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool GetOrignalFileNameFromIFileEntryFromDeletedFile(SysFile currentIFile)
+        private bool GetOriginalFileNameFromIFileEntryFromDeletedFile(SysFile currentIFile)
         {
             bool result = true;
             string name = null;
@@ -1024,11 +1022,11 @@ namespace ReaderVMDK
                 if (!(currentIFile.ActualSize > 0)) return false;
 
                 // Read the FileName From the Header of $I* FileSystem entry! Full path names
-                int e = Read(currentIFile.FileID, out saveFile, 0, 0, currentIFile.FolderPath);
+                int bytesRead = Read(currentIFile.FileID, out saveFile, 0, 0, currentIFile.FolderPath);
 
                 // When Read returns -1, the method returns with result still true and
                 // SavedFilePath unset. The caller's IsNullOrEmpty check then skips the entry.
-                if (e == -1) return result;
+                if (bytesRead == -1) return result;
                 name = Encoding.Unicode.GetString(saveFile, 24, saveFile.Length - 24);
                 name = name.TrimEnd('\0');
 

@@ -43,7 +43,7 @@ namespace ReaderVMDK
             // Data held resident in the record is not read here, and the method then returns -1.
             if (!objSysFileIOMonitor.CurrentSysFile.IsDataResident)
             {
-                // NumberOfClustersRead is passed by ref below and carries across calls. It is
+                // NumberOfBytesRead is passed by ref below and carries across calls. It is
                 // zeroed only when the active transfer file changes to another FileNodeNumber, so
                 // successive calls for the same file go on from where the last call stopped.
                 if (m_objActiveTransferFile != null)
@@ -51,12 +51,12 @@ namespace ReaderVMDK
                     if (m_objActiveTransferFile.FileID == null || (m_objActiveTransferFile.FileID.FileNodeNumber != objSysFileIOMonitor.CurrentSysFile.FileID.FileNodeNumber))
                     {
                         m_objActiveTransferFile = objSysFileIOMonitor.CurrentSysFile;
-                        NumberOfClustersRead = 0;
+                        NumberOfBytesRead = 0;
                     }
                 }
                 // Returns the length of the buffer filled, or -1 when
                 // GetDataBufferFromNonResidentData reports failure.
-                blnResult = objSysFileIOMonitor.GetDataBufferFromNonResidentData(objFAT16Reader.CurrentSysStorageReaderInstance, objSysFileIOMonitor.CurrentSysFile, out p_btBuffer, ref NumberOfClustersRead);
+                blnResult = objSysFileIOMonitor.GetDataBufferFromNonResidentData(objFAT16Reader.CurrentSysStorageReaderInstance, objSysFileIOMonitor.CurrentSysFile, out p_btBuffer, ref NumberOfBytesRead);
                 if (blnResult)
                     intResult = p_btBuffer.Length;
             }
@@ -70,7 +70,7 @@ namespace ReaderVMDK
         private TORTEZA.FileSystemItems.SysFile GetFile(TORTEZA.FileSystemItems.FileID p_objFileID)
         {
             TORTEZA.FileSystemItems.SysFile cFile = null;
-            System.Data.DataSet reFileID = null;
+            System.Data.DataSet dsFileDataRunAttributes = null;
 
 
             try
@@ -113,8 +113,8 @@ namespace ReaderVMDK
                         // data-run list. That list is loaded using the key in column 17.
                         if (!cFile.IsDataResident)
                         {
-                            reFileID = _DALInstance.getDataRunAttributesFromDataBase((string)drFile[17]);
-                            List<DataRunAttribute> objDataRunsList = getAllDataRunsAttributes(reFileID);
+                            dsFileDataRunAttributes = _DALInstance.getDataRunAttributesFromDataBase((string)drFile[17]);
+                            List<DataRunAttribute> objDataRunsList = getAllDataRunsAttributes(dsFileDataRunAttributes);
                             cFile.VMReaderStream = objDataRunsList;
                         }
                         cFile.ShortName = (string)drFile[14];
@@ -313,13 +313,13 @@ namespace ReaderVMDK
             if (p_listFileIDsPath != null && p_listFileIDsPath.Count > 0)
             {
                 lstFileObjs = new List<TORTEZA.FileSystemItems.SysFile>();
-                foreach (KeyValuePair<TORTEZA.FileSystemItems.FileID, string> fileId in p_listFileIDsPath)
+                foreach (KeyValuePair<TORTEZA.FileSystemItems.FileID, string> fileIdPath in p_listFileIDsPath)
                 {
                     if (_isStopGetFolderObjects)
                     {
                         break;
                     }
-                    TORTEZA.FileSystemItems.SysFile objFile = GetFile(fileId.Key, fileId.Value);
+                    TORTEZA.FileSystemItems.SysFile objFile = GetFile(fileIdPath.Key, fileIdPath.Value);
                     if (objFile != null)
                         lstFileObjs.Add(objFile);
                 }
@@ -622,10 +622,8 @@ namespace ReaderVMDK
         /// 
         public TORTEZA.FileSystemItems.PartitionInfo[] GetPartitions()
         {
-            TORTEZA.FileSystemItems.PartitionInfo[] partitions = null;
-
             // Partitions are taken from the VMDK files found under FolderPath.
-            return partitions = GetPartitionsFromSubFolderVMDK(FolderPath);
+            return GetPartitionsFromSubFolderVMDK(FolderPath);
                 
             
         }

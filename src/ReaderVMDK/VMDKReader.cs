@@ -23,7 +23,7 @@ namespace ReaderVMDK
         public static Dictionary<string, IFileSystemReader> fileSystemReaders = new Dictionary<string, IFileSystemReader>();
         public const long OrphanFolderNodeNumber = -1;
         public const long RootFolderNodeNumberInVMDK = 0;
-        private long NumberOfClustersRead;
+        private long NumberOfBytesRead;
         private static int CurrentPercentage;
         private int driveLetter;
         private Stopwatch _stopWatch;
@@ -96,8 +96,8 @@ namespace ReaderVMDK
         {
             _scanningModeOn = false;
             _DALInstance = null;
-            NumberOfClustersRead = 0;
-            driveLetter = (int)'Z';
+            NumberOfBytesRead = 0;
+            driveLetter = 'Z';
             _stopWatch = new Stopwatch();
             _isStopScan = false;
             _isScanningInProgress = false;
@@ -129,7 +129,6 @@ namespace ReaderVMDK
         private DiskCreateType DetectVMDKFileType(string FolderPath)
         {
             string ParentDescriptorFile = string.Empty;
-            string filePath = string.Empty;
             DiskCreateType diskType = DiskCreateType.None;
             DirectoryInfo directoryInfo = null;
             FileInfo[] filesInfo = null;
@@ -151,7 +150,6 @@ namespace ReaderVMDK
                         // first line comes from that offset and not from byte 0.
                         fileStream.BaseStream.Position = 512;
                         var currentPos = fileStream.BaseStream.Position;
-                        long CurrentDescriptorLine = 0;
 
 
                         while ((line = fileStream.ReadLine()) != null)
@@ -357,7 +355,6 @@ namespace ReaderVMDK
         /// <returns>Returns True if the specified FilePath is Monolithic sparse type , otherwise false.</returns>
         private bool isMonolithicSparseFileType(string p_FilePath, ref long p_BootSectorOffset)
         {
-            long signatureSectorOffset = 0;
             try
             {
                 using (BinaryReader binaryReader = new BinaryReader(new FileStream(p_FilePath, FileMode.Open, FileAccess.Read, FileShare.Read)))
@@ -365,19 +362,19 @@ namespace ReaderVMDK
                     Byte[] buffer = new byte[512];
                     binaryReader.Read(buffer, 0, 512);
 
-                    if (IsVMDKFileSiganureFound(ref buffer))
+                    if (IsVMDKFileSignatureFound(ref buffer))
                     {
                         binaryReader.BaseStream.Position = 64;
                         // The sector number is read as a little-endian Int32 at byte 64, and the
                         // byte position is that number times 512. For example, 21 gives 10752. The
                         // multiplication is done in long, so it cannot overflow. A negative value
                         // makes the Position setter throw, and the catch then returns false.
-                        long lookTableStart = binaryReader.ReadInt32(); //get the sector no.
-                        binaryReader.BaseStream.Position = lookTableStart * 512; // get byte position to seek to
+                        long overHeadSector = binaryReader.ReadInt32(); //get the sector no.
+                        binaryReader.BaseStream.Position = overHeadSector * 512; // get byte position to seek to
                         binaryReader.Read(buffer, 0, 512);
                         if (IsBootSignatureFound(ref buffer))
                         {
-                            p_BootSectorOffset = (lookTableStart * 512);
+                            p_BootSectorOffset = (overHeadSector * 512);
                             return true;
                         }
                         else
@@ -406,7 +403,6 @@ namespace ReaderVMDK
         /// <returns></returns>
         private DiskCreateType DetectVMDKFileType(FileInfo fileInfo)
         {
-            string descriptorFilePath = string.Empty;
             DiskCreateType diskType = DiskCreateType.None;
 
             try
@@ -421,7 +417,6 @@ namespace ReaderVMDK
                     string line = "";
                     fileStream.BaseStream.Position = 512;
                     var currentPos = fileStream.BaseStream.Position;
-                    long CurrentDescriptorLine = 0;
 
 
                     while ((line = fileStream.ReadLine()) != null)
@@ -499,7 +494,6 @@ namespace ReaderVMDK
         private bool ProcessDescriptorFile(string p_DescFilePath)
         {
             string[] pathContents = null;
-            DiskCreateType diskType = DiskCreateType.None;
             bool isprocessdeslinessucceeded = false;
             try
             {
@@ -528,8 +522,6 @@ namespace ReaderVMDK
         private bool processDescLines(string[] p_descFilelines)
         {
             bool isSucceeded = false;
-            bool fileaccessfound = false;
-            string extentfilename = string.Empty;
             try
             {
                 for (int i = 0; i < p_descFilelines.Length; i++)
@@ -584,22 +576,22 @@ namespace ReaderVMDK
             return isSucceeded;
         }
 
-        private string FindDescriptorFile(FileInfo[] fileInfo)
+        private string FindDescriptorFile(FileInfo[] filesInfo)
         {
             // The smallest file is picked because the strict comparison keeps the earliest file on
             // a tie. An empty array throws here, before the try block, so the exception goes to
             // the caller.
-            string descriptorFilePath = fileInfo[0].FullName;
-            long Min = fileInfo[0].Length;
+            string descriptorFilePath = filesInfo[0].FullName;
+            long Min = filesInfo[0].Length;
             try
             {
 
-                foreach (FileInfo filesInfo in fileInfo)
+                foreach (FileInfo fileInfo in filesInfo)
                 {
-                    if (Min > filesInfo.Length)
+                    if (Min > fileInfo.Length)
                     {
-                        Min = filesInfo.Length;
-                        descriptorFilePath = filesInfo.FullName;
+                        Min = fileInfo.Length;
+                        descriptorFilePath = fileInfo.FullName;
                     }
                 }
 
@@ -620,9 +612,8 @@ namespace ReaderVMDK
         /// in the update sequence array.
         /// </summary>
         /// <param name="dataBuffer">Pass, the NTFS boot sector data in byte array.</param>
-        private bool IsRemoveSequenceNumber(ref byte[] dataBuffer)
+        private bool RemoveSequenceNumber(ref byte[] dataBuffer)
         {
-            bool isSucceeded = true;
             // Obtain the Update sequence Number, its contains at the 4 and 5 byte index.
             UInt16 updateSeqOffset = BitConverter.ToUInt16(dataBuffer, 0x04);
 
@@ -632,8 +623,7 @@ namespace ReaderVMDK
             dataBuffer[0x1FE] = dataBuffer[updateSeqOffset + 0x02];
             dataBuffer[0x1FF] = dataBuffer[updateSeqOffset + 0x03];
 
-            // The method always returns true when it does not throw.
-            return isSucceeded;
+            return true;
         }
 
 
@@ -661,7 +651,7 @@ namespace ReaderVMDK
         /// </summary>
         /// <param name="p_objFileID"></param>
         /// <returns></returns>
-        private SysFile GetFile(FileID p_objFileID, string FolderPath)
+        private SysFile GetFile(FileID p_objFileID, string FilePath)
         {
             SysFile file = null;
             DataSet dsDataRunAttri = null;
@@ -672,7 +662,7 @@ namespace ReaderVMDK
                 if (p_objFileID != null)
                 {
 
-                    DataSet dsFile = _DALInstance.getFileFromDataBase(p_objFileID, FolderPath);
+                    DataSet dsFile = _DALInstance.getFileFromDataBase(p_objFileID, FilePath);
 
                     // Each row overwrites the same SysFile, so the last row wins. If the stop flag
                     // is already set or no rows come back, the result is null.

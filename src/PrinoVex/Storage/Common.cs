@@ -6,7 +6,7 @@ namespace PrinoVex.Storage
     internal static class Common
     {
         /// <summary>Number of tasks that search a disk for lost boot sectors at once.</summary>
-        public const int ItemConcurency = 4;
+        public const int ItemConcurrency = 4;
         /// <summary>Label prefix of a raw (data-carving) partition; its index follows.</summary>
         public const string DefaultPartitionLabel = "Raw-Partition";
         public const string DeviceMediaType = "VMDK";
