@@ -594,7 +594,7 @@ namespace ReaderVMDK
             if (PrinoVex.Storage.ConfigurationSettings.IsRecycledBinFileNameShown)
                 ProcessIEntries();
 
-                _DALInstance.commitTransaction();
+            _DALInstance.commitTransaction();
 
             // Folder IDs are updated only for a database built by this scan, not for one loaded
             // from disk.
@@ -603,7 +603,7 @@ namespace ReaderVMDK
                     UpdateDatabaseForFolderID();
 
 
-        if (eUpdatePercent != null)
+            if (eUpdatePercent != null)
             {
                 eUpdatePercent(100);
                 LoggerInstance.Error("UpdatePercent(100)");
